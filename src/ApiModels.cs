@@ -285,4 +285,232 @@ namespace GalriTro
         public List<CustomEmoticonItem> CustomEmoticons { get; set; } = new();
     }
 
+    public class MessageReaction
+    {
+        private string _id = "";
+        [JsonPropertyName("id")]
+        public string Id { get => _id; set => _id = value ?? ""; }
+
+        private string _messageId = "";
+        [JsonPropertyName("message_id")]
+        public string MessageId { get => _messageId; set => _messageId = value ?? ""; }
+
+        private string _userId = "";
+        [JsonPropertyName("user_id")]
+        public string UserId { get => _userId; set => _userId = value ?? ""; }
+
+        private string _emoji = "";
+        [JsonPropertyName("emoji")]
+        public string Emoji { get => _emoji; set => _emoji = value ?? ""; }
+    }
+
+    /// <summary>
+    /// Stored verbatim by the server; voice notes carry their length here.
+    /// </summary>
+    public class MessageMetadata
+    {
+        [JsonPropertyName("durationSec")]
+        public double? DurationSec { get; set; }
+    }
+
+    /// <summary>
+    /// What VoiceRecorderForm sent: the uploaded note and its length. Local only.
+    /// </summary>
+    public class VoiceMessageItem
+    {
+        public string Url { get; set; } = "";
+        public double Seconds { get; set; }
+    }
+
+    // --- Stories ---
+    public class StoryItem
+    {
+        private string _id = "";
+        [JsonPropertyName("id")]
+        public string Id { get => _id; set => _id = value ?? ""; }
+
+        private string _userId = "";
+        [JsonPropertyName("user_id")]
+        public string UserId { get => _userId; set => _userId = value ?? ""; }
+
+        private string _type = "text";
+        [JsonPropertyName("type")]
+        public string Type { get => _type; set => _type = value ?? "text"; }
+
+        private string _content = "";
+        [JsonPropertyName("content")]
+        public string Content { get => _content; set => _content = value ?? ""; }
+
+        private string _background = "";
+        [JsonPropertyName("background")]
+        public string Background { get => _background; set => _background = value ?? ""; }
+
+        private string _textColor = "";
+        [JsonPropertyName("text_color")]
+        public string TextColor { get => _textColor; set => _textColor = value ?? ""; }
+
+        private string _style = "";
+        [JsonPropertyName("style")]
+        public string Style { get => _style; set => _style = value ?? ""; }
+
+        private string _caption = "";
+        [JsonPropertyName("caption")]
+        public string Caption { get => _caption; set => _caption = value ?? ""; }
+
+        private string _createdAt = "";
+        [JsonPropertyName("created_at")]
+        public string CreatedAt { get => _createdAt; set => _createdAt = value ?? ""; }
+
+        private string _expiresAt = "";
+        [JsonPropertyName("expires_at")]
+        public string ExpiresAt { get => _expiresAt; set => _expiresAt = value ?? ""; }
+
+        [JsonPropertyName("viewers")]
+        public List<string>? Viewers { get; set; } = new();
+
+        /// <summary>
+        /// Whether the signed-in user (HealBubuIds.Me, set by StoryBar before it reads this) has
+        /// viewed the story.
+        /// </summary>
+        [JsonIgnore]
+        public bool SeenByMe => Viewers?.Contains(HealBubuIds.Me) == true;
+
+        /// <summary>
+        /// Time until expiry as short display text ("5h", "12m"); a story without an expiry lasts
+        /// 24 h from its creation.
+        /// </summary>
+        [JsonIgnore]
+        public string TimeLeft
+        {
+            get
+            {
+                DateTime end;
+                if (!DateTime.TryParse(ExpiresAt, null, System.Globalization.DateTimeStyles.RoundtripKind, out end))
+                {
+                    if (!DateTime.TryParse(CreatedAt, null, System.Globalization.DateTimeStyles.RoundtripKind, out end)) return "24h";
+                    end = end.AddHours(24);
+                }
+                var left = end.ToUniversalTime() - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero) return "0m";
+                return left.TotalHours >= 1 ? $"{(int)left.TotalHours}h" : $"{Math.Max(1, (int)left.TotalMinutes)}m";
+            }
+        }
+    }
+
+    // --- Wall ---
+    public class WallPostItem
+    {
+        private string _id = "";
+        [JsonPropertyName("id")]
+        public string Id { get => _id; set => _id = value ?? ""; }
+
+        private string _wallOwnerId = "";
+        [JsonPropertyName("wall_owner_id")]
+        public string WallOwnerId { get => _wallOwnerId; set => _wallOwnerId = value ?? ""; }
+
+        private string _authorId = "";
+        [JsonPropertyName("author_id")]
+        public string AuthorId { get => _authorId; set => _authorId = value ?? ""; }
+
+        private string _content = "";
+        [JsonPropertyName("content")]
+        public string Content { get => _content; set => _content = value ?? ""; }
+
+        [JsonPropertyName("image_url")]
+        public string? ImageUrl { get; set; }
+
+        private string _mood = "";
+        [JsonPropertyName("mood")]
+        public string Mood { get => _mood; set => _mood = value ?? ""; }
+
+        private string _createdAt = "";
+        [JsonPropertyName("created_at")]
+        public string CreatedAt { get => _createdAt; set => _createdAt = value ?? ""; }
+
+        [JsonPropertyName("likes")]
+        public List<string> Likes { get; set; } = new();
+
+        [JsonPropertyName("comments")]
+        public List<WallCommentItem> Comments { get; set; } = new();
+    }
+
+    public class WallCommentItem
+    {
+        private string _id = "";
+        [JsonPropertyName("id")]
+        public string Id { get => _id; set => _id = value ?? ""; }
+
+        private string _authorId = "";
+        [JsonPropertyName("author_id")]
+        public string AuthorId { get => _authorId; set => _authorId = value ?? ""; }
+
+        private string _content = "";
+        [JsonPropertyName("content")]
+        public string Content { get => _content; set => _content = value ?? ""; }
+
+        private string _createdAt = "";
+        [JsonPropertyName("created_at")]
+        public string CreatedAt { get => _createdAt; set => _createdAt = value ?? ""; }
+    }
+
+    // --- Custom emoticons ---
+    public class CustomEmoticonItem
+    {
+        private string _id = "";
+        [JsonPropertyName("id")]
+        public string Id { get => _id; set => _id = value ?? ""; }
+
+        private string _userId = "";
+        [JsonPropertyName("user_id")]
+        public string UserId { get => _userId; set => _userId = value ?? ""; }
+
+        private string _shortcut = "";
+        [JsonPropertyName("shortcut")]
+        public string Shortcut { get => _shortcut; set => _shortcut = value ?? ""; }
+
+        private string _imageUrl = "";
+        [JsonPropertyName("image_url")]
+        public string ImageUrl { get => _imageUrl; set => _imageUrl = value ?? ""; }
+
+        private string _createdAt = "";
+        [JsonPropertyName("created_at")]
+        public string CreatedAt { get => _createdAt; set => _createdAt = value ?? ""; }
+    }
+
+    // --- Auth replies ---
+    public class RegisterResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("needs_activation")]
+        public bool NeedsActivation { get; set; }
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("token")]
+        public string? Token { get; set; }
+
+        [JsonPropertyName("user")]
+        public UserProfile? User { get; set; }
+
+        [JsonPropertyName("error")]
+        public string? Error { get; set; }
+    }
+
+    public class LoginResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("token")]
+        public string? Token { get; set; }
+
+        [JsonPropertyName("user")]
+        public UserProfile? User { get; set; }
+
+        [JsonPropertyName("error")]
+        public string? Error { get; set; }
+    }
 }
