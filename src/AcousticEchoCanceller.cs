@@ -165,7 +165,7 @@ public sealed class AcousticEchoCanceller
             _freeze = _farActive && ratio > 2.5;   // double-talk: hold weights
 
             // Also freeze if error starts growing relative to baseline — catches truly diverging state
-            _freeze = _farActive && !_calibrating && _residualRef > 1.0 && _errRmsSm > _residualRef * 3;
+            _freeze |= _farActive && !_calibrating && _residualRef > 1.0 && _errRmsSm > _residualRef * 3;
 
             if (_farActive && !_freeze)
             {

@@ -263,10 +263,13 @@ internal static class AcousticLoopbackTest
             spectral.Process(sup, 320, spec);
             Array.Copy(spec, 0, outAll, b * 320, 320);
 
-            bool speech = blockRms[b] >= thr;
+            // The spectral stage delays by 960 samples at 320-sample calls (its 512-sample hop
+            // plus 448 samples of padding to whole calls), so output block b is input block b - 3.
+            int ib = b - 3; if (ib < 0) continue;
+            bool speech = blockRms[ib] >= thr;
             for (int i = 0; i < 320; i++)
             {
-                double iv = cap[i] / 32768.0, ov = spec[i] / 32768.0;
+                double iv = x[ib * 320 + i] / 32768.0, ov = spec[i] / 32768.0;
                 if (speech) { li += iv * iv; lo2 += ov * ov; }
                 else        { qi += iv * iv; qo2 += ov * ov; }
             }

@@ -261,12 +261,15 @@ internal static class AudioHardwareTest
             // order of these two calls is the processing order.
             mic.Process(frame, inF, 320, 1.0, out _);
             spec.Process(inF, 320, outF);
-            // Classification uses the input block's RMS, so voiced and quiet sets stay the same
+            // The spectral stage delays by 960 samples at 320-sample calls (its 512-sample hop
+            // plus 448 samples of padding to whole calls), so output block b is input block b - 3.
+            // Classification uses that input block's RMS, so voiced and quiet sets stay the same
             // whatever the chain does.
-            bool loud = frameRms[b] >= areStageThreshold;
+            int ib = b - 3; if (ib < 0) continue;
+            bool loud = frameRms[ib] >= areStageThreshold;
             for (int i = 0; i < 320; i++)
             {
-                double a = frame[i] / 32768.0;
+                double a = capture[ib * 320 + i] / 32768.0;
                 double o = outF[i] / 32768.0;
                 if (loud) { inL += a * a; outL += o * o; }
                 else      { inQ += a * a; outQ += o * o; }

@@ -231,7 +231,7 @@ namespace GalriTro
                 var ct = new byte[buf.Length - 45]; Buffer.BlockCopy(buf, 45, ct, 0, ct.Length);
                 lock (this)
                 using (var gcm = new AesGcm(_sessionKey, 16))
-                    foreach (byte srcRole in new byte[] { 0, 1 })
+                    foreach (byte srcRole in new byte[] { (byte)(1 - _role) })
                         try
                         {
                             var pt = new byte[ct.Length];
@@ -333,7 +333,7 @@ namespace GalriTro
                             var tc = new TcpClient();
                             using var to = new CancellationTokenSource(5000);
                             await tc.ConnectAsync(_relayEp.Address, _relayEp.Port, to.Token);
-                            _tcpClient = tc;
+                            _tcpClient = tc; _tcpFailed = false;
                             _ = Task.Run(async () => { try { await TcpReadLoop(tc, ct); } catch { } }, ct);
                             await RegisterAsync();
                         }
@@ -487,7 +487,7 @@ namespace GalriTro
                 if (code == 255) { StatusChanged?.Invoke("Relay-ul a refuzat ticketul."); return; }
                 if (buf.Length < 6) return;
                 int klen = buf[4];
-                if (buf.Length < 6 + klen + 1) return;
+                if (buf.Length < 6 + klen) return;
                 byte[] key = new byte[klen]; Buffer.BlockCopy(buf, 5, key, 0, klen);
                 _sessionKey = key;
                 int elen = buf[5 + klen];
@@ -1060,7 +1060,14 @@ namespace GalriTro
                 lock (_lock) { if (_q.Count > 24) return; _q[seq] = pkt; }
             }
 
+            // placa cere mai multe frame-uri odata (WaveOutEvent: 150ms): umplem cate un frame de 20ms
             public int Read(byte[] buffer, int offset, int count)
+            {
+                for (int done = 0; done < count; ) done += ReadFrame(buffer, offset + done, Math.Min(FrameSamples * 2, count - done));
+                return count;
+            }
+
+            private int ReadFrame(byte[] buffer, int offset, int count)
             {
                 int frames = count / 2;
                 var tmp = new short[frames];

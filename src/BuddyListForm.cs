@@ -190,7 +190,7 @@ namespace GalriTro
                 new InviteFriendsForm(_api).ShowDialog(this);
             });
             menuContacts.DropDownItems.Add(new ToolStripSeparator());
-            menuContacts.DropDownItems.Add("&Reîmprospătare listă", null, async (_, _) => await PerformSync());
+            menuContacts.DropDownItems.Add(new ToolStripMenuItem("&Reîmprospătare listă", null, async (_, _) => await PerformSync(), Keys.F5));
 
             // 3. Ajutor
             var menuHelp = new ToolStripMenuItem("&Ajutor");
@@ -760,7 +760,7 @@ namespace GalriTro
                 });
                 menu.Items.Add("Istoric Conversație", null, (_, _) =>
                 {
-                    new MessageArchiveForm(_api, peerFilter: prof).Show();
+                    new MessageArchiveForm(_api, preselectContact: prof).Show();
                 });
                 if (!item.IsAi)
                 {
@@ -1141,7 +1141,7 @@ namespace GalriTro
                         OwnCallHelper.AcceptInvite(this, _api, _allProfiles, inv);
                     else
                         _ = _api.SendOwnCallSignalAsync("OWN_CALL_REJECT",
-                            (_api.CurrentUser?.Id, inv.FromUserId, inv.SessionId));
+                            new { fromUserId = _api.CurrentUser?.Id, toUserId = inv.FromUserId, sessionId = inv.SessionId });
                 }));
             }
             catch (Exception ex)

@@ -116,7 +116,7 @@ public class ChatBubbleCanvas : UserControl
                 _imageCache[m.ImageUrl] = bmp;
             }
             catch { _imageErrors[m.ImageUrl] = "nu se poate incarca"; }
-            finally { try { if (!IsDisposed && IsHandleCreated) BeginInvoke(Invalidate); } catch (Exception ex) { Caught.Note("ChatBubbleCanvas.cs:170", ex); } }
+            finally { try { if (!IsDisposed && IsHandleCreated) this.BeginInvoke(Invalidate); } catch (Exception ex) { Caught.Note("ChatBubbleCanvas.cs:170", ex); } }
         });
         // The first call always returns null; the image shows on the repaint that follows loading.
         return null;

@@ -192,10 +192,15 @@ sealed class CustomEmoticonForm : Form
     {
         using var ofd = new OpenFileDialog { Filter = "Imagini|*.png;*.jpg;*.jpeg;*.gif", Title = "Alege emoticonul" };
         if (ofd.ShowDialog(this) != DialogResult.OK) return;
-        _pendingPath = ofd.FileName;
+        await AddAsync(ofd.FileName);
+    }
+
+    private async Task AddAsync(string file)
+    {
+        _pendingPath = file;
         _lblStatus.Text = "Se încarcă...";
         _lblStatus.ForeColor = Theme.TextMuted;
-        var (ok, url, err) = await _api.UploadFileAsync(ofd.FileName);
+        var (ok, url, err) = await _api.UploadFileAsync(file);
         _lblStatus.Text = ok ? "✓ gata — apasă Adaugă" : "⚠ " + err;
         _lblStatus.ForeColor = ok ? Theme.StatusOnline : Theme.StatusBusy;
         // After upload, _pendingPath holds the server URL instead of the local file path, or an
@@ -205,7 +210,9 @@ sealed class CustomEmoticonForm : Form
         {
             // The emoticon is added right after the upload, using whatever shortcut is in the box
             // at that moment.
-            await _api.AddCustomEmoticonAsync(_txtShortcut.Text.Trim(), _pendingPath);
+            // Its id is made inside ApiClient, so the list is refilled from the server to show it.
+            if (await _api.AddCustomEmoticonAsync(_txtShortcut.Text.Trim(), _pendingPath) && await _api.SyncAsync() is { } sync)
+            { _custom.Clear(); _custom.AddRange(sync.CustomEmoticons); }
             // The box is reset to ":" so the next shortcut can be typed in the :name: form.
             _txtShortcut.Text = ":";
             Render();

@@ -328,7 +328,7 @@ public class MainDashboardForm : Form
         contactsMenu.DropDownItems.Add("&Invită un prieten...", null, (_, __) => new InviteFriendsForm(_api).ShowDialog(this));
         contactsMenu.DropDownItems.Add("&Importă contacte din CSV...", null, (_, __) => new ImportContactsForm(_api, () => _ = PerformSync()).ShowDialog(this));
         contactsMenu.DropDownItems.Add(new ToolStripSeparator());
-        contactsMenu.DropDownItems.Add("&Reîmprospătare listă (F5)", null, async (_, __) => await PerformSync());
+        contactsMenu.DropDownItems.Add(new ToolStripMenuItem("&Reîmprospătare listă (F5)", null, async (_, __) => await PerformSync(), Keys.F5) { ShowShortcutKeys = false });
 
         var roomsMenu = new ToolStripMenuItem("&Camere Publice");
         roomsMenu.DropDownItems.Add("Gaming & CS2 Romania", null, (_, __) => SelectRoomBySlug("gaming-cs2"));
@@ -1895,8 +1895,13 @@ public class MainDashboardForm : Form
             Id = "conv-direct-" + _selectedBuddy.UniqueId,
             Title = _selectedBuddy.DisplayName
         };
+        // One popout per contact, keyed like BuddyListForm's chats, so PerformSync can route to it.
+        var key = _selectedBuddy.UniqueId;
+        if (_popoutChats.TryGetValue(key, out var open)) { open.BringToFront(); return; }
         // The popout is created and shown on the UI thread, and the form is disposed when closed.
         var form = new ChatForm(_api, conv, _selectedBuddy);
+        _popoutChats[key] = form;
+        form.FormClosed += (_, __) => _popoutChats.Remove(key);
         form.FormClosed += (_, __) => { try { form.Dispose(); } catch (Exception ex) { Caught.Note("MainDashboardForm.cs:2040", ex); } };
         form.Show();
     }
@@ -2090,6 +2095,9 @@ public class MainDashboardForm : Form
                 {
                     var senderProfile = _allProfiles.FirstOrDefault(p => p.Id == msg.SenderId || p.UniqueId == msg.SenderId);
                     string senderStr = senderProfile?.DisplayName ?? "Prieten";
+                    // An open popout of this contact gets the message too, as BuddyListForm's chats do.
+                    if (senderProfile != null && _popoutChats.TryGetValue(senderProfile.UniqueId, out var popout))
+                        popout.ReceiveTypedMessage(senderStr, msg.Type, msg.Content, DateTime.Now, msg.Metadata);
 
                     // A message belongs in the open chat if it comes from the selected buddy or
                     // lands in the active conversation id. Anything else falls through to a tray

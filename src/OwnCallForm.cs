@@ -329,7 +329,7 @@ public class OwnCallForm : Form
         {
             SetStatus("Pornire motor voce/video…");
             _engine = new BubuCallEngine(_ticket.RelayHost, _ticket.RelayPort, _ticket.Ticket,
-                _ticket.SessionId, _isVideo, localPort: 0, controlCaller: _isCaller);
+                _ticket.SessionId, _isVideo, isCaller: _isCaller);
             // The setting is clamped to 0..3 before the cast, so an out-of-range stored value
             // cannot produce an undefined noise-suppression level. NoiseLabel uses the same clamp.
             _engine.NoiseSuppression = (MicNoiseSuppressor.Level)Math.Clamp(AppSettings.Current.NoiseSuppression, 0, 3);

@@ -69,7 +69,7 @@ namespace GalriTro
                     "Hey! Bubu — sistemul nostru", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            var form = new OwnCallForm(api, buddy, isVideo, ticket, caller: true);
+            var form = new OwnCallForm(api, buddy, isVideo, ticket, isCaller: true);
             Track(form);
             form.Show(owner);
         }
@@ -106,7 +106,7 @@ namespace GalriTro
                 RelayPort = inv.RelayPort,
             };
 
-            var form = new OwnCallForm(api, buddy, inv.IsVideo, ticket, caller: false);
+            var form = new OwnCallForm(api, buddy, inv.IsVideo, ticket, isCaller: false);
             Track(form);
             form.Show(owner);
         }

@@ -57,11 +57,11 @@ public static class ReactionSelfTest
                 found.CachedReactionHit.Count == 1, "zone: " + found.CachedReactionHit.Count);
             Check("zona de apasare e sub bula, nu peste ea",
                 found.CachedReactionHit.Count == 1
-                && found.CachedReactionHit[0].rect.Top >= found.CachedBounds.Y,
+                && found.CachedReactionHit[0].Rect.Top >= found.CachedBounds.Y,
                 "pastila e deasupra buclei");
             Check("pastila arata numarul de persoane",
-                found.CachedReactionHit.Count == 1 && found.CachedReactionHit[0].count == 2,
-                "numar: " + (found.CachedReactionHit.Count > 0 ? found.CachedReactionHit[0].count : -1));
+                found.CachedReactionHit.Count == 1 && found.CachedReactionHit[0].Count == 2,
+                "numar: " + (found.CachedReactionHit.Count > 0 ? found.CachedReactionHit[0].Count : -1));
             Check("randul de reactii mareste inaltimea",
                 found.CachedBounds.Height >= 80, "inaltime " + found.CachedBounds.Height);
             var pillsDrawn = CountPills(canvas, found);
@@ -115,7 +115,7 @@ public static class ReactionSelfTest
         foreach (var hit in m.CachedReactionHit)
         {
             // Zones 8 pixels or smaller in either direction are not counted as drawn pills.
-            if (hit.rect.Width > 8 && hit.rect.Height > 8) n++;
+            if (hit.Rect.Width > 8 && hit.Rect.Height > 8) n++;
         }
         return n;
     }

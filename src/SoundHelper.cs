@@ -194,6 +194,7 @@ public static class SoundHelper
         // 22050 × 0.45 = 9922 samples after truncation.
         int n = (int)(sampleRate * duration);
         var samples = new short[n];
+        double phase = 0;
 
         for (int i = 0; i < n; i++)
         {
@@ -208,7 +209,8 @@ public static class SoundHelper
             double envelope = Math.Exp(-2.5 * t);
 
             // Sunet: sinusoidala + armonice ascutite (saw-like)
-            double val = Math.Sin(2 * Math.PI * freq * t);
+            phase += 2 * Math.PI * freq / sampleRate;
+            double val = Math.Sin(phase);
             // Adaugam distorsiune usoara
             val = Math.Sign(val) * Math.Pow(Math.Abs(val), 0.65);
 

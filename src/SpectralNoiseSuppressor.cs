@@ -82,7 +82,8 @@ public sealed class SpectralNoiseSuppressor
     // dar OLA-ul produce blocuri fixe de 512.
     private readonly short[] _pending = new short[N];
     /// <summary>
-    /// Read position into _pending; zero means nothing is queued and output is written directly.
+    /// Number of samples queued at the start of _pending for the next call; zero means output is
+    /// written directly.
     /// </summary>
     private int _pendingPos;
 
@@ -175,10 +176,11 @@ public sealed class SpectralNoiseSuppressor
                 $"SpectralNoiseSuppressor: buffer prea mic pentru count={count} " +
                 $"(input={input.Length}, output={output.Length}); " +
                 $"trebuie cel putin {count} elemente.");
-        int outPos = 0;
         // Queued output from earlier calls is drained first so sample order is kept.
-        while (_pendingPos > 0 && outPos < count)
-            output[outPos++] = _pending[_pendingPos++];
+        int outPos = Math.Min(_pendingPos, count);
+        Array.Copy(_pending, 0, output, 0, outPos);
+        _pendingPos -= outPos;
+        Array.Copy(_pending, outPos, _pending, 0, _pendingPos);
 
         for (int i = 0; i < count; i++)
         {
@@ -191,19 +193,12 @@ public sealed class SpectralNoiseSuppressor
                 // caller's output.
                 int fits = Math.Min(Hop / Hop * Hop, count - outPos);
                 fits = Math.Min(Hop, fits);
-                // Also bounded by _pending's free space, so neither array is written past its end.
-                fits = Math.Min(fits, _pending.Length - _pendingPos);
                 for (int j = 0; j < fits; j++)
-                {
-                    short smp = Saturate(_olaOut[j]);
-                    // Output goes directly to the caller only when nothing is queued; otherwise it
-                    // is appended after the queued samples.
-                    if (_pendingPos == 0)
-                        output[outPos + j] = smp;
-                    else
-                        _pending[_pendingPos + j] = smp;
-                }
-                if (_pendingPos > 0) _pendingPos += fits;
+                    output[outPos + j] = Saturate(_olaOut[j]);
+                // The rest of the block is queued for the next call (fewer than Hop samples stay
+                // queued between calls, so _pending never fills).
+                for (int j = fits; j < Hop; j++)
+                    _pending[_pendingPos++] = Saturate(_olaOut[j]);
                 outPos += fits;
                 // The current block becomes the first half of the next analysis frame.
                 Array.Copy(_cur, 0, _prev, 0, Hop);

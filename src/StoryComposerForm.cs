@@ -175,6 +175,12 @@ public sealed class StoryComposerForm : Form
             Title = "Alege o imagine pentru poveste",
         };
         if (ofd.ShowDialog(this) != DialogResult.OK) return;
+        // Like a video, the image is uploaded first, so that other users can load it.
+        _lblUpload.Text = "Se încarcă imaginea..."; _lblUpload.ForeColor = Theme.TextMuted;
+        var (ok, url, error) = await _api.UploadFileAsync(ofd.FileName);
+        _lblUpload.Text = ok ? "Imagine încărcată" : error;
+        _lblUpload.ForeColor = ok ? Theme.StatusOnline : Theme.StatusBusy;
+        if (!ok) return;
         try
         {
             using var fs = File.OpenRead(ofd.FileName);
@@ -190,7 +196,7 @@ public sealed class StoryComposerForm : Form
             _previewImage = new Bitmap(ms);
         }
         catch (Exception) { return; }
-        _imagePath = ofd.FileName;
+        _imagePath = url;
         _type = "image";
         if (_btnPick is not null) _btnPick.Label = "Schimbă imagine";
         _preview.Invalidate();
@@ -237,7 +243,7 @@ public sealed class StoryComposerForm : Form
 
     private async Task PublishAsync()
     {
-        // For image and video stories the content is the path or the upload label, not the text.
+        // For image and video stories the content is the uploaded URL, not the text.
         // The text box is still drawn in the preview but is not sent as content.
         var content = _type == "image" || _type == "video" ? _imagePath : _txt.Text.Trim();
         if (string.IsNullOrWhiteSpace(content))

@@ -1,0 +1,28 @@
+// Stand-in for NAudio.Wasapi's WasapiCapture (WASAPI is not on Linux/Mono): opens the capture end
+// of the process's virtual audio cable, whose mix format is 48 kHz mono 32-bit float.
+using System;
+using NAudio.Wave;
+
+namespace NAudio.CoreAudioApi;
+
+public class WasapiCapture : IDisposable
+{
+    private readonly MMDevice _device;
+    private bool _recording, _disposed;
+
+    public WasapiCapture(MMDevice captureDevice) { _device = captureDevice; }
+
+    public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 1);
+
+    public void StartRecording()
+    {
+        if (_disposed) throw new ObjectDisposedException(nameof(WasapiCapture));
+        if (_recording) throw new InvalidOperationException("Previous recording still in progress");
+        if (_device.DataFlow != DataFlow.Capture) throw new InvalidOperationException("Not a capture device: " + _device.FriendlyName);
+        _recording = true;
+    }
+
+    public void StopRecording() => _recording = false;
+
+    public void Dispose() { StopRecording(); _disposed = true; }
+}

@@ -1,0 +1,114 @@
+using System.Reflection;
+using GalriTro;
+using NAudio.Wave;
+
+namespace GalriTro.Tests;
+
+public class AudioTests
+{
+    // The self-tests and Fft are internal to the program: reach them by name.
+    private static object? Call(string type, string method, params object[] args) =>
+        typeof(SpectralNoiseSuppressor).Assembly.GetType("GalriTro." + type)!
+            .GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, args);
+
+    [Fact] public void AudioSelfTestPasses() => Assert.Equal(0, Call("AudioSelfTest", "Run"));
+    [Fact] public void EchoSelfTestPasses() => Assert.Equal(0, Call("EchoSelfTest", "Run"));
+    [Fact] public void SpectralSelfTestPasses() => Assert.Equal(0, Call("SpectralSelfTest", "Run"));
+    [Fact] public void SpectralOverflowTestPasses() => Assert.Equal(0, Call("SpectralOverflowTest", "Run"));
+
+    // Speaks through the stand-in TTS into the virtual cable and records it back.
+    [Fact] public void AcousticLoopbackTestPasses() => Assert.Equal(0, Call("AcousticLoopbackTest", "Run"));
+
+    [Fact]
+    public void AudioHardwareTestPassesWhileSomeoneSpeaks()
+    {
+        // The test asks a person to speak for 3 s; here the cable's speaker plays words with pauses.
+        string wav = Path.Combine(Path.GetTempPath(), "audio-hw-test-voice.wav");
+        using (var tts = new System.Speech.Synthesis.SpeechSynthesizer { Rate = -5 })
+        {
+            tts.SetOutputToWaveFile(wav);
+            tts.Speak("Unu. Doi. Trei. Patru. Cinci. Sase. Sapte. Opt. Noua. Zece.");
+        }
+        using var reader = new WaveFileReader(wav);
+        using var speaker = new WaveOutEvent();
+        speaker.Init(reader);
+        speaker.Play();
+        Assert.Equal(0, Call("AudioHardwareTest", "Run"));
+    }
+
+    [Fact]
+    public void MicDiagnosticOpensTheMicrophoneAndSavesItsReport()
+    {
+        string report = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mic-diag.txt");
+        File.Delete(report);
+        // The diagnostic ends in a modal MessageBox: a timer on this thread answers it.
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                if (f.Text.Contains("diagnostic microfon")) f.Close();
+        };
+        timer.Start();
+        Assert.Equal(0, Call("MicDiagnostic", "Run"));
+        Assert.Contains("VERDICT: microfonul e accesibil", File.ReadAllText(report));
+    }
+
+    [Fact]
+    public void FftIsUnscaledForwardAndExactInverse()
+    {
+        var fftType = typeof(SpectralNoiseSuppressor).Assembly.GetType("GalriTro.Fft")!;
+        object fft = Activator.CreateInstance(fftType, 1024)!;
+        var re = new double[1024];
+        var im = new double[1024];
+        for (int i = 0; i < 1024; i++) re[i] = Math.Cos(2 * Math.PI * 5 * i / 1024);
+        fftType.GetMethod("Forward")!.Invoke(fft, new object[] { re, im });
+        // A unit cosine at bin 5 lands as N/2 in bins 5 and N-5 and nowhere else.
+        Assert.Equal(512, re[5], 6);
+        Assert.Equal(512, re[1019], 6);
+        Assert.Equal(0, re[6], 6);
+        fftType.GetMethod("Inverse")!.Invoke(fft, new object[] { re, im });
+        Assert.Equal(Math.Cos(2 * Math.PI * 5 * 3 / 1024), re[3], 9);
+    }
+
+    [Fact]
+    public void SpectralSuppressorKeepsEverySampleAtTheEnginesFrameSize()
+    {
+        // Level.Off is a pure delay; at 960-sample calls (the call engine's frame) it is 960 samples.
+        var s = new SpectralNoiseSuppressor(SpectralNoiseSuppressor.Level.Off);
+        var rnd = new Random(1);
+        var input = new short[960 * 20];
+        for (int i = 0; i < input.Length; i++) input[i] = (short)rnd.Next(-8000, 8000);
+        var output = new short[input.Length];
+        var inF = new short[960];
+        var outF = new short[960];
+        for (int f = 0; f < 20; f++)
+        {
+            Array.Copy(input, f * 960, inF, 0, 960);
+            s.Process(inF, 960, outF);
+            Array.Copy(outF, 0, output, f * 960, 960);
+        }
+        for (int i = 960; i < output.Length; i++)
+            Assert.InRange(output[i] - input[i - 960], -1, 1);
+    }
+
+    [Fact]
+    public void EchoCancellerHoldsItsWeightsDuringDoubleTalk()
+    {
+        // The far end plays while a much louder, unrelated near-end voice speaks: the weights must
+        // not adapt to it, already during the first calibration seconds.
+        var aec = new AcousticEchoCanceller(0.1);
+        var rnd = new Random(2);
+        var far = new short[480];
+        var mic = new short[480];
+        var outp = new short[480];
+        for (int b = 0; b < 20; b++)
+        {
+            for (int i = 0; i < 480; i++) { far[i] = (short)rnd.Next(-2000, 2000); mic[i] = (short)rnd.Next(-16000, 16000); }
+            aec.PushReference(far, 480);
+            aec.Process(mic, 480, outp);
+        }
+        Assert.True(aec.FarEndActive);
+        Assert.False(aec.Adapting);
+    }
+}

@@ -1,0 +1,80 @@
+using System.Reflection;
+using GalriTro;
+
+namespace GalriTro.Tests;
+
+[Collection("server")]
+public class CallTests
+{
+    private readonly TestServer _server;
+    public CallTests(TestServer server) { _server = server; }
+
+    private static async Task<bool> Until(Func<bool> done, int ms = 10000)
+    {
+        var start = DateTime.UtcNow;
+        while (!done()) { if ((DateTime.UtcNow - start).TotalMilliseconds > ms) return false; await Task.Delay(50); }
+        return true;
+    }
+
+    [Fact]
+    public async Task CallerAndCalleeEnginesExchangeMediaThroughTheRelay()
+    {
+        var (apiA, _, _, _) = await _server.NewUserAsync("calla");
+        var (_, b, _, _) = await _server.NewUserAsync("callb");
+        var (ok, t, err) = await apiA.RequestRelayTicketAsync(b.UniqueId);
+        Assert.True(ok, err);
+        // The callee joins with the caller's ticket and session, as the invite hands them over.
+        using var caller = new BubuCallEngine(t!.RelayHost, t.RelayPort, t.Ticket, t.SessionId, false, isCaller: true);
+        using var callee = new BubuCallEngine(t.RelayHost, t.RelayPort, t.Ticket, t.SessionId, false, isCaller: false);
+        await caller.StartAsync();
+        await callee.StartAsync();
+        Assert.True(await Until(() => caller.PeerPresent && callee.PeerPresent), "no peer-present reply from the relay");
+
+        for (int i = 1; i <= 20; i++) { caller.SendTestMedia(i); callee.SendTestMedia(i); await Task.Delay(10); }
+        await Until(() => caller.TestRxCount >= 20 && callee.TestRxCount >= 20, 3000);
+        await Task.Delay(300);
+        // Exactly 20 each way: the peer's packets only, none of its own.
+        Assert.Equal(20, callee.TestRxCount);
+        Assert.Equal(20, caller.TestRxCount);
+    }
+
+    [Fact]
+    public async Task DecliningAnInviteInTheBuddyListStopsTheCallersRinging()
+    {
+        var (apiA, a, _, _) = await _server.NewUserAsync("rejecta");
+        var (apiB, b, _, _) = await _server.NewUserAsync("rejectb");
+        var (ok, t, err) = await apiA.RequestRelayTicketAsync(b.UniqueId);
+        Assert.True(ok, err);
+
+        var rejected = new TaskCompletionSource<string>();
+        using var watcher = new SseCallWatcher(() => apiA.BaseUrl, () => apiA.Token, () => apiA.CurrentUser?.Id ?? "");
+        watcher.OwnCallRejected += sid => rejected.TrySetResult(sid);
+        watcher.Start();
+        await Task.Delay(1500); // the caller's event stream is open before B answers
+
+        using var form = new BuddyListForm(apiB);
+        _ = form.Handle;
+        // B answers the invite dialog without "Yes" (the box is closed), which sends the reject.
+        var closer = new System.Windows.Forms.Timer { Interval = 300 };
+        closer.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close();
+        };
+        closer.Start();
+        var invite = new OwnCallInviteEvent { FromUserId = a.Id, CallerName = a.DisplayName, SessionId = t!.SessionId,
+            Ticket = t.Ticket, RelayHost = t.RelayHost, RelayPort = t.RelayPort };
+        typeof(BuddyListForm).GetMethod("OnOwnCallInvite", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { invite });
+        closer.Stop();
+
+        Assert.True(await Task.WhenAny(rejected.Task, Task.Delay(10000)) == rejected.Task, "the caller never got OWN_CALL_REJECT");
+        Assert.Equal(t.SessionId, rejected.Task.Result);
+    }
+
+    [Fact]
+    public async Task CallSelfTestPassesOverUdpAndTcp()
+    {
+        var (_, _, bubuId, password) = await _server.NewUserAsync("callst");
+        int rc = await CallSelfTest.RunAsync(new[] { "--call-selftest", "--server", _server.BaseUrl, "--user", bubuId, "--pass", password });
+        Assert.Equal(0, rc);
+    }
+}

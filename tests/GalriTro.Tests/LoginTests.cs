@@ -1,0 +1,121 @@
+using System.Reflection;
+using GalriTro;
+
+namespace GalriTro.Tests;
+
+/// <summary>Reaches a form's private fields and handlers the way its own clicks do.</summary>
+internal static class Probe
+{
+    private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+    public static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)!.GetValue(o)!;
+    public static void Type(object o, string field, string text) => Get<TextBox>(o, field).Text = text;
+    public static object? Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
+    public static Task Run(object o, string method, params object[] args) => (Task)Call(o, method, args)!;
+}
+
+[Collection("server")]
+public class LoginTests : IDisposable
+{
+    private readonly TestServer _server;
+    private readonly string _urlFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server-url.txt");
+
+    public LoginTests(TestServer server)
+    {
+        _server = server;
+        // The sign-in window finds its server the program's way: server-url.txt next to the exe.
+        File.WriteAllText(_urlFile, server.BaseUrl);
+        AppSettings.Current.UiMode = "dashboard";
+    }
+
+    public void Dispose()
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+        File.Delete(_urlFile);
+        AppSettings.Current.UiMode = "dashboard";
+    }
+
+    private static async Task<LoginForm> SignInAsync(string id, string password, bool remember)
+    {
+        var form = new LoginForm();
+        form.Show();
+        Probe.Type(form, "_txtId", id);
+        Probe.Type(form, "_txtPassword", password);
+        Probe.Get<CheckBox>(form, "_chkRemember").Checked = remember;
+        await Probe.Run(form, "SignInAsync");
+        return form;
+    }
+
+    [Fact]
+    public async Task SignIn_OpensDashboardForTheUser_AndRemembersHim()
+    {
+        var (_, me, id, password) = await _server.NewUserAsync("login");
+        var form = await SignInAsync(id, password, remember: true);
+
+        var main = Assert.Single(Application.OpenForms.OfType<MainDashboardForm>());
+        Assert.Contains(me.DisplayName, main.Text);
+        Assert.False(form.Visible);
+        Assert.True(SecureStore.TryLoad(out var savedId, out var savedPassword));
+        Assert.Equal((id, password), (savedId, savedPassword));
+    }
+
+    [Fact]
+    public async Task SignIn_InClassicMode_OpensBuddyList_AndForgetsWhenNotTicked()
+    {
+        var (_, me, id, password) = await _server.NewUserAsync("classic");
+        AppSettings.Current.UiMode = "classic";
+        await SignInAsync(id, password, remember: false);
+
+        var main = Assert.Single(Application.OpenForms.OfType<BuddyListForm>());
+        Assert.Contains(me.DisplayName, main.Text);
+        Assert.False(SecureStore.TryLoad(out _, out _));
+    }
+
+    [Fact]
+    public async Task SignIn_Errors_AreShownInTheForm()
+    {
+        var (_, _, id, _) = await _server.NewUserAsync("wrongpw");
+        var form = await SignInAsync("", "", remember: false);
+        Assert.Equal("Scrie Bubu ID-ul (sau e-mailul) și parola.", Probe.Get<Label>(form, "_lblStatus").Text);
+
+        Probe.Type(form, "_txtId", id);
+        Probe.Type(form, "_txtPassword", "nu-e-parola");
+        await Probe.Run(form, "SignInAsync");
+        Assert.NotEqual("", Probe.Get<Label>(form, "_lblStatus").Text);
+        Assert.Empty(Application.OpenForms.OfType<MainDashboardForm>());
+        Assert.True(form.Visible);
+    }
+
+    [Fact]
+    public async Task Register_CreatesTheAccount_AndSignsIn()
+    {
+        var form = new LoginForm();
+        form.Show();
+        var id = "reg" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        Probe.Type(form, "_txtRegId", id);
+        Probe.Type(form, "_txtRegName", "Ana Înregistrată");
+        Probe.Type(form, "_txtRegEmail", id + "@test.local");
+        Probe.Type(form, "_txtRegPassword", "Parola123!");
+        Probe.Type(form, "_txtRegConfirm", "Parola123!");
+        await Probe.Run(form, "RegisterAsync");
+
+        var main = Assert.Single(Application.OpenForms.OfType<MainDashboardForm>());
+        Assert.Contains("Ana Înregistrată", main.Text);
+    }
+
+    [Fact]
+    public async Task SignOut_ReturnsToSignIn_AndClosingThatEndsTheApp()
+    {
+        var (_, _, id, password) = await _server.NewUserAsync("signout");
+        var first = await SignInAsync(id, password, remember: false);
+        var main = Assert.Single(Application.OpenForms.OfType<MainDashboardForm>());
+
+        Probe.Call(main, "SignOut");
+        Application.DoEvents();
+        var again = Assert.Single(Application.OpenForms.OfType<LoginForm>(), f => f.Visible);
+        Assert.False(first.IsDisposed);   // the hidden first window still holds the message loop
+
+        again.Close();
+        Application.DoEvents();
+        Assert.True(first.IsDisposed);
+    }
+}
