@@ -11,6 +11,8 @@ public class IconButton : Control
 {
     private string _icon = "";
     private bool _danger, _primary, _active, _hover, _down;
+    /// <summary>Made by Create: a secondary button, outlined even when it has no fill.</summary>
+    private bool _outlined;
     private Color _customBg = Color.Empty, _customBorder = Color.Empty, _accent = Color.Empty;
     private int _radius = 10;
 
@@ -24,7 +26,7 @@ public class IconButton : Control
     }
 
     public static IconButton Create(string icon, string label, int width, int height, bool isDanger = false)
-        => new() { Icon = icon, Label = label, Size = new Size(width, height), Danger = isDanger };
+        => new() { Icon = icon, Label = label, Size = new Size(width, height), Danger = isDanger, _outlined = true };
 
     public static IconButton CreatePrimary(string icon, string label, int width, int height)
         => new() { Icon = icon, Label = label, Size = new Size(width, height), Primary = true };
@@ -93,6 +95,10 @@ public class IconButton : Control
         {
             fill = new SolidBrush(BackColor);
         }
+        else if (_outlined)
+        {
+            border = Theme.BorderSubtle;
+        }
         if (!_customBorder.IsEmpty && !_danger && !_primary) border = _customBorder;
         if (_hover && on && (_primary || _danger)) border = Color.FromArgb(120, 255, 255, 255);
 
@@ -102,16 +108,25 @@ public class IconButton : Control
 
         if (!on) fore = Theme.TextMuted;
 
-        // glyph and label, centred together
-        using var iconFont = Icons.IconFontOf(Font.Size + 1.5f);
-        using var textFont = _primary ? new Font(Font, FontStyle.Bold) : (Font)Font.Clone();
+        // glyph and label, centred together; a label that does not fit gets a smaller font first
         const TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
+        using var iconFont = Icons.IconFontOf(Font.Size + 1.5f);
         var iconSize = _icon.Length > 0 ? TextRenderer.MeasureText(g, _icon, iconFont, Size.Empty, flags) : Size.Empty;
+        int gap = iconSize.Width > 0 && Text.Length > 0 ? 5 : 0;
+        int room = Math.Max(0, Width - 8 - iconSize.Width - gap);
+        var style = _primary ? FontStyle.Bold : Font.Style;
+        float size = Font.Size;
+        var textFont = new Font(Font.FontFamily, size, style);
         var textSize = Text.Length > 0 ? TextRenderer.MeasureText(g, Text, textFont, Size.Empty, flags) : Size.Empty;
-        int gap = iconSize.Width > 0 && textSize.Width > 0 ? 6 : 0;
-        int maxText = Math.Max(0, Width - 12 - iconSize.Width - gap);
-        int textW = Math.Min(textSize.Width, maxText);
-        int x = Math.Max(6, (Width - iconSize.Width - gap - textW) / 2);
+        while (textSize.Width > room && size > 7f)
+        {
+            textFont.Dispose();
+            size -= 0.5f;
+            textFont = new Font(Font.FontFamily, size, style);
+            textSize = TextRenderer.MeasureText(g, Text, textFont, Size.Empty, flags);
+        }
+        int textW = Math.Min(textSize.Width, room);
+        int x = Math.Max(4, (Width - iconSize.Width - gap - textW) / 2);
         if (iconSize.Width > 0)
         {
             TextRenderer.DrawText(g, _icon, iconFont, new Rectangle(x, 0, iconSize.Width, Height), fore,
@@ -121,6 +136,7 @@ public class IconButton : Control
         if (textW > 0)
             TextRenderer.DrawText(g, Text, textFont, new Rectangle(x, 0, textW, Height), fore,
                 flags | TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
+        textFont.Dispose();
     }
 
     private static Color Blend(Color a, Color b, float t) => Color.FromArgb(

@@ -40,10 +40,6 @@ public class SelfTestTests
         return (id, password);
     }
 
-    /// <summary>Calls a self-test class that is internal to the program.</summary>
-    private static object? Internal(string type, string method, params object?[] args) =>
-        typeof(ApiClient).Assembly.GetType("GalriTro." + type, true)!.GetMethod(method)!.Invoke(null, args);
-
     [Fact]
     public async Task E2e_PassesWithSavedCredentials()
     {
@@ -84,7 +80,7 @@ public class SelfTestTests
     [Fact]
     public async Task UploadTest_PassesWithAFreshAccount()
     {
-        Assert.Equal(0, await (Task<int>)Internal("UploadSelfTest", "RunAsync", _server.BaseUrl, "", "Parola123!")!);
+        Assert.Equal(0, await UploadSelfTest.RunAsync(_server.BaseUrl));
     }
 
     [Fact]
@@ -94,7 +90,7 @@ public class SelfTestTests
     public void UiSmokeTest_Passes()
     {
         Caught.Reset();
-        Assert.Equal(0, Internal("UiSmokeTest", "Run"));
+        Assert.Equal(0, UiSmokeTest.Run());
     }
 
     [Fact]
@@ -104,7 +100,7 @@ public class SelfTestTests
         Caught.Reset();
         try
         {
-            Assert.Equal(0, Internal("ScreenshotHarness", "Run", dir));
+            Assert.Equal(0, ScreenshotHarness.Run(dir));
             Assert.True(File.Exists(Path.Combine(dir, "02-dashboard.png")));
             Assert.True(File.Exists(Path.Combine(dir, "00-icons.png")));
         }
