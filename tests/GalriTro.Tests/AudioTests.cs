@@ -1,4 +1,3 @@
-using System.Reflection;
 using GalriTro;
 using NAudio.Wave;
 
@@ -6,19 +5,13 @@ namespace GalriTro.Tests;
 
 public class AudioTests
 {
-    // The self-tests and Fft are internal to the program: reach them by name.
-    private static object? Call(string type, string method, params object[] args) =>
-        typeof(SpectralNoiseSuppressor).Assembly.GetType("GalriTro." + type)!
-            .GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, args);
-
-    [Fact] public void AudioSelfTestPasses() => Assert.Equal(0, Call("AudioSelfTest", "Run"));
-    [Fact] public void EchoSelfTestPasses() => Assert.Equal(0, Call("EchoSelfTest", "Run"));
-    [Fact] public void SpectralSelfTestPasses() => Assert.Equal(0, Call("SpectralSelfTest", "Run"));
-    [Fact] public void SpectralOverflowTestPasses() => Assert.Equal(0, Call("SpectralOverflowTest", "Run"));
+    [Fact] public void AudioSelfTestPasses() => Assert.Equal(0, AudioSelfTest.Run());
+    [Fact] public void EchoSelfTestPasses() => Assert.Equal(0, EchoSelfTest.Run());
+    [Fact] public void SpectralSelfTestPasses() => Assert.Equal(0, SpectralSelfTest.Run());
+    [Fact] public void SpectralOverflowTestPasses() => Assert.Equal(0, SpectralOverflowTest.Run());
 
     // Speaks through the stand-in TTS into the virtual cable and records it back.
-    [Fact] public void AcousticLoopbackTestPasses() => Assert.Equal(0, Call("AcousticLoopbackTest", "Run"));
+    [Fact] public void AcousticLoopbackTestPasses() => Assert.Equal(0, AcousticLoopbackTest.Run());
 
     [Fact]
     public void AudioHardwareTestPassesWhileSomeoneSpeaks()
@@ -34,7 +27,7 @@ public class AudioTests
         using var speaker = new WaveOutEvent();
         speaker.Init(reader);
         speaker.Play();
-        Assert.Equal(0, Call("AudioHardwareTest", "Run"));
+        Assert.Equal(0, AudioHardwareTest.Run());
     }
 
     [Fact]
@@ -50,24 +43,23 @@ public class AudioTests
                 if (f.Text.Contains("diagnostic microfon")) f.Close();
         };
         timer.Start();
-        Assert.Equal(0, Call("MicDiagnostic", "Run"));
+        Assert.Equal(0, MicDiagnostic.Run());
         Assert.Contains("VERDICT: microfonul e accesibil", File.ReadAllText(report));
     }
 
     [Fact]
     public void FftIsUnscaledForwardAndExactInverse()
     {
-        var fftType = typeof(SpectralNoiseSuppressor).Assembly.GetType("GalriTro.Fft")!;
-        object fft = Activator.CreateInstance(fftType, 1024)!;
+        var fft = new Fft(1024);
         var re = new double[1024];
         var im = new double[1024];
         for (int i = 0; i < 1024; i++) re[i] = Math.Cos(2 * Math.PI * 5 * i / 1024);
-        fftType.GetMethod("Forward")!.Invoke(fft, new object[] { re, im });
+        fft.Forward(re, im);
         // A unit cosine at bin 5 lands as N/2 in bins 5 and N-5 and nowhere else.
         Assert.Equal(512, re[5], 6);
         Assert.Equal(512, re[1019], 6);
         Assert.Equal(0, re[6], 6);
-        fftType.GetMethod("Inverse")!.Invoke(fft, new object[] { re, im });
+        fft.Inverse(re, im);
         Assert.Equal(Math.Cos(2 * Math.PI * 5 * 3 / 1024), re[3], 9);
     }
 
