@@ -1060,10 +1060,18 @@ namespace GalriTro
                 lock (_lock) { if (_q.Count > 24) return; _q[seq] = pkt; }
             }
 
-            // placa cere mai multe frame-uri odata (WaveOutEvent: 150ms): umplem cate un frame de 20ms
+            // placa cere mai multe frame-uri odata (WaveOutEvent: 150ms): umplem cate un frame de 20ms,
+            // restul unui frame ramane pentru cererea urmatoare
+            private readonly byte[] _frameBuf = new byte[FrameSamples * 2];
+            private int _frameOff = FrameSamples * 2;
             public int Read(byte[] buffer, int offset, int count)
             {
-                for (int done = 0; done < count; ) done += ReadFrame(buffer, offset + done, Math.Min(FrameSamples * 2, count - done));
+                for (int done = 0, n; done < count; done += n, _frameOff += n)
+                {
+                    if (_frameOff == _frameBuf.Length) { ReadFrame(_frameBuf, 0, _frameBuf.Length); _frameOff = 0; }
+                    n = Math.Min(_frameBuf.Length - _frameOff, count - done);
+                    Buffer.BlockCopy(_frameBuf, _frameOff, buffer, offset + done, n);
+                }
                 return count;
             }
 

@@ -135,7 +135,7 @@ namespace GalriTro
             {
                 var setForm = new SettingsForm(_api, () =>
                 {
-                    if (AppSettings.Current.UiMode == "dashboard")
+                    if (AppSettings.Current.UiMode == "dashboard" && Visible)
                     {
                         var newForm = new MainDashboardForm(_api);
                         // Closing the dashboard also closes this hidden form.
@@ -211,6 +211,9 @@ namespace GalriTro
             _pnlHeader = new Panel
             {
                 Dock = DockStyle.Top,
+                // The anchored status button and box below are placed from the form's width, so the
+                // panel starts that wide (a new Panel is 200 wide, which pushed them off the edge).
+                Width = this.ClientSize.Width,
                 Height = 100,
                 BackColor = Theme.BgCard,
                 Padding = new Padding(12, 10, 12, 10)
@@ -433,7 +436,7 @@ namespace GalriTro
             {
                 var setForm = new SettingsForm(_api, () =>
                 {
-                    if (AppSettings.Current.UiMode == "dashboard")
+                    if (AppSettings.Current.UiMode == "dashboard" && Visible)
                     {
                         var newForm = new MainDashboardForm(_api);
                         newForm.FormClosed += (_, _) => this.Close();
@@ -857,8 +860,8 @@ namespace GalriTro
 
         private void OnGlobalSettingsChanged()
         {
-            // A disposed form can still get a late event, so it ignores it.
-            if (IsDisposed) return;
+            // A disposed form can still get a late event, so it ignores it; so does a form hidden by a mode switch.
+            if (IsDisposed || !Visible) return;
             // SettingsChanged is static and may be raised from another thread, so the handler
             // re-runs itself on the UI thread.
             if (this.InvokeRequired)

@@ -129,7 +129,7 @@ public class EmoticonPickerForm : Form
         Controls.Add(scroll);
         // The docked scroll column is added after the top hint. Bringing it to the front makes it
         // fill the space left below the hint.
-        grid.BringToFront();
+        scroll.BringToFront();
     }
 
     /// <summary>

@@ -271,7 +271,7 @@ public class MainDashboardForm : Form
 
         var settingsMenuItem = new ToolStripMenuItem("&Setări & Preferințe...");
         settingsMenuItem.Click += (_, __) => { new SettingsForm(_api, () => {
-                if (AppSettings.Current.UiMode == "classic")
+                if (AppSettings.Current.UiMode == "classic" && Visible)
                 {
                     var bl = new BuddyListForm(_api);
                     // Closing the classic buddy list closes this hidden form too, so the
@@ -529,7 +529,7 @@ public class MainDashboardForm : Form
 
         var btnSettings = new IconButton { Icon = Icons.Settings, Label = "Setări", Location = new Point(250, 7), Size = new Size(64, 28) };
         btnSettings.Click += (_, __) => new SettingsForm(_api, () => {
-                if (AppSettings.Current.UiMode == "classic")
+                if (AppSettings.Current.UiMode == "classic" && Visible)
                 {
                     var bl = new BuddyListForm(_api);
                     bl.FormClosed += (_,__) => Close();
@@ -2391,7 +2391,8 @@ public class MainDashboardForm : Form
 
     private void OnGlobalSettingsChanged()
     {
-        if (IsDisposed) return;
+        // A form hidden by a mode switch stays subscribed to the static event; only the shown one acts.
+        if (IsDisposed || !Visible) return;
         // SettingsChanged is a static event and may be raised from another thread, so the handler
         // re-posts itself to the UI thread.
         if (InvokeRequired)

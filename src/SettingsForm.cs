@@ -216,9 +216,10 @@ namespace GalriTro
             {
                 // The tab handlers write straight into AppSettings.Current while the dialog is
                 // open. Reloading here drops those live edits so that closing without saving
-                // leaves the stored values in force. A failed reload is only noted, and the dialog
-                // still closes.
+                // leaves the stored values in force, and the open windows are told so they drop the
+                // live preview. A failed reload is only noted, and the dialog still closes.
                 try { AppSettings.Load(); } catch (Exception ex) { Caught.Note("SettingsForm.cs:245", ex); }
+                SettingsChanged?.Invoke();
                 Close();
             };
             void PosBtns()
@@ -791,8 +792,8 @@ namespace GalriTro
             try
             {
                 // The per-user Run key starts the program at Windows logon. It is opened writable,
-                // and a missing key silently does nothing.
-                using var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                // and created when missing (a fresh Mono registry has no Run key).
+                using var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
                 if (key == null) return;
                 // The path is quoted so that an install folder containing spaces still launches
                 // correctly.

@@ -66,7 +66,8 @@ public class CallTests
         typeof(BuddyListForm).GetMethod("OnOwnCallInvite", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { invite });
         closer.Stop();
 
-        Assert.True(await Task.WhenAny(rejected.Task, Task.Delay(10000)) == rejected.Task, "the caller never got OWN_CALL_REJECT");
+        // No await from here on: the form put a WinForms context on this thread, which nothing pumps.
+        Assert.True(rejected.Task.Wait(10000), "the caller never got OWN_CALL_REJECT");
         Assert.Equal(t.SessionId, rejected.Task.Result);
     }
 
