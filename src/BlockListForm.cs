@@ -50,7 +50,8 @@ public class BlockListForm : Form
         Controls.Add(_lst);
         _lstEmpty = new Label { Dock = DockStyle.Fill, Text = "Nu ai blocat niciun contact.", ForeColor = Theme.TextMuted,
             TextAlign = ContentAlignment.MiddleCenter, Visible = false, BackColor = Color.Transparent };
-        Controls.Add(_lstEmpty);
+        // In front of the list, which it would otherwise stay hidden behind.
+        Controls.Add(_lstEmpty); _lstEmpty.BringToFront();
         var panel = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = Theme.BgCard };
         var btnUnblock = IconButton.Create(Icons.Unlock, "Deblochează", 150, 34);
         btnUnblock.Location = new Point(12, 9);

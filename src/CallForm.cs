@@ -32,7 +32,7 @@ public class CallForm : Form
             TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 9f, FontStyle.Italic), ForeColor = Theme.PurpleLight };
 
         // Zona centrală: avatarul (apel audio) sau tile-ul video gol, cu propria cameră în colț.
-        var stage = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(6, 10, 20) };
+        var stage = new Panel { Dock = DockStyle.Fill, Size = ClientSize, BackColor = Color.FromArgb(6, 10, 20) };
         stage.Paint += (_, pe) =>
         {
             var g = pe.Graphics; Theme.SetHighQuality(g);
@@ -46,7 +46,7 @@ public class CallForm : Form
             stage.Controls.Add(new Panel { Size = new Size(160, 120), BackColor = Color.Black,
                 Location = new Point(ClientSize.Width - 176, 40), Anchor = AnchorStyles.Top | AnchorStyles.Right });
 
-        var bottom = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.BgCard };
+        var bottom = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 56, BackColor = Theme.BgCard };
         bottom.Paint += (_, pe) => { using var p = new Pen(Theme.BorderSubtle); pe.Graphics.DrawLine(p, 0, 0, bottom.Width, 0); };
         var btnMute = IconButton.Create(Icons.Mic, "Microfon", 108, 36);
         btnMute.CustomBg = Theme.BgCardInput;

@@ -921,6 +921,7 @@ public class ChatBubbleCanvas : UserControl
             foreach (var h in m.CachedReactionHit)
             {
                 var rect = h.Rect;
+                rect.Y -= _scrollBar.Visible ? _scrollBar.Value : 0; // content → view coordinates
                 string emoji = h.Emoji;
                 int count = h.Count;
                 bool mine = h.Mine;

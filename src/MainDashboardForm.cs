@@ -924,7 +924,7 @@ public class MainDashboardForm : Form
         bool had = item.Reactions.Any(r => r.UserId == myId && r.Emoji == emoji);
         if (had) item.Reactions.RemoveAll(r => r.UserId == myId && r.Emoji == emoji);
         else item.Reactions.Add(new MessageReaction { MessageId = item.Id, UserId = myId, Emoji = emoji });
-        _chatCanvas.Invalidate(); // immediate feedback
+        _chatCanvas.RecalculateLayoutNow(); // immediate feedback: the pills are re-measured
 
         if (!await _api.ToggleReactionAsync(item.Id, emoji))
             await PerformSync(); // revert to the server truth if the call failed
@@ -938,15 +938,14 @@ public class MainDashboardForm : Form
         var changed = false;
         foreach (var m in messages)
         {
-            if (m.Reactions == null || m.Reactions.Count == 0) continue;
             var item = _chatCanvas.FindByServerId(m.Id);
-            // Only a differing count triggers a replace. A reaction swapped for another one on the
-            // same message keeps the count and is not picked up here. Messages with no reactions
-            // are skipped, so the last reaction removed elsewhere is not cleared either.
-            if (item != null && item.Reactions.Count != m.Reactions.Count)
+            // Any difference (added, removed or swapped reaction, the last one removed included)
+            // triggers a replace.
+            var server = m.Reactions ?? new List<MessageReaction>();
+            if (item != null && !item.Reactions.Select(r => r.UserId + " " + r.Emoji).OrderBy(x => x).SequenceEqual(server.Select(r => r.UserId + " " + r.Emoji).OrderBy(x => x)))
             {
                 item.Reactions.Clear();
-                item.Reactions.AddRange(m.Reactions);
+                item.Reactions.AddRange(server);
                 changed = true;
             }
         }
@@ -1573,7 +1572,7 @@ public class MainDashboardForm : Form
                 }
                 else
                 {
-                    _chatCanvas.AddMessage(new ChatMessageItem { Sender = sender, Text = m.Content, Time = dt, IsSelf = isSelf, IsAi = (!isSelf && isAiChat) });
+                    _chatCanvas.AddMessage(new ChatMessageItem { Id = m.Id, Reactions = m.Reactions ?? new List<MessageReaction>(), Sender = sender, Text = m.Content, Time = dt, IsSelf = isSelf, IsAi = (!isSelf && isAiChat) });
                 }
             }
         }

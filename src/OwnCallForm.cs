@@ -113,7 +113,7 @@ public class OwnCallForm : Form
             Visible = _isVideo };
 
         // bara de jos
-        var bottom = new Panel { Dock = DockStyle.Bottom, Height = 108, BackColor = Theme.BgCard };
+        var bottom = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 108, BackColor = Theme.BgCard };
         bottom.Paint += (_, pe) =>
         {
             pe.Graphics.DrawLine(new Pen(Theme.BorderSubtle), 0, 0, bottom.Width, 0);

@@ -593,7 +593,7 @@ namespace GalriTro
 
             layout.Controls.Add(_chkSoundsEnabled); layout.Controls.Add(_chkSoundLogin); layout.Controls.Add(_chkSoundMessage); layout.Controls.Add(_chkSoundBuzz); layout.Controls.Add(_chkSoundAudible);
 
-            var fp = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, Margin = new Padding(0, 10, 0, 0), BackColor = Theme.BgDark };
+            var fp = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoSize = true, Margin = new Padding(0, 10, 0, 0), BackColor = Theme.BgDark };
             var btnTestBz = new IconButton { Icon = Icons.Attention, Label = "Test BUZZ", Size = new Size(110, 32), Margin = new Padding(0, 0, 8, 0), CustomBg = Theme.BgCardInput, CustomBorder = Theme.BorderSubtle };
             btnTestBz.Click += (_, _) => SoundHelper.ForcePlayBuzz(); fp.Controls.Add(btnTestBz);
             var btnTestMsg = new IconButton { Icon = Icons.Mail, Label = "Test Mesaj", Size = new Size(110, 32), Margin = new Padding(0, 0, 8, 0), CustomBg = Theme.BgCardInput, CustomBorder = Theme.BorderSubtle };

@@ -33,7 +33,7 @@ public class CallTests
         for (int i = 1; i <= 20; i++) { caller.SendTestMedia(i); callee.SendTestMedia(i); await Task.Delay(10); }
         await Until(() => caller.TestRxCount >= 20 && callee.TestRxCount >= 20, 3000);
         await Task.Delay(300);
-        // Exactly 20 each way: the peer's packets only, none of its own.
+        // Exactly 20 each way: each of the peer's packets once.
         Assert.Equal(20, callee.TestRxCount);
         Assert.Equal(20, caller.TestRxCount);
     }
