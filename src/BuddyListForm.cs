@@ -989,12 +989,12 @@ namespace GalriTro
                             if (msg.Content == "<BUZZ!!!>")
                             {
                                 SoundHelper.PlayBuzz();
-                                _notifyIcon.ShowBalloonTip(3000, $"⚡ BUZZ de la {senderName}", "Ai primit un BUZZ!", ToolTipIcon.Warning);
+                                if (!AppSettings.Current.DoNotDisturb) _notifyIcon.ShowBalloonTip(3000, $"⚡ BUZZ de la {senderName}", "Ai primit un BUZZ!", ToolTipIcon.Warning);
                             }
                             else
                             {
                                 SoundHelper.PlayMessage();
-                                _notifyIcon.ShowBalloonTip(3000, $"Mesaj nou de la {senderName}", msg.Content, ToolTipIcon.Info);
+                                if (!AppSettings.Current.DoNotDisturb) _notifyIcon.ShowBalloonTip(3000, $"Mesaj nou de la {senderName}", msg.Content, ToolTipIcon.Info);
                             }
                         }
                     }

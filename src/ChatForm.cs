@@ -666,6 +666,15 @@ public class ChatForm : Form
             return;
         }
 
+        // Images sent as typed messages (PromptSendFile) render as an image bubble.
+        if (type == "image" && ChatBubbleCanvas.IsImageUrl(content))
+        {
+            _chatCanvas!.AddMessage(new ChatMessageItem { IsImage = true, ImageUrl = content, Sender = fromUser, Time = time, IsSelf = false });
+            SoundHelper.PlayMessage();
+            FlashWindow();
+            return;
+        }
+
         // System-typed content is shown as an auto-reply bubble with no sender.
         if (type == "system" && !string.IsNullOrEmpty(content))
         {

@@ -77,7 +77,9 @@ namespace GalriTro
             n += Shot("20-comment-wall", () => new CommentDialog(api, WallPosts(you, maria)[0], id => id == you.Id ? you.DisplayName : maria.DisplayName, you.Id));
             n += Shot("21-imv", () => new IMVironmentSelectorForm("space", _ => { }));
             n += Shot("22-audibles", () => new AudiblesModal(_ => { }));
-            n += Shot("23-story-viewer", () => new StoryViewerForm(api, TestStories(you, maria), null));
+            // A signed-out client: the viewer reports each story as viewed, and that request to the
+            // dead port would be noted as a caught exception, failing the run on a fast refusal.
+            n += Shot("23-story-viewer", () => new StoryViewerForm(new ApiClient("http://127.0.0.1:1"), TestStories(you, maria), null));
 
             // Câte o captură pentru fiecare categorie din setări, în afară de prima.
             string[] cats = { "Cont", "General", "Aspect", "Mesaje", "Sunete", "Apel", "Privat", "Taste", "Server" };
