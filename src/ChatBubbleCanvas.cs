@@ -828,10 +828,12 @@ public class ChatBubbleCanvas : UserControl
                 DrawTail(g, bubbleAbs, true);
 
                 // Multiline styling - lasa loc jos pentru ora + status citit.
-                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 8, bubbleAbs.Width - 28, bubbleAbs.Height - ReactionRowHeight);
+                // Without timestamps the bubble is 10 px shorter (layout), so the text keeps its height.
+                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 8, bubbleAbs.Width - 28, bubbleAbs.Height - (ShowTimestamps ? ReactionRowHeight : 12));
                 using (var textBrush = new SolidBrush(Color.White))
                 using (var sfm = new StringFormat { Trimming = StringTrimming.Word, FormatFlags = StringFormatFlags.LineLimit })
                     g.DrawString(m.Text, font, textBrush, r, sfm);
+                if (ShowTimestamps)
                 using (var timeBrush = new SolidBrush(Color.FromArgb(216, 180, 254)))
                 {
                     var timeStr = $"{m.Time:HH:mm}  ✓✓";
@@ -850,11 +852,12 @@ public class ChatBubbleCanvas : UserControl
                 using (var senderBrush = new SolidBrush(m.IsAi ? Theme.PinkAccent : Color.FromArgb(167, 139, 250)))
                     g.DrawString(m.Sender, fontSender, senderBrush, bubbleAbs.X + 14, bubbleAbs.Y + 6);
 
-                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 24, bubbleAbs.Width - 28, bubbleAbs.Height - 38);
+                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 24, bubbleAbs.Width - 28, bubbleAbs.Height - (ShowTimestamps ? 38 : 28));
                 using (var textBrush = new SolidBrush(Theme.TextWhite))
                 using (var sfm = new StringFormat { Trimming = StringTrimming.Word, FormatFlags = StringFormatFlags.LineLimit })
                     g.DrawString(m.Text, font, textBrush, r, sfm);
 
+                if (ShowTimestamps)
                 using (var timeBrush = new SolidBrush(Theme.TextMuted))
                 {
                     using var sfr = new StringFormat { Alignment = StringAlignment.Far };

@@ -74,7 +74,7 @@ public sealed class LoginForm : Form
         _txtPassword = AddField(_pnlSignIn, "Parolă", 64, true);
         _chkRemember = new ModernCheckBox { Text = "Ține-mă minte", Location = new Point(0, 134), AutoSize = true };
         _pnlSignIn.Controls.Add(_chkRemember);
-        var btnSignIn = IconButton.CreatePrimary(Icons.Person, "Conectare", 340, 40);
+        var btnSignIn = IconButton.CreatePrimary(Icons.Forward, "Conectare", 340, 40);
         btnSignIn.Location = new Point(0, 172);
         btnSignIn.Click += async (_, _) => await SignInAsync();
         _pnlSignIn.Controls.Add(btnSignIn);
@@ -139,15 +139,15 @@ public sealed class LoginForm : Form
         return box;
     }
 
-    private LinkLabel MakeSwitchLink(string text, int y, bool toRegister)
+    private Label MakeSwitchLink(string text, int y, bool toRegister)
     {
-        var link = new LinkLabel
+        var link = new Label
         {
-            Text = text, Location = new Point(0, y), Size = new Size(340, 22),
-            TextAlign = ContentAlignment.MiddleCenter, LinkBehavior = LinkBehavior.HoverUnderline,
-            LinkColor = Theme.PurpleLight, ActiveLinkColor = Theme.PinkAccent, BackColor = Theme.BgDark,
+            Text = text, Location = new Point(0, y), Size = new Size(340, 22), Cursor = Cursors.Hand,
+            TextAlign = ContentAlignment.MiddleCenter, ForeColor = Theme.PurpleLight,
+            Font = new Font("Segoe UI", 9f, FontStyle.Underline),
         };
-        link.LinkClicked += (_, _) => ShowMode(toRegister);
+        link.Click += (_, _) => ShowMode(toRegister);
         return link;
     }
 

@@ -28,7 +28,7 @@ public class MainDashboardForm : Form
     private List<WallPostItem> _wallPosts = new();
     private List<CustomEmoticonItem> _customEmoticons = new();
     private StoryBar _storyBar;
-    private string _storySig = "";                 // skip the (expensive) refresh when data is unchanged
+    private string? _storySig;                     // skip the (expensive) refresh when data is unchanged; null until the first sync fills the bar
     private Button _btnStatusMenu;
     private IconSquareButton _btnEmoticon, _btnAttach;
     private IconButton _btnSend;
@@ -139,6 +139,9 @@ public class MainDashboardForm : Form
         var divider = new Splitter { Dock = DockStyle.Left, Width = 4, BackColor = Theme.BorderSubtle, MinSize = 240, MinExtra = 400 };
         Controls.Add(divider);
         Controls.Add(_pnlSidebar);
+        // The menu bar, added first in BuildMenuBar, would be docked last, over the top of the
+        // chat header; docked first it spans the top of the window.
+        MainMenuStrip.SendToBack();
 
         BuildNotifyIcon();
 
@@ -984,9 +987,10 @@ public class MainDashboardForm : Form
         foreach (var tok in text.Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
         {
             // Brackets, parentheses, commas and quotes are stripped from each token, so links
-            // wrapped as in "[Fișier: a.png] (url)" are still recognised.
+            // wrapped as in "[Fișier: a.png] (url)" are still recognised; the bare file name
+            // "a.png" is not a link.
             var t = tok.Trim().Trim('[', ']', '(', ')', ',', '\'');
-            if (ChatBubbleCanvas.IsImageUrl(t)) return t;
+            if (ChatBubbleCanvas.IsImageUrl(t) && t.Contains('/')) return t;
         }
         return "";
     }
@@ -1569,6 +1573,11 @@ public class MainDashboardForm : Form
                     string aId = m.Content.Length > 10 ? m.Content.Substring(9, m.Content.Length - 10).Trim() : "";
                     var audible = AudiblesModal.AllAudibles.FirstOrDefault(a => a.Id == aId) ?? new AudibleItem { Id = aId, Title = "Audible", Quote = "Sunet special!", Icon = Icons.Headphones };
                     _chatCanvas.AddMessage(new ChatMessageItem { IsAudible = true, Sender = sender, AudibleId = aId, AudibleTitle = audible.Title, AudibleQuote = audible.Quote, AudibleIcon = audible.Icon, Time = dt, IsSelf = isSelf });
+                }
+                else if (ExtractImageUrl(m) is { Length: > 0 } imgUrl)
+                {
+                    // Image attachments render as images here too, as PerformSync shows them.
+                    _chatCanvas.AddMessage(new ChatMessageItem { Id = m.Id, IsImage = true, ImageUrl = imgUrl, Sender = sender, Time = dt, IsSelf = isSelf });
                 }
                 else
                 {

@@ -58,9 +58,6 @@ public sealed class StoryViewerForm : Form
         Controls.Add(_authorLabel);
         _caption = new Label { ForeColor = Color.White, Font = new Font("Segoe UI", 10f), AutoSize = false, Location = new Point(14, 48), Width = 360, Height = 40, Anchor = AnchorStyles.Left | AnchorStyles.Top };
         Controls.Add(_caption);
-        // Click also fires after the MouseDown handler, so a left tap runs both and can move two
-        // stories or move after a pause toggle.
-        _pic.Click += (_, _) => Next();
         _pic.MouseDown += (_, e) =>
         {
             if (e.Button != MouseButtons.Left) return;
@@ -89,9 +86,8 @@ public sealed class StoryViewerForm : Form
     private void Advance()
     {
         if (_paused) { Invalidate(); return; }
-        // 0.00032 per 40 ms tick means about 3,125 ticks, roughly 125 seconds per story, not
-        // StorySeconds; a timer firing late stretches this further.
-        _progress += 0.00032;
+        // Each 40 ms tick adds its share of StorySeconds; a timer firing late stretches this.
+        _progress += _timer.Interval / 1000.0 / StorySeconds;
         if (_progress >= 1.0) Next(); else Invalidate();
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -11,21 +12,59 @@ internal static class ChatUi
 {
     private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
-    /// <summary>Runs the body on an STA thread whose awaits come back to it, as in the program.</summary>
+    private static readonly BlockingCollection<Action> Work = new();
+    private static readonly Pump Context = new();
+    private static readonly Thread UiThread = StartUiThread();
+
+    private static Thread StartUiThread()
+    {
+        var t = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(Context);
+            foreach (var w in Work.GetConsumingEnumerable()) w();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        return t;
+    }
+
+    /// <summary>
+    /// Runs the body on the one UI thread of these tests, whose awaits come back to it, as in the
+    /// program. (Mono's WinForms does not survive a modal dialog on one thread and windows on another.)
+    /// </summary>
     public static void Run(Func<Task> body)
     {
         Exception? error = null;
-        var th = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            body().ContinueWith(t => { error = t.Exception?.InnerException; Application.ExitThread(); },
-                TaskScheduler.FromCurrentSynchronizationContext());
-            Application.Run();
+            try
+            {
+                var task = body();
+                while (!task.IsCompleted)
+                {
+                    while (Context.Queue.TryDequeue(out var work)) work();
+                    Application.DoEvents();
+                    Thread.Sleep(5);
+                }
+                error = task.Exception?.InnerException;
+            }
+            catch (Exception ex) { error = ex; }
+            done.Set();
         });
-        th.SetApartmentState(ApartmentState.STA);
-        th.Start();
-        Assert.True(th.Join(90000), "the UI body did not finish");
+        Assert.True(done.Wait(90000), "the UI body did not finish");
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>
+    /// Awaits come back to the test's thread through this queue. (Mono's WindowsFormsSynchronizationContext
+    /// posts to the first thread that used it, which is not this one.)
+    /// </summary>
+    private sealed class Pump : SynchronizationContext
+    {
+        public readonly ConcurrentQueue<Action> Queue = new();
+        public override void Post(SendOrPostCallback d, object? state) => Queue.Enqueue(() => d(state));
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     public static async Task<bool> Until(Func<bool> done, int ms = 10000)
@@ -52,7 +91,14 @@ internal static class ChatUi
         typeof(Control).GetMethod(what, Any)!.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
 
     public static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)!.GetValue(o)!;
-    public static object? Call(object o, string method) => o.GetType().GetMethod(method, Any)!.Invoke(o, null);
+    public static object? Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
+
+    public static async Task Befriend(ApiClient api, UserProfile me, ApiClient friendApi, UserProfile friend)
+    {
+        Assert.True(await api.SendFriendRequestAsync(friend.Id));
+        var request = (await friendApi.SyncAsync())!.FriendRequests.Single(r => r.SenderId == me.Id);
+        Assert.True(await friendApi.AcceptFriendRequestAsync(request.Id));
+    }
 
     public static string DirectConv(UserProfile a, UserProfile b) =>
         ApiClient.ToValidUuid("direct:" + string.Join(":", new[] { a.Id, b.Id }.OrderBy(x => x, StringComparer.Ordinal)));
@@ -177,7 +223,7 @@ public class ChatExtrasServerTests
         Assert.True(await apiB.SendMessageAsync(ChatUi.DirectConv(a, b), "Ești acolo?"));
         await (Task)ChatUi.Call(dash, "PerformSync");
         var canvas = ChatUi.Get<ChatBubbleCanvas>(popout, "_chatCanvas");
-        Assert.True(await ChatUi.Until(() => ChatUi.Get<List<ChatMessageItem>>(canvas, "_messages").Any(m => m.Text == "Ești acolo?")),
+        Assert.True(await ChatUi.Until(() => canvas.MessagesForTest.Any(m => m.Text == "Ești acolo?")),
             "the popout never showed the message");
     });
 
@@ -187,15 +233,11 @@ public class ChatExtrasServerTests
         var (api, me, _, _) = await _server.NewUserAsync("emoa");
         var png = Path.Combine(Path.GetTempPath(), $"emo-{Guid.NewGuid():N}.png");
         using (var bmp = new Bitmap(16, 16)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-        var form = (Form)Activator.CreateInstance(typeof(ApiClient).Assembly.GetType("GalriTro.CustomEmoticonForm")!,
-            BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
-            new object[] { api, new List<CustomEmoticonItem>(), me.Id }, null)!;
-        using (form)
+        using (var form = new CustomEmoticonForm(api, new List<CustomEmoticonItem>(), me.Id))
         {
             ChatUi.All(form).OfType<TextBox>().Single().Text = ":bubata:";
             // What the form does once the file dialog returns the picked image.
-            var add = (Task)form.GetType().GetMethod("AddAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { png });
-            await add;
+            await (Task)ChatUi.Call(form, "AddAsync", png)!;
             Assert.True(ChatUi.Has(form, ":bubata:"), "the new emoticon's card is missing");
         }
         File.Delete(png);

@@ -10,7 +10,7 @@ public class ContactsTests
     public ContactsTests(TestServer server) => _server = server;
 
     [Fact]
-    public async Task AddContact_ByBubuId_TheOtherUserSeesTheRequest()
+    public void AddContact_ByBubuId_TheOtherUserSeesTheRequest() => ChatUi.Run(async () =>
     {
         var a = await _server.NewUserAsync("adda");
         var b = await _server.NewUserAsync("addb");
@@ -23,10 +23,10 @@ public class ContactsTests
         Assert.True(added);
         var seen = await b.api.SyncAsync();
         Assert.Contains(seen!.FriendRequests, r => r.SenderId == a.me.Id && r.Status == "pending");
-    }
+    });
 
     [Fact]
-    public async Task ImportCsv_SendsToRegisteredAddresses_AndShowsSentOfScanned()
+    public void ImportCsv_SendsToRegisteredAddresses_AndShowsSentOfScanned() => ChatUi.Run(async () =>
     {
         var a = await _server.NewUserAsync("impa");
         var b = await _server.NewUserAsync("impb");
@@ -43,10 +43,10 @@ public class ContactsTests
         var seen = await b.api.SyncAsync();
         Assert.Contains(seen!.FriendRequests, r => r.SenderId == a.me.Id && r.Status == "pending");
         File.Delete(csv);
-    }
+    });
 
     [Fact]
-    public async Task CreateGroup_NeedsTitleAndMember_ThenTheMemberSeesIt()
+    public void CreateGroup_NeedsTitleAndMember_ThenTheMemberSeesIt() => ChatUi.Run(async () =>
     {
         var a = await _server.NewUserAsync("grpa");
         var b = await _server.NewUserAsync("grpb");
@@ -54,7 +54,7 @@ public class ContactsTests
         using var form = new CreateGroupForm(a.api, new List<UserProfile> { a.me, b.me }, () => created = true);
         var status = Probe.Get<Label>(form, "_lblStatus");
         var members = Probe.Get<CheckedListBox>(form, "_list");
-        Assert.Equal(1, members.Items.Count);   // the creator is not offered
+        Assert.Single(members.Items);   // the creator is not offered
 
         await Probe.Run(form, "CreateAsync");
         Assert.Equal("Scrie un nume pentru grup.", status.Text);
@@ -68,5 +68,5 @@ public class ContactsTests
         Assert.True(created);
         var seen = await b.api.SyncAsync();
         Assert.Contains(seen!.Conversations, c => c.IsGroup && c.Name == "Colegii de birou");
-    }
+    });
 }

@@ -29,10 +29,20 @@ public class LoginTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         File.Delete(_urlFile);
         AppSettings.Current.UiMode = "dashboard";
     }
+
+    /// <summary>Runs on the tests' UI thread and closes the windows the sign-in opened.</summary>
+    private static void Ui(Func<Task> body) => ChatUi.Run(async () =>
+    {
+        try { await body(); }
+        finally
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f is LoginForm or MainDashboardForm or BuddyListForm).ToList())
+                f.Dispose();
+        }
+    });
 
     private static async Task<LoginForm> SignInAsync(string id, string password, bool remember)
     {
@@ -45,48 +55,50 @@ public class LoginTests : IDisposable
         return form;
     }
 
+    /// <summary>The one main window of type T that the sign-in opened.</summary>
+    private static T Opened<T>() where T : Form => Assert.Single(Application.OpenForms.OfType<T>(), f => f.Visible);
+
     [Fact]
-    public async Task SignIn_OpensDashboardForTheUser_AndRemembersHim()
+    public void SignIn_OpensDashboardForTheUser_AndRemembersHim() => Ui(async () =>
     {
         var (_, me, id, password) = await _server.NewUserAsync("login");
         var form = await SignInAsync(id, password, remember: true);
 
-        var main = Assert.Single(Application.OpenForms.OfType<MainDashboardForm>());
-        Assert.Contains(me.DisplayName, main.Text);
+        Assert.Contains(me.DisplayName, Opened<MainDashboardForm>().Text);
         Assert.False(form.Visible);
         Assert.True(SecureStore.TryLoad(out var savedId, out var savedPassword));
         Assert.Equal((id, password), (savedId, savedPassword));
-    }
+    });
 
     [Fact]
-    public async Task SignIn_InClassicMode_OpensBuddyList_AndForgetsWhenNotTicked()
+    public void SignIn_InClassicMode_OpensBuddyList_AndForgetsWhenNotTicked() => Ui(async () =>
     {
         var (_, me, id, password) = await _server.NewUserAsync("classic");
         AppSettings.Current.UiMode = "classic";
         await SignInAsync(id, password, remember: false);
 
-        var main = Assert.Single(Application.OpenForms.OfType<BuddyListForm>());
-        Assert.Contains(me.DisplayName, main.Text);
+        Assert.Contains(me.DisplayName, Opened<BuddyListForm>().Text);
         Assert.False(SecureStore.TryLoad(out _, out _));
-    }
+    });
 
     [Fact]
-    public async Task SignIn_Errors_AreShownInTheForm()
+    public void SignIn_Errors_AreShownInTheForm() => Ui(async () =>
     {
         var (_, _, id, _) = await _server.NewUserAsync("wrongpw");
         var form = await SignInAsync("", "", remember: false);
-        Assert.Equal("Scrie Bubu ID-ul (sau e-mailul) și parola.", Probe.Get<Label>(form, "_lblStatus").Text);
+        var status = Probe.Get<Label>(form, "_lblStatus");
+        Assert.Equal("Scrie Bubu ID-ul (sau e-mailul) și parola.", status.Text);
 
         Probe.Type(form, "_txtId", id);
         Probe.Type(form, "_txtPassword", "nu-e-parola");
         await Probe.Run(form, "SignInAsync");
-        Assert.NotEqual("", Probe.Get<Label>(form, "_lblStatus").Text);
-        Assert.Empty(Application.OpenForms.OfType<MainDashboardForm>());
+        Assert.NotEqual("", status.Text);
+        Assert.DoesNotContain(Application.OpenForms.OfType<MainDashboardForm>(), f => f.Visible);
         Assert.True(form.Visible);
-    }
+    });
 
     [Fact]
-    public async Task Register_CreatesTheAccount_AndSignsIn()
+    public void Register_CreatesTheAccount_AndSignsIn() => Ui(async () =>
     {
         var form = new LoginForm();
         form.Show();
@@ -98,24 +110,22 @@ public class LoginTests : IDisposable
         Probe.Type(form, "_txtRegConfirm", "Parola123!");
         await Probe.Run(form, "RegisterAsync");
 
-        var main = Assert.Single(Application.OpenForms.OfType<MainDashboardForm>());
-        Assert.Contains("Ana Înregistrată", main.Text);
-    }
+        Assert.Contains("Ana Înregistrată", Opened<MainDashboardForm>().Text);
+    });
 
     [Fact]
-    public async Task SignOut_ReturnsToSignIn_AndClosingThatEndsTheApp()
+    public void SignOut_ReturnsToSignIn_AndClosingThatEndsTheApp() => Ui(async () =>
     {
         var (_, _, id, password) = await _server.NewUserAsync("signout");
         var first = await SignInAsync(id, password, remember: false);
-        var main = Assert.Single(Application.OpenForms.OfType<MainDashboardForm>());
 
-        Probe.Call(main, "SignOut");
+        Probe.Call(Opened<MainDashboardForm>(), "SignOut");
         Application.DoEvents();
-        var again = Assert.Single(Application.OpenForms.OfType<LoginForm>(), f => f.Visible);
+        var again = Opened<LoginForm>();
         Assert.False(first.IsDisposed);   // the hidden first window still holds the message loop
 
         again.Close();
         Application.DoEvents();
         Assert.True(first.IsDisposed);
-    }
+    });
 }

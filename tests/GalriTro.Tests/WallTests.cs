@@ -13,6 +13,7 @@ public class WallTests
     {
         var (apiA, a, _, _) = await _server.NewUserAsync("walla");
         var (apiB, b, _, _) = await _server.NewUserAsync("wallb");
+        await ChatUi.Befriend(apiA, a, apiB, b);
         int changed = 0;
         using var form = new WallForm(apiA, new List<UserProfile> { a, b }, new List<WallPostItem>(), () => changed++);
         ChatUi.Load(form);
@@ -61,6 +62,7 @@ public class WallTests
     {
         var (apiA, a, _, _) = await _server.NewUserAsync("walldela");
         var (apiB, b, _, _) = await _server.NewUserAsync("walldelb");
+        await ChatUi.Befriend(apiA, a, apiB, b);
         Assert.True(await apiA.AddWallPostAsync(b.Id, "Scris de A pe zidul lui B"));
         var posts = (await apiB.SyncAsync())!.WallPosts;
         using var form = new WallForm(apiB, new List<UserProfile> { a, b }, posts, null);
