@@ -466,6 +466,15 @@ sealed class Store
         var m = AddMessage(me, conv, id, content, type.Length > 0 ? type : "text", metadata);
         // Group conversations open as rooms, which show room messages only.
         if (conv.Type == "group") AddRoomMessage(me, conv.Id, m.Id, content);
+        if (conv.Type == "direct" && m.Type != "system")
+            foreach (var peer in conv.Members.Select(x => Find(x.UserId)).Where(u => u != null && u != me))
+            {
+                // An away user answers once with a "system" auto-reply (the one set for this
+                // contact, else the general one), until they write again themselves.
+                var text = peer!.AwayPerContact.TryGetPropertyValue(me.Id, out var own) && own?.ToString() is { Length: > 0 } o ? o : peer.AwayMessage;
+                var last = _messages.LastOrDefault(x => x.ConversationId == conv.Id && x.SenderId == peer.Id);
+                if (text.Length > 0 && last?.Type != "system") AddMessage(peer, conv, "", text, "system", null);
+            }
         return Ok;
     }
 

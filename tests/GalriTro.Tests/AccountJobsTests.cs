@@ -36,6 +36,14 @@ public class AccountJobsTests : IDisposable
 
     private static UserProfile Me(SyncResponse s, UserProfile who) => s.Profiles.Single(p => p.Id == who.Id);
 
+    /// <summary>Whether the server shows <paramref name="check"/> within ten seconds (asked without blocking the UI thread).</summary>
+    private static async Task<bool> Eventually(ApiClient api, Func<SyncResponse, bool> check)
+    {
+        for (int i = 0; i < 100; i++, await Task.Delay(100))
+            if (await api.SyncAsync() is { } s && check(s)) return true;
+        return false;
+    }
+
     /// <summary>A timer on the UI thread that presses <paramref name="button"/> on every message box showing it.</summary>
     private static System.Windows.Forms.Timer Answer(string button)
     {
@@ -64,10 +72,10 @@ public class AccountJobsTests : IDisposable
         var status = ChatUi.Get<TextBox>(dash, "_txtStatusMessage");
         status.Text = "La cafea";
         ChatUi.Call(status, "OnKeyDown", new KeyEventArgs(Keys.Enter));
-        Assert.True(await ChatUi.Until(() => Me(api.SyncAsync().Result!, me).StatusMessage == "La cafea"));
+        Assert.True(await Eventually(api, s => Me(s, me).StatusMessage == "La cafea"));
 
         MenuItem(dash, "Plecat (Away)").PerformClick();
-        Assert.True(await ChatUi.Until(() => Me(api.SyncAsync().Result!, me).PresenceStatus == "away"));
+        Assert.True(await Eventually(api, s => Me(s, me).PresenceStatus == "away"));
 
         // The classic list's status dot sits inside its header (it used to be placed off the edge).
         using var list = new BuddyListForm(api);
@@ -127,6 +135,7 @@ public class AccountJobsTests : IDisposable
             ChatUi.Get<ModernCheckBox>(settings, "_chkShowTimestamps").Checked = false;
             ChatUi.Get<ModernCheckBox>(settings, "_chkEnterToSend").Checked = false;
             ChatUi.Get<ModernCheckBox>(settings, "_chkSoundBuzz").Checked = false;
+            Assert.Equal(ChatUi.Button(settings, "Test BUZZ").Top, ChatUi.Button(settings, "Test Login").Top);   // one row of test buttons
             ChatUi.Get<ComboBox>(settings, "_cmbNoiseSuppression").SelectedIndex = 3;
             ChatUi.Get<ModernCheckBox>(settings, "_chkShowMyStatus").Checked = false;
             Probe.Type(settings, "_txtServerUrl", _server.BaseUrl + "/");
@@ -221,6 +230,8 @@ public class AccountJobsTests : IDisposable
         var (apiC, c, _, _) = await _server.NewUserAsync("cerere");
         await ChatUi.Befriend(apiA, a, apiB, b);
         Assert.True(await apiC.SendFriendRequestAsync(a.Id));
+        // A wrote first, so the conversation has a "read until" mark for A; B's two replies are unread.
+        Assert.True(await apiA.SendMessageAsync(ChatUi.DirectConv(a, b), "Bună"));
         foreach (var text in new[] { "Salut", "Ești acolo?" }) Assert.True(await apiB.SendMessageAsync(ChatUi.DirectConv(a, b), text));
 
         using var dash = new MainDashboardForm(apiA);
@@ -331,7 +342,7 @@ public class AccountJobsTests : IDisposable
 
         var viewer = new StoryViewerForm(apiB, stories);
         viewer.Show();
-        Assert.True(await ChatUi.Until(() => apiA.SyncAsync().Result!.Stories.Single(s => s.Id == stories[0].Id).Viewers!.Contains(b.Id)));
+        Assert.True(await Eventually(apiA, s => s.Stories.Single(x => x.Id == stories[0].Id).Viewers!.Contains(b.Id)));
 
         // A tap in the middle pauses, and only pauses.
         var pic = ChatUi.Get<PictureBox>(viewer, "_pic");

@@ -232,8 +232,8 @@ public class ChatJobsTests : IDisposable
     [Fact]
     public void AwayMessagesAreSavedAndLoadedBack() => ChatUi.Run(async () =>
     {
-        var (api, _, _, _) = await _server.NewUserAsync("away");
-        var (_, friend, _, _) = await _server.NewUserAsync("awayfriend");
+        var (api, me, _, _) = await _server.NewUserAsync("away");
+        var (apiFriend, friend, _, _) = await _server.NewUserAsync("awayfriend");
         var profiles = new List<UserProfile> { friend };
         using (var form = new AwayMessageForm(api, profiles))
         {
@@ -246,6 +246,12 @@ public class ChatJobsTests : IDisposable
         await Probe.Run(again, "LoadAsync");
         Assert.Equal("Sunt plecat, revin la 5.", Probe.Get<TextBox>(again, "_txtGlobal").Text);
         Assert.Equal("Te sun diseară.", ChatUi.Get<Dictionary<string, TextBox>>(again, "_perContact")[friend.Id].Text);
+
+        // A contact who writes gets the text set for them, once, as an auto-reply.
+        Assert.True(await apiFriend.SendMessageAsync(ChatUi.DirectConv(me, friend), "Ești acolo?"));
+        Assert.True(await apiFriend.SendMessageAsync(ChatUi.DirectConv(me, friend), "Hei"));
+        var reply = (await apiFriend.SyncAsync())!.Messages.Single(m => m.SenderId == me.Id);
+        Assert.Equal(("system", "Te sun diseară."), (reply.Type, reply.Content));
     });
 
     [Fact]
