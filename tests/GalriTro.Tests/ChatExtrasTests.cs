@@ -125,7 +125,7 @@ public class ChatExtrasTests
         using var f = new RpsForm(results.Add);
         ChatUi.Click(ChatUi.All(f).First(c => c.Text.Contains("Piatră")));
         var r = Assert.Single(results);
-        Assert.StartsWith("✊ Piatră vs ", r);
+        Assert.StartsWith("Piatră vs ", r);
         Assert.Contains("Bubu", r);
     }
 
