@@ -13,24 +13,23 @@ internal static class ChatUi
     private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
     private static readonly BlockingCollection<Action> Work = new();
-    private static readonly Pump Context = new();
     private static readonly Thread UiThread = StartUiThread();
+    // Mono posts every WindowsFormsSynchronizationContext continuation to one process-wide control,
+    // made on the first thread that used such a context (null on .NET Framework, which has one per thread).
+    private static readonly FieldInfo? MonoInvokeControl =
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
 
     private static Thread StartUiThread()
     {
-        var t = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(Context);
-            foreach (var w in Work.GetConsumingEnumerable()) w();
-        }) { IsBackground = true };
+        var t = new Thread(() => { foreach (var w in Work.GetConsumingEnumerable()) w(); }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
         return t;
     }
 
     /// <summary>
-    /// Runs the body on the one UI thread of these tests, whose awaits come back to it, as in the
-    /// program. (Mono's WinForms does not survive a modal dialog on one thread and windows on another.)
+    /// Runs the body on the one UI thread of these tests, with a message loop, so that its awaits and
+    /// the forms' come back to that thread as in the program.
     /// </summary>
     public static void Run(Func<Task> body)
     {
@@ -38,33 +37,23 @@ internal static class ChatUi
         using var done = new ManualResetEventSlim();
         Work.Add(() =>
         {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var mine = new Control();
+            _ = mine.Handle;
+            var before = MonoInvokeControl?.GetValue(null);
+            MonoInvokeControl?.SetValue(null, mine);
             try
             {
                 var task = body();
-                while (!task.IsCompleted)
-                {
-                    while (Context.Queue.TryDequeue(out var work)) work();
-                    Application.DoEvents();
-                    Thread.Sleep(5);
-                }
+                while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
                 error = task.Exception?.InnerException;
             }
             catch (Exception ex) { error = ex; }
+            finally { MonoInvokeControl?.SetValue(null, before); mine.Dispose(); }
             done.Set();
         });
         Assert.True(done.Wait(90000), "the UI body did not finish");
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
-
-    /// <summary>
-    /// Awaits come back to the test's thread through this queue. (Mono's WindowsFormsSynchronizationContext
-    /// posts to the first thread that used it, which is not this one.)
-    /// </summary>
-    private sealed class Pump : SynchronizationContext
-    {
-        public readonly ConcurrentQueue<Action> Queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => Queue.Enqueue(() => d(state));
-        public override SynchronizationContext CreateCopy() => this;
     }
 
     public static async Task<bool> Until(Func<bool> done, int ms = 10000)
