@@ -40,12 +40,7 @@ public sealed class LoginForm : Form
         ForeColor = Theme.TextWhite;
         Font = new Font("Segoe UI", 9.5f);
         KeyPreview = true;
-        try
-        {
-            var iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon.ico");
-            if (File.Exists(iconPath)) Icon = new Icon(iconPath);
-        }
-        catch (Exception ex) { Caught.Note("LoginForm.cs:icon", ex); }
+        Theme.ApplyAppIcon(this);
 
         var header = new Panel { Dock = DockStyle.Top, Height = 176, BackColor = Theme.BgCard };
         Theme.EnableDoubleBuffering(header);
