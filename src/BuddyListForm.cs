@@ -87,6 +87,11 @@ namespace GalriTro
                     var groupForm = new CreateGroupForm(_api, _allProfiles, async () => await PerformSync());
                     groupForm.ShowDialog(this);
                 }
+                else if (e.KeyCode == Keys.F5)
+                {
+                    e.SuppressKeyPress = true;
+                    _ = PerformSync();
+                }
             };
 
             // Set window icon
@@ -140,7 +145,7 @@ namespace GalriTro
                         var newForm = new MainDashboardForm(_api);
                         // Closing the dashboard also closes this hidden form.
                         newForm.FormClosed += (_, _) => this.Close();
-                        this.Hide();
+                        HideForOtherMainWindow();
                         newForm.Show();
                     }
                     else
@@ -159,7 +164,7 @@ namespace GalriTro
                 AppSettings.Current.Save();
                 var df = new MainDashboardForm(_api);
                 df.FormClosed += (_, _) => this.Close();
-                this.Hide();
+                HideForOtherMainWindow();
                 df.Show();
             });
 
@@ -190,7 +195,7 @@ namespace GalriTro
                 new InviteFriendsForm(_api).ShowDialog(this);
             });
             menuContacts.DropDownItems.Add(new ToolStripSeparator());
-            menuContacts.DropDownItems.Add(new ToolStripMenuItem("&Reîmprospătare listă", null, async (_, _) => await PerformSync(), Keys.F5));
+            menuContacts.DropDownItems.Add("&Reîmprospătare listă", null, async (_, _) => await PerformSync());
 
             // 3. Ajutor
             var menuHelp = new ToolStripMenuItem("&Ajutor");
@@ -440,7 +445,7 @@ namespace GalriTro
                     {
                         var newForm = new MainDashboardForm(_api);
                         newForm.FormClosed += (_, _) => this.Close();
-                        this.Hide();
+                        HideForOtherMainWindow();
                         newForm.Show();
                     }
                     else
@@ -876,7 +881,7 @@ namespace GalriTro
             {
                 var newForm = new MainDashboardForm(_api);
                 newForm.FormClosed += (_, _) => this.Close();
-                this.Hide();
+                HideForOtherMainWindow();
                 newForm.Show();
             }
             else
@@ -921,6 +926,18 @@ namespace GalriTro
                 }
             }
             base.Dispose(disposing);
+        }
+
+        /// <summary>
+        /// Hides this window for the dashboard, which runs its own sync, tray icon and call
+        /// watcher, so this one stops them, as SignOut does.
+        /// </summary>
+        private void HideForOtherMainWindow()
+        {
+            try { _callWatcher?.Dispose(); } catch (Exception ex) { Caught.Note("BuddyListForm.cs:HideForOtherMainWindow", ex); }
+            _syncTimer.Stop();
+            if (_notifyIcon != null) _notifyIcon.Visible = false;
+            this.Hide();
         }
 
         private void SignOut()

@@ -107,6 +107,11 @@ public class MainDashboardForm : Form
                 var cgf = new CreateGroupForm(_api, _allProfiles, async () => await PerformSync());
                 cgf.ShowDialog(this);
             }
+            else if (e.KeyCode == Keys.F5) // F5 - Refresh
+            {
+                e.SuppressKeyPress = true;
+                _ = PerformSync();
+            }
         };
 
         _shakeTimer = new System.Windows.Forms.Timer { Interval = 25 };
@@ -280,7 +285,7 @@ public class MainDashboardForm : Form
                     // Closing the classic buddy list closes this hidden form too, so the
                     // application does not keep an invisible main window.
                     bl.FormClosed += (_,__) => Close();
-                    Hide();
+                    HideForOtherMainWindow();
                     bl.Show();
                 }
                 else
@@ -315,7 +320,7 @@ public class MainDashboardForm : Form
             AppSettings.Current.Save();
             var classicForm = new BuddyListForm(_api);
             classicForm.FormClosed += (_, __) => Close();
-            Hide();
+            HideForOtherMainWindow();
             classicForm.Show();
         };
         msnMenu.DropDownItems.Add(new ToolStripSeparator());
@@ -331,7 +336,7 @@ public class MainDashboardForm : Form
         contactsMenu.DropDownItems.Add("&Invită un prieten...", null, (_, __) => new InviteFriendsForm(_api).ShowDialog(this));
         contactsMenu.DropDownItems.Add("&Importă contacte din CSV...", null, (_, __) => new ImportContactsForm(_api, () => _ = PerformSync()).ShowDialog(this));
         contactsMenu.DropDownItems.Add(new ToolStripSeparator());
-        contactsMenu.DropDownItems.Add(new ToolStripMenuItem("&Reîmprospătare listă (F5)", null, async (_, __) => await PerformSync(), Keys.F5) { ShowShortcutKeys = false });
+        contactsMenu.DropDownItems.Add("&Reîmprospătare listă (F5)", null, async (_, __) => await PerformSync());
 
         var roomsMenu = new ToolStripMenuItem("&Camere Publice");
         roomsMenu.DropDownItems.Add("Gaming & CS2 Romania", null, (_, __) => SelectRoomBySlug("gaming-cs2"));
@@ -536,7 +541,7 @@ public class MainDashboardForm : Form
                 {
                     var bl = new BuddyListForm(_api);
                     bl.FormClosed += (_,__) => Close();
-                    Hide();
+                    HideForOtherMainWindow();
                     bl.Show();
                 }
                 else
@@ -1574,6 +1579,11 @@ public class MainDashboardForm : Form
                     var audible = AudiblesModal.AllAudibles.FirstOrDefault(a => a.Id == aId) ?? new AudibleItem { Id = aId, Title = "Audible", Quote = "Sunet special!", Icon = Icons.Headphones };
                     _chatCanvas.AddMessage(new ChatMessageItem { IsAudible = true, Sender = sender, AudibleId = aId, AudibleTitle = audible.Title, AudibleQuote = audible.Quote, AudibleIcon = audible.Icon, Time = dt, IsSelf = isSelf });
                 }
+                else if (m.Type == "voice" && !string.IsNullOrEmpty(m.Content))
+                {
+                    // Voice notes render as a playable voice bubble, as in ChatForm.
+                    _chatCanvas.AddMessage(new ChatMessageItem { Id = m.Id, IsVoice = true, Sender = sender, VoiceUrl = m.Content, VoiceSeconds = m.Metadata?.DurationSec ?? 1.0, Time = dt, IsSelf = isSelf });
+                }
                 else if (ExtractImageUrl(m) is { Length: > 0 } imgUrl)
                 {
                     // Image attachments render as images here too, as PerformSync shows them.
@@ -2129,6 +2139,12 @@ public class MainDashboardForm : Form
                             SoundHelper.PlayAudible(aId);
                             _chatCanvas.AddMessage(new ChatMessageItem { IsAudible = true, Sender = senderStr, AudibleId = aId, AudibleTitle = audible.Title, AudibleQuote = audible.Quote, AudibleIcon = audible.Icon, Time = DateTime.Now, IsSelf = false });
                         }
+                        else if (msg.Type == "voice" && !string.IsNullOrEmpty(msg.Content))
+                        {
+                            // Voice notes render as a playable voice bubble, as in ChatForm.
+                            SoundHelper.PlayMessage();
+                            _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, IsVoice = true, Sender = senderStr, VoiceUrl = msg.Content, VoiceSeconds = msg.Metadata?.DurationSec ?? 1.0, Time = DateTime.Now, IsSelf = false });
+                        }
                         else
                         {
                             SoundHelper.PlayMessage();
@@ -2397,6 +2413,18 @@ public class MainDashboardForm : Form
         login.Show();
     }
 
+    /// <summary>
+    /// Hides this window for the buddy list, which runs its own sync, tray icon and call watcher, so
+    /// this one stops them, as SignOut does.
+    /// </summary>
+    private void HideForOtherMainWindow()
+    {
+        _syncTimer.Stop();
+        if (_notifyIcon != null) _notifyIcon.Visible = false;
+        try { _callWatcher?.Dispose(); } catch (Exception ex) { Caught.Note("MainDashboardForm.cs:HideForOtherMainWindow", ex); }
+        Hide();
+    }
+
     private void OnGlobalSettingsChanged()
     {
         // A form hidden by a mode switch stays subscribed to the static event; only the shown one acts.
@@ -2415,7 +2443,7 @@ public class MainDashboardForm : Form
         {
             var classicBuddyList = new BuddyListForm(_api);
             classicBuddyList.FormClosed += (_, __) => Close();
-            Hide();
+            HideForOtherMainWindow();
             classicBuddyList.Show();
             return;
         }

@@ -191,7 +191,7 @@ public class AccountJobsTests : IDisposable
     [Fact]
     public void UiModeSavedInSettings_SwapsToOneBuddyList_AndBackToOneDashboard() => ChatUi.Run(async () =>
     {
-        var (api, _, _, _) = await _server.NewUserAsync("mod");
+        var (api, me, _, _) = await _server.NewUserAsync("mod");
         var dash = new MainDashboardForm(api);
         dash.Show();
 
@@ -220,6 +220,47 @@ public class AccountJobsTests : IDisposable
         Assert.Single(Application.OpenForms.OfType<MainDashboardForm>(), f => f.Visible);
         Assert.Empty(Application.OpenForms.OfType<BuddyListForm>().Where(f => f.Visible));
         Assert.Equal("dashboard", AppSettings.Load().UiMode);
+
+        // The hidden windows stop: one polls, and a call invite opens one dialog.
+        var mains = Application.OpenForms.Cast<Form>().Where(f => f is MainDashboardForm or BuddyListForm).ToList();
+        Assert.Equal(3, mains.Count);
+        Assert.Single(mains, f => ChatUi.Get<System.Windows.Forms.Timer>(f, "_syncTimer").Enabled);
+        var (caller, c, _, _) = await _server.NewUserAsync("modcall");
+        var (_, t, _) = await caller.RequestRelayTicketAsync(me.UniqueId);
+        await Task.Delay(1500);   // the new dashboard's event stream is open
+        var dialogs = new HashSet<Form>();
+        var count = new System.Windows.Forms.Timer { Interval = 100 };
+        count.Tick += (_, _) => dialogs.UnionWith(Application.OpenForms.Cast<Form>().Where(f => f.Text.EndsWith("apel primit")));
+        count.Start();
+        using (Answer("No"))
+        {
+            Assert.True(await caller.SendOwnCallSignalAsync("OWN_CALL_INVITE", new { callerId = c.Id, callerName = "Apelant", calleeId = me.Id,
+                sessionId = t!.SessionId, ticket = t.Ticket, relayHost = t.RelayHost, relayPort = t.RelayPort, isVideo = false }));
+            await Task.Delay(3000);
+        }
+        count.Dispose();
+        Assert.Single(dialogs);
+    });
+
+    [Fact]
+    public void F5_SyncsAtOnce_OnTheDashboardAndOnTheBuddyList() => ChatUi.Run(async () =>
+    {
+        var (api, me, _, _) = await _server.NewUserAsync("ffive");
+        foreach (var window in new Form[] { new MainDashboardForm(api), new BuddyListForm(api) })
+        {
+            using var f = window;
+            f.Show();
+            Assert.True(await ChatUi.Until(() => ChatUi.Get<bool>(f, "_isInitialSyncDone")));
+            ChatUi.Get<System.Windows.Forms.Timer>(f, "_syncTimer").Stop();
+            Assert.True(await ChatUi.Until(() => !ChatUi.Get<bool>(f, "_syncing")));
+            // A request that only a sync brings in.
+            var (other, _, _, _) = await _server.NewUserAsync("ffiveo");
+            Assert.True(await other.SendFriendRequestAsync(me.Id));
+            var requests = () => ChatUi.Get<List<FriendRequestItem>>(f, "_pendingFriendRequests").Count;
+            int before = requests();
+            ChatUi.Call(f, "OnKeyDown", new KeyEventArgs(Keys.F5));
+            Assert.True(await ChatUi.Until(() => requests() == before + 1), "F5 made no sync");
+        }
     });
 
     [Fact]

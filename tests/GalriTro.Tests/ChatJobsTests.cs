@@ -157,6 +157,35 @@ public class ChatJobsTests : IDisposable
     });
 
     [Fact]
+    public void VoiceNotesPlayFromTheDashboardAndStayVoiceBubblesWhenTheChatIsReopened() => ChatUi.Run(async () =>
+    {
+        var (apiA, a, _, _) = await _server.NewUserAsync("vocea");
+        var (apiB, b, _, _) = await _server.NewUserAsync("voceb");
+        using var dashB = new MainDashboardForm(apiB);
+        dashB.Show();
+        await Sync(dashB);   // the first sync only records what is already there
+        dashB.OpenChatWith(a);
+
+        using var rec = new VoiceRecorderForm(apiA, ChatUi.DirectConv(a, b));
+        ChatUi.Click(ChatUi.Button(rec, "Înregistrează"));
+        await Task.Delay(800);
+        ChatUi.Click(ChatUi.Button(rec, "Oprește"));
+        ChatUi.Click(ChatUi.Button(rec, "Trimite"));
+        Assert.True(await ChatUi.Until(() => rec.SentMessage != null), "nothing was sent");
+
+        await Sync(dashB);
+        var note = Assert.Single(Bubbles(dashB), m => m.IsVoice && m.VoiceUrl == rec.SentMessage!.Url);
+        var canvas = ChatUi.Get<ChatBubbleCanvas>(dashB, "_chatCanvas");
+        ChatUi.Mouse(canvas, "OnMouseDown", note.CachedBubbleRect.X + 10, note.CachedBubbleRect.Y + 10);
+        Assert.NotNull(ChatUi.Get<object?>(canvas, "_voiceOut"));   // playing
+
+        using var dashA = new MainDashboardForm(apiA);
+        await Sync(dashA);
+        dashA.OpenChatWith(b);
+        Assert.Single(Bubbles(dashA), m => m.IsVoice && m.IsSelf && m.VoiceUrl == rec.SentMessage!.Url);
+    });
+
+    [Fact]
     public void ReactionPillTogglesAndFollowsTheOtherSide() => ChatUi.Run(async () =>
     {
         var (apiA, a, _, _) = await _server.NewUserAsync("reacta");
