@@ -302,12 +302,25 @@ public class AccountJobsTests : IDisposable
         using (var edit = new EditProfileForm(apiA))
         {
             edit.Show();
+            ChatUi.Get<ModernCheckBox>(edit, "_chkNoBirth").Checked = false;
+            // The calendar button opens a small modal calendar; a timer picks the day in it, as a click on the day does.
+            var day = new DateTime(1995, 4, 12);
+            using (var pick = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                pick.Tick += (_, _) =>
+                {
+                    if (Application.OpenForms.Cast<Form>().SelectMany(ChatUi.All).OfType<MonthCalendar>().FirstOrDefault() is not { } cal) return;
+                    pick.Stop();
+                    cal.SetDate(day);
+                    ChatUi.Call(cal, "OnDateSelected", new DateRangeEventArgs(day, day));
+                };
+                pick.Start();
+                ChatUi.Click(ChatUi.All(edit).OfType<Design.CalendarButton>().Single());
+            }
             Probe.Type(edit, "_txtCity", "Cluj");
             Probe.Type(edit, "_txtCountry", "România");
             Probe.Type(edit, "_txtJob", "Programatoare");
             Probe.Type(edit, "_txtMusic", "Jazz");
-            ChatUi.Get<ModernCheckBox>(edit, "_chkNoBirth").Checked = false;
-            Probe.Type(edit, "_txtBirth", "1995-04-12");
             await Probe.Run(edit, "SaveProfile");
         }
         // "Schimbă poza...": the picked file is uploaded, then its address saved in the profile.
