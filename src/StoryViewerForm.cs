@@ -22,7 +22,7 @@ public sealed class StoryViewerForm : Form
     private Label _authorLabel = null!;
     private Panel _progressHost = null!;
     private PictureBox _pic = null!;
-    private Button _btnClose = null!;
+    private Label _btnClose = null!;
     private double _progress;
     private const double StorySeconds = 5.0;
     private static readonly Color[] StoryBackgrounds =
@@ -50,14 +50,17 @@ public sealed class StoryViewerForm : Form
         Controls.Add(_pic);
         _progressHost = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = Color.FromArgb(120, 0, 0, 0) };
         Controls.Add(_progressHost);
-        _btnClose = new Button { Text = Icons.Close ?? "X", Font = new Font("Segoe UI", 14, FontStyle.Regular), ForeColor = Color.White, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, Size = new Size(40, 40), Location = new Point(ClientSize.Width - 46, 8), Cursor = Cursors.Hand, Anchor = AnchorStyles.Top | AnchorStyles.Right };
-        _btnClose.FlatAppearance.BorderSize = 0;
+        // A label, not a Button: a button would take the focus and with it ←, → and Space (Space
+        // clicked it), so they never reached KeyDown.
+        _btnClose = new Label { Text = Icons.Close ?? "X", Font = new Font("Segoe UI", 14, FontStyle.Regular), ForeColor = Color.White, BackColor = Color.Transparent, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleCenter, Size = new Size(40, 40), Location = new Point(ClientSize.Width - 46, 8), Cursor = Cursors.Hand, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         _btnClose.Click += (_, _) => Close();
         Controls.Add(_btnClose);
-        _authorLabel = new Label { ForeColor = Color.White, Font = new Font("Segoe UI", 10f, FontStyle.Bold), AutoSize = false, Height = 22, Location = new Point(14, 24), Anchor = AnchorStyles.Left | AnchorStyles.Top };
+        _authorLabel = new Label { ForeColor = Color.White, Font = new Font("Segoe UI", 10f, FontStyle.Bold), AutoSize = false, Width = 360, Height = 22, Location = new Point(14, 24), Anchor = AnchorStyles.Left | AnchorStyles.Top };
         Controls.Add(_authorLabel);
         _caption = new Label { ForeColor = Color.White, Font = new Font("Segoe UI", 10f), AutoSize = false, Location = new Point(14, 48), Width = 360, Height = 40, Anchor = AnchorStyles.Left | AnchorStyles.Top };
         Controls.Add(_caption);
+        // Added after the picture and the top panel, so brought in front of them.
+        _btnClose.BringToFront(); _authorLabel.BringToFront(); _caption.BringToFront();
         _pic.MouseDown += (_, e) =>
         {
             if (e.Button != MouseButtons.Left) return;
@@ -121,9 +124,11 @@ public sealed class StoryViewerForm : Form
         {
             _ = LoadImageCachedAsync(s.Content);
         }
+        _videoPath = s.Type == "video" ? s.Content : "";
         _progress = 0;
         _paused = false;
-        Invalidate();
+        // The picture box paints the story, the form the progress bars.
+        Invalidate(true);
     }
 
     private async Task LoadImageCachedAsync(string url)
@@ -137,7 +142,7 @@ public sealed class StoryViewerForm : Form
             lock (_imgCache) { if (!_imgCache.ContainsKey(url)) _imgCache[url] = img; else img.Dispose(); }
             // The form may close while the download runs, so IsDisposed is checked and BeginInvoke
             // is guarded; the repaint must be marshalled to the UI thread.
-            if (!IsDisposed) try { BeginInvoke(new Action(Invalidate)); } catch (Exception ex) { Caught.Note("StoryViewerForm.cs:198", ex); }
+            if (!IsDisposed) try { BeginInvoke(new Action(_pic.Invalidate)); } catch (Exception ex) { Caught.Note("StoryViewerForm.cs:198", ex); }
         }
         catch (Exception) { }
     }
@@ -208,9 +213,6 @@ public sealed class StoryViewerForm : Form
 
     private void DrawVideoPlaceholder(Graphics g, StoryItem s)
     {
-        // The path is recorded while painting, so TryPlayVideo only works once the placeholder has
-        // been drawn.
-        _videoPath = s.Content;
         using (var bg = new SolidBrush(Color.FromArgb(120, 0, 0, 0))) g.FillRectangle(bg, _pic.ClientRectangle);
         var cx = _pic.Width / 2;
         var cy = _pic.Height / 2;

@@ -338,34 +338,73 @@ public class AccountJobsTests : IDisposable
     });
 
     [Fact]
-    public void TextStories_AreSeenByAFriend_ViewingMarksThem_AndTapsKeysAndTimeMoveOn() => ChatUi.Run(async () =>
+    public void Stories_AreSeenByAFriend_ViewingMarksThem_AndTapsKeysAndTimeMoveOn() => ChatUi.Run(async () =>
     {
         var (apiA, a, _, _) = await _server.NewUserAsync("poveste");
         var (apiB, b, _, _) = await _server.NewUserAsync("privitor");
         await ChatUi.Befriend(apiA, a, apiB, b);
-        foreach (var text in new[] { "Salut din Cluj!", "A doua poveste" })
+        async Task Compose(string text)
         {
             using var composer = new StoryComposerForm(apiA);
             composer.Show();
             ChatUi.Get<TextBox>(composer, "_txt").Text = text;
             await Probe.Run(composer, "PublishAsync");
         }
+        await Compose("Salut din Cluj!");
+        var png = Path.Combine(_config, "poza.png");
+        using (var bmp = new Bitmap(8, 8)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        var (ok, url, _) = await apiA.UploadFileAsync(png);
+        Assert.True(ok && await apiA.CreateStoryAsync("image", url, caption: "Apus la mare"));
+        await Compose("A treia poveste");
         var stories = (await apiB.SyncAsync())!.Stories.Where(s => s.UserId == a.Id).OrderBy(s => s.CreatedAt).ToList();
-        Assert.Equal(new[] { "Salut din Cluj!", "A doua poveste" }, stories.Select(s => s.Content));
+        Assert.Equal(new[] { "Salut din Cluj!", url, "A treia poveste" }, stories.Select(s => s.Content));
 
         var viewer = new StoryViewerForm(apiB, stories);
         viewer.Show();
         Assert.True(await Eventually(apiA, s => s.Stories.Single(x => x.Id == stories[0].Id).Viewers!.Contains(b.Id)));
+        // The author line, the caption and the close button are in front of the picture and the top panel.
+        foreach (var name in new[] { "_authorLabel", "_caption", "_btnClose" })
+        {
+            var c = ChatUi.Get<Control>(viewer, name);
+            Assert.Same(c, viewer.GetChildAtPoint(new Point(c.Left + 4, c.Top + 4)));
+        }
+
+        // A key goes to whatever holds the keyboard, through its dialog-key handling, as the message loop sends it.
+        void Press(Keys key)
+        {
+            foreach (var msg in new[] { 0x100, 0x101 })   // WM_KEYDOWN, WM_KEYUP
+            {
+                if (viewer.IsDisposed) return;
+                var target = viewer.ActiveControl ?? viewer;
+                var m = Message.Create(target.Handle, msg, (IntPtr)key, IntPtr.Zero);
+                if (target.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed) ChatUi.Call(target, "WndProc", m);
+            }
+        }
+        var pic = ChatUi.Get<PictureBox>(viewer, "_pic");
+        int repaints = 0;
+        pic.Invalidated += (_, _) => repaints++;
+        (int, bool, string, int) Seen() => (ChatUi.Get<int>(viewer, "_index"), ChatUi.Get<bool>(viewer, "_paused"), ChatUi.Get<Label>(viewer, "_caption").Text, repaints);
 
         // A tap in the middle pauses, and only pauses.
-        var pic = ChatUi.Get<PictureBox>(viewer, "_pic");
         ChatUi.Mouse(pic, "OnMouseDown", pic.Width / 2, pic.Height / 2);
         ChatUi.Click(pic);
-        Assert.Equal((0, true), (ChatUi.Get<int>(viewer, "_index"), ChatUi.Get<bool>(viewer, "_paused")));
+        Assert.Equal((0, true, "Salut din Cluj!", 0), Seen());
+        Press(Keys.Right);
+        Assert.Equal((1, false, "Apus la mare", 1), Seen());
+        Press(Keys.Space);
+        Assert.Equal((1, true, "Apus la mare", 1), Seen());
+        ChatUi.Mouse(pic, "OnMouseDown", pic.Width - 10, pic.Height / 2);
+        Assert.Equal((2, true, "A treia poveste", 2), Seen());
+        Press(Keys.Left);
+        Assert.Equal((1, false, "Apus la mare", 3), Seen());
+        ChatUi.Mouse(pic, "OnMouseDown", 10, pic.Height / 2);
+        Assert.Equal((0, true, "Salut din Cluj!", 4), Seen());
+        Press(Keys.Escape);
+        Assert.True(viewer.IsDisposed);
 
-        ChatUi.Call(viewer, "OnKeyDown", new KeyEventArgs(Keys.Right));
-        Assert.Equal(1, ChatUi.Get<int>(viewer, "_index"));
         // Five seconds of 40 ms ticks end the last story, which closes the viewer.
+        viewer = new StoryViewerForm(apiB, stories.Skip(2).ToList());
+        viewer.Show();
         for (int i = 0; i < 125 && !viewer.IsDisposed; i++) ChatUi.Call(viewer, "Advance");
         Assert.True(viewer.IsDisposed);
     });
