@@ -222,6 +222,7 @@ public class OwnCallForm : Form
         _btnEnd.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         _btnEnd.Click += async (_, _) => await EndCallAsync(notify: true);
         bottom.Controls.Add(_btnEnd);
+        _btnEnd.BringToFront();   // added after "Detalii", which it overlaps in a video call
 
         // rând 2: dropdown-uri
         int cy = 8;
@@ -278,6 +279,7 @@ public class OwnCallForm : Form
         // The Fill picture, added first, gets whatever space remains.
         Controls.Add(_picRemote);
         Controls.Add(_picLocal);
+        _picLocal.BringToFront();   // added after the Fill picture, which it overlaps
         Controls.Add(_lblTimer);
         Controls.Add(_lblSpeaking);
         Controls.Add(_lblQuality);

@@ -302,6 +302,7 @@ public class UserProfileForm : Form
             // shows whatever the box holds at that moment.
             thumb.Click += (_, _) => OpenImage(thumb.Image);
             card.Controls.Add(thumb);
+            thumb.BringToFront();   // added after the text label, which it overlaps
         }
 
         return card;

@@ -329,12 +329,31 @@ public class AccountJobsTests : IDisposable
         var (ok, url, _) = await apiA.UploadFileAsync(png);
         Assert.True(ok && await apiA.UpdateProfileAsync(apiA.CurrentUser!.DisplayName, apiA.CurrentUser.StatusMessage, url));
 
-        var seen = Me((await apiB.SyncAsync())!, a);
+        Assert.True(await apiA.AddWallPostAsync(a.Id, "Poza mea nouă", url));
+
+        var sync = (await apiB.SyncAsync())!;
+        var seen = Me(sync, a);
         Assert.Equal(("Cluj", "Programatoare", "1995-04-12", "Jazz", url), (seen.City, seen.Occupation, seen.BirthDate, seen.Interests?.Music, seen.AvatarUrl));
         using (var http = new HttpClient()) Assert.Equal(File.ReadAllBytes(png), await http.GetByteArrayAsync(url));
 
-        using var view = new UserProfileForm(apiB, seen);
+        using var view = new UserProfileForm(apiB, seen, wallPosts: sync.WallPosts);
         Assert.True(ChatUi.Has(view, "Cluj, România") && ChatUi.Has(view, "Programatoare") && ChatUi.Has(view, "Jazz"));
+        // The wall post's thumbnail lies in front of the post's text, and a click on it enlarges the image.
+        var thumb = ChatUi.All(view).OfType<PictureBox>().Single(p => ChatUi.Has(p.Parent!, "Poza mea nouă"));
+        Assert.Same(thumb, thumb.Parent!.GetChildAtPoint(new Point(thumb.Left + thumb.Width / 2, thumb.Top + thumb.Height / 2)));
+        Image? enlarged = null;
+        using (var close = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            close.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().SelectMany(ChatUi.All).OfType<PictureBox>().FirstOrDefault(p => p.Dock == DockStyle.Fill) is not { } big) return;
+                enlarged = big.Image;
+                big.FindForm()!.Close();
+            };
+            close.Start();
+            ChatUi.Click(thumb);
+        }
+        Assert.Same(thumb.Image, enlarged);
     });
 
     [Fact]

@@ -72,6 +72,25 @@ public class CallTests
     }
 
     [Fact]
+    public void VideoCallWindow_ShowsTheOwnPreview_AndInchideAboveDetailsEndsTheCall() => ChatUi.Run(async () =>
+    {
+        var (apiA, _, _, _) = await _server.NewUserAsync("videoa");
+        var (_, b, _, _) = await _server.NewUserAsync("videob");
+        var (ok, t, err) = await apiA.RequestRelayTicketAsync(b.UniqueId);
+        Assert.True(ok, err);
+        var form = new OwnCallForm(apiA, b, true, t!, isCaller: true);
+        form.Show();
+        // What lies on top at the middle of the own preview and of "Închide" is that control itself.
+        foreach (var name in new[] { "_picLocal", "_btnEnd" })
+        {
+            var c = ChatUi.Get<Control>(form, name);
+            Assert.Same(c, c.Parent!.GetChildAtPoint(new Point(c.Left + c.Width / 2, c.Top + c.Height / 2)));
+        }
+        ChatUi.Click(ChatUi.Get<Control>(form, "_btnEnd"));
+        Assert.True(await ChatUi.Until(() => form.IsDisposed), "the call window stayed open");
+    });
+
+    [Fact]
     public async Task CallSelfTestPassesOverUdpAndTcp()
     {
         var (_, _, bubuId, password) = await _server.NewUserAsync("callst");
