@@ -343,12 +343,25 @@ public class AccountJobsTests : IDisposable
         using (var edit = new EditProfileForm(apiA))
         {
             edit.Show();
+            ChatUi.Get<ModernCheckBox>(edit, "_chkNoBirth").Checked = false;
+            // The calendar button opens a small modal calendar; a timer picks the day in it, as a click on the day does.
+            var day = new DateTime(1995, 4, 12);
+            using (var pick = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                pick.Tick += (_, _) =>
+                {
+                    if (Application.OpenForms.Cast<Form>().SelectMany(ChatUi.All).OfType<MonthCalendar>().FirstOrDefault() is not { } cal) return;
+                    pick.Stop();
+                    cal.SetDate(day);
+                    ChatUi.Call(cal, "OnDateSelected", new DateRangeEventArgs(day, day));
+                };
+                pick.Start();
+                ChatUi.Click(ChatUi.All(edit).OfType<Design.CalendarButton>().Single());
+            }
             Probe.Type(edit, "_txtCity", "Cluj");
             Probe.Type(edit, "_txtCountry", "România");
             Probe.Type(edit, "_txtJob", "Programatoare");
             Probe.Type(edit, "_txtMusic", "Jazz");
-            ChatUi.Get<ModernCheckBox>(edit, "_chkNoBirth").Checked = false;
-            Probe.Type(edit, "_txtBirth", "1995-04-12");
             await Probe.Run(edit, "SaveProfile");
         }
         // "Schimbă poza...": the picked file is uploaded, then its address saved in the profile.
@@ -357,43 +370,101 @@ public class AccountJobsTests : IDisposable
         var (ok, url, _) = await apiA.UploadFileAsync(png);
         Assert.True(ok && await apiA.UpdateProfileAsync(apiA.CurrentUser!.DisplayName, apiA.CurrentUser.StatusMessage, url));
 
-        var seen = Me((await apiB.SyncAsync())!, a);
+        Assert.True(await apiA.AddWallPostAsync(a.Id, "Poza mea nouă", url));
+
+        var sync = (await apiB.SyncAsync())!;
+        var seen = Me(sync, a);
         Assert.Equal(("Cluj", "Programatoare", "1995-04-12", "Jazz", url), (seen.City, seen.Occupation, seen.BirthDate, seen.Interests?.Music, seen.AvatarUrl));
         using (var http = new HttpClient()) Assert.Equal(File.ReadAllBytes(png), await http.GetByteArrayAsync(url));
 
-        using var view = new UserProfileForm(apiB, seen);
+        using var view = new UserProfileForm(apiB, seen, wallPosts: sync.WallPosts);
         Assert.True(ChatUi.Has(view, "Cluj, România") && ChatUi.Has(view, "Programatoare") && ChatUi.Has(view, "Jazz"));
+        // The wall post's thumbnail lies in front of the post's text, and a click on it enlarges the image.
+        var thumb = ChatUi.All(view).OfType<PictureBox>().Single(p => ChatUi.Has(p.Parent!, "Poza mea nouă"));
+        Assert.Same(thumb, thumb.Parent!.GetChildAtPoint(new Point(thumb.Left + thumb.Width / 2, thumb.Top + thumb.Height / 2)));
+        Image? enlarged = null;
+        using (var close = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            close.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().SelectMany(ChatUi.All).OfType<PictureBox>().FirstOrDefault(p => p.Dock == DockStyle.Fill) is not { } big) return;
+                enlarged = big.Image;
+                big.FindForm()!.Close();
+            };
+            close.Start();
+            ChatUi.Click(thumb);
+        }
+        Assert.Same(thumb.Image, enlarged);
     });
 
     [Fact]
-    public void TextStories_AreSeenByAFriend_ViewingMarksThem_AndTapsKeysAndTimeMoveOn() => ChatUi.Run(async () =>
+    public void Stories_AreSeenByAFriend_ViewingMarksThem_AndTapsKeysAndTimeMoveOn() => ChatUi.Run(async () =>
     {
         var (apiA, a, _, _) = await _server.NewUserAsync("poveste");
         var (apiB, b, _, _) = await _server.NewUserAsync("privitor");
         await ChatUi.Befriend(apiA, a, apiB, b);
-        foreach (var text in new[] { "Salut din Cluj!", "A doua poveste" })
+        async Task Compose(string text)
         {
             using var composer = new StoryComposerForm(apiA);
             composer.Show();
             ChatUi.Get<TextBox>(composer, "_txt").Text = text;
             await Probe.Run(composer, "PublishAsync");
         }
+        await Compose("Salut din Cluj!");
+        var png = Path.Combine(_config, "poza.png");
+        using (var bmp = new Bitmap(8, 8)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        var (ok, url, _) = await apiA.UploadFileAsync(png);
+        Assert.True(ok && await apiA.CreateStoryAsync("image", url, caption: "Apus la mare"));
+        await Compose("A treia poveste");
         var stories = (await apiB.SyncAsync())!.Stories.Where(s => s.UserId == a.Id).OrderBy(s => s.CreatedAt).ToList();
-        Assert.Equal(new[] { "Salut din Cluj!", "A doua poveste" }, stories.Select(s => s.Content));
+        Assert.Equal(new[] { "Salut din Cluj!", url, "A treia poveste" }, stories.Select(s => s.Content));
 
         var viewer = new StoryViewerForm(apiB, stories);
         viewer.Show();
         Assert.True(await Eventually(apiA, s => s.Stories.Single(x => x.Id == stories[0].Id).Viewers!.Contains(b.Id)));
+        // The author line, the caption and the close button are in front of the picture and the top panel.
+        foreach (var name in new[] { "_authorLabel", "_caption", "_btnClose" })
+        {
+            var c = ChatUi.Get<Control>(viewer, name);
+            Assert.Same(c, viewer.GetChildAtPoint(new Point(c.Left + 4, c.Top + 4)));
+        }
+
+        // A key goes to whatever holds the keyboard, through its dialog-key handling, as the message loop sends it.
+        void Press(Keys key)
+        {
+            foreach (var msg in new[] { 0x100, 0x101 })   // WM_KEYDOWN, WM_KEYUP
+            {
+                if (viewer.IsDisposed) return;
+                var target = viewer.ActiveControl ?? viewer;
+                var m = Message.Create(target.Handle, msg, (IntPtr)key, IntPtr.Zero);
+                if (target.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed) ChatUi.Call(target, "WndProc", m);
+            }
+        }
+        var pic = ChatUi.Get<PictureBox>(viewer, "_pic");
+        int repaints = 0;
+        pic.Invalidated += (_, _) => repaints++;
+        (int, bool, string, int) Seen() => (ChatUi.Get<int>(viewer, "_index"), ChatUi.Get<bool>(viewer, "_paused"), ChatUi.Get<Label>(viewer, "_caption").Text, repaints);
 
         // A tap in the middle pauses, and only pauses.
-        var pic = ChatUi.Get<PictureBox>(viewer, "_pic");
         ChatUi.Mouse(pic, "OnMouseDown", pic.Width / 2, pic.Height / 2);
         ChatUi.Click(pic);
-        Assert.Equal((0, true), (ChatUi.Get<int>(viewer, "_index"), ChatUi.Get<bool>(viewer, "_paused")));
+        Assert.Equal((0, true, "Salut din Cluj!", 0), Seen());
+        Press(Keys.Right);
+        Assert.Equal((1, false, "Apus la mare", 1), Seen());
+        Press(Keys.Space);
+        Assert.Equal((1, true, "Apus la mare", 1), Seen());
+        ChatUi.Mouse(pic, "OnMouseDown", pic.Width - 10, pic.Height / 2);
+        Assert.Equal((2, true, "A treia poveste", 2), Seen());
+        Press(Keys.Left);
+        Assert.Equal((1, false, "Apus la mare", 3), Seen());
+        ChatUi.Mouse(pic, "OnMouseDown", 10, pic.Height / 2);
+        Assert.Equal((0, true, "Salut din Cluj!", 4), Seen());
+        Press(Keys.Escape);
+        Assert.True(viewer.IsDisposed);
 
-        ChatUi.Call(viewer, "OnKeyDown", new KeyEventArgs(Keys.Right));
-        Assert.Equal(1, ChatUi.Get<int>(viewer, "_index"));
         // Five seconds of 40 ms ticks end the last story, which closes the viewer.
+        viewer = new StoryViewerForm(apiB, stories.Skip(2).ToList());
+        viewer.Show();
         for (int i = 0; i < 125 && !viewer.IsDisposed; i++) ChatUi.Call(viewer, "Advance");
         Assert.True(viewer.IsDisposed);
     });
