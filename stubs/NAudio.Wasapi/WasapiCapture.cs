@@ -8,7 +8,7 @@ namespace NAudio.CoreAudioApi;
 public class WasapiCapture : IDisposable
 {
     private readonly MMDevice _device;
-    private bool _recording, _disposed;
+    private bool _disposed;
 
     public WasapiCapture(MMDevice captureDevice) { _device = captureDevice; }
 
@@ -17,12 +17,10 @@ public class WasapiCapture : IDisposable
     public void StartRecording()
     {
         if (_disposed) throw new ObjectDisposedException(nameof(WasapiCapture));
-        if (_recording) throw new InvalidOperationException("Previous recording still in progress");
         if (_device.DataFlow != DataFlow.Capture) throw new InvalidOperationException("Not a capture device: " + _device.FriendlyName);
-        _recording = true;
     }
 
-    public void StopRecording() => _recording = false;
+    public void StopRecording() { }
 
-    public void Dispose() { StopRecording(); _disposed = true; }
+    public void Dispose() => _disposed = true;
 }

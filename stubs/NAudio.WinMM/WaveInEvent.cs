@@ -28,7 +28,6 @@ public class WaveInEvent : IDisposable
 
     public void StartRecording()
     {
-        if (_thread is { IsAlive: true }) throw new InvalidOperationException("Already recording");
         LoopbackCable.CheckDevice(DeviceNumber, "waveInOpen");
         var format = WaveFormat;
         // The cable's "microphone" delivers 16-bit PCM only.

@@ -8,8 +8,9 @@ namespace NAudio.Wave;
 
 public class WaveOutEvent : IDisposable
 {
-    // NAudio's defaults: 300 ms in 2 buffers, so the provider is asked for 150 ms per Read.
-    private const int DesiredLatency = 300, NumberOfBuffers = 2;
+    // At most 300 ms of sound is queued on the cable ahead of what is heard, fed in 50 ms blocks:
+    // the lead the first block gets at Play, and ten times the 5 ms the thread sleeps between checks.
+    private const int DesiredLatency = 300, BlockMilliseconds = 50;
 
     private IWaveProvider? _provider;
     private Thread? _thread;
@@ -18,29 +19,19 @@ public class WaveOutEvent : IDisposable
 
     public int DeviceNumber { get; set; } = -1;
 
-    public float Volume
-    {
-        get => _volume;
-        set
-        {
-            if (value < 0f || value > 1f) throw new ArgumentOutOfRangeException(nameof(value), "Volume must be between 0.0 and 1.0");
-            _volume = value;
-        }
-    }
+    public float Volume { get => _volume; set => _volume = value; }
 
     public void Init(IWaveProvider waveProvider)
     {
-        if (_thread != null) throw new InvalidOperationException("Can't re-initialize during playback");
         LoopbackCable.CheckDevice(DeviceNumber, "waveOutOpen");
         _provider = waveProvider;
     }
 
     public void Play()
     {
-        if (_provider == null) throw new InvalidOperationException("Must call Init first");
         if (_thread != null) return;
         _stop.Reset();
-        var provider = _provider;
+        var provider = _provider!;
         _thread = new Thread(() => PlaybackThread(provider)) { IsBackground = true, Name = "WaveOutEvent" };
         _thread.Start();
     }
@@ -63,7 +54,7 @@ public class WaveOutEvent : IDisposable
     private void PlaybackThread(IWaveProvider provider)
     {
         var format = provider.WaveFormat;
-        var bytes = new byte[format.ConvertLatencyToByteSize((DesiredLatency + NumberOfBuffers - 1) / NumberOfBuffers)];
+        var bytes = new byte[format.ConvertLatencyToByteSize(BlockMilliseconds)];
         // NAudio.Core turns any PCM/float layout into float samples; the bytes read are fed through it.
         var fed = new BufferedWaveProvider(format) { ReadFully = false, BufferLength = bytes.Length * 2 };
         var samples = fed.ToSampleProvider();
