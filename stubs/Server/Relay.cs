@@ -172,14 +172,14 @@ sealed class Relay
         foreach (var (u, t, pkt) in sends) Send(u, t, pkt);
     }
 
-    /// <summary>42 42 01 code | klen key | elen endpoint (one pad byte when empty, spec calls.md 2.2).</summary>
+    /// <summary>42 42 01 code | klen key | elen endpoint (spec calls.md 2.2).</summary>
     byte[] Reply(Session s, bool peer, IPEndPoint? peerEp)
     {
         var ep = _p2p && peerEp != null ? Encoding.ASCII.GetBytes(peerEp.ToString()) : [];
         var r = new List<byte> { 0x42, 0x42, 0x01, (byte)(peer ? 1 : 0), (byte)s.Key.Length };
         r.AddRange(s.Key);
         r.Add((byte)ep.Length);
-        r.AddRange(ep.Length > 0 ? ep : [0]);
+        r.AddRange(ep);
         return r.ToArray();
     }
 

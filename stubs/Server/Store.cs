@@ -51,7 +51,7 @@ sealed class Store
     readonly List<Story> _stories = new();
     readonly List<WallPost> _wall = new();
     readonly List<Emoticon> _emoticons = new();
-    readonly Dictionary<string, (string Caller, string Callee, DateTime At)> _calls = new();
+    readonly Dictionary<string, (string Caller, string Callee)> _calls = new();
     readonly Relay _relay;
     readonly Action<string, object> _push;
 
@@ -568,7 +568,7 @@ sealed class Store
         {
             var callee = Find(S(p, "calleeId"));
             if (callee == null || sid.Length == 0) return Err(404, "Destinatarul apelului nu a fost găsit.");
-            _calls[sid] = (me.Id, callee.Id, DateTime.UtcNow);
+            _calls[sid] = (me.Id, callee.Id);
             var ticket = _relay.CalleeTicket(sid, S(p, "ticket"));
             _push(callee.Id, new
             {
@@ -584,10 +584,7 @@ sealed class Store
             });
             return Ok;
         }
-        // END names the other party calleeId; REJECT names it toUserId (or sends an empty
-        // payload, BuddyListForm.cs:1143): then the session is the latest one that rang here.
-        if (sid.Length == 0 && type == "OWN_CALL_REJECT")
-            sid = _calls.Where(c => c.Value.Callee == me.Id).OrderByDescending(c => c.Value.At).Select(c => c.Key).FirstOrDefault() ?? "";
+        // END names the other party calleeId; REJECT names it toUserId.
         var to = Find(type == "OWN_CALL_END" ? S(p, "calleeId") : S(p, "toUserId"))?.Id;
         if (to == null && _calls.TryGetValue(sid, out var call)) to = call.Caller == me.Id ? call.Callee : call.Caller;
         if (to == null || sid.Length == 0) return Err(404, "Apelul nu a fost găsit.");
