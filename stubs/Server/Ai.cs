@@ -1,6 +1,6 @@
 // Stand-in for the AI assistant behind POST /api/ai, for tests and local runs: the real assistant
 // is a service that no package provides, so this one computes a plain reply from the question it
-// is sent (a greeting, the result of an arithmetic expression, or a reply built from its words).
+// is sent (the result of an arithmetic expression, or a reply built from its words).
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -8,8 +8,6 @@ namespace GalriTro.Server;
 
 static class Ai
 {
-    static readonly string[] Greetings = { "salut", "buna", "bună", "hello", "hey", "hi", "servus", "ceau", "neata" };
-
     public static string Reply(string question)
     {
         var q = question.Trim();
@@ -17,8 +15,6 @@ static class Ai
         if (expr != null && TryEval(expr.Replace(',', '.'), out var value))
             return $"{expr} = {value.ToString("0.########", CultureInfo.InvariantCulture)}";
         var words = Regex.Matches(q.ToLowerInvariant(), @"\p{L}+").Select(m => m.Value).ToList();
-        if (words.Count > 0 && Greetings.Contains(words[0]))
-            return "Salut! Sunt Bubu AI Assistant. Cu ce te pot ajuta?";
         var topic = words.OrderByDescending(w => w.Length).FirstOrDefault() ?? q;
         return q.EndsWith("?")
             ? $"Bună întrebare despre „{topic}”. Ai întrebat: „{q}” ({words.Count} cuvinte). Spune-mi ce știi deja și te ajut mai departe."
