@@ -232,7 +232,9 @@ sealed class Store
     {
         lock (_lock)
         {
-            var myConvs = _convs.Values.Where(c => IsMember(c, me)).ToList();
+            // Whom I block is out of my sight: their profile and our direct conversation.
+            var blocked = _blocks.Where(b => b.Blocker == me.Id).Select(b => b.Blocked).ToHashSet();
+            var myConvs = _convs.Values.Where(c => IsMember(c, me) && !(c.Type == "direct" && c.Members.Any(m => blocked.Contains(m.UserId)))).ToList();
             var convIds = myConvs.Select(c => c.Id).ToHashSet();
             var myRequests = _requests.Where(r => r.SenderId == me.Id || r.ReceiverId == me.Id).ToList();
             var circle = new HashSet<string>(me.Friends) { me.Id };
@@ -240,6 +242,7 @@ sealed class Store
             visible.UnionWith(_users.Values.Where(u => u.IsBot).Select(u => u.Id));
             visible.UnionWith(myRequests.Where(r => r.ReceiverId == me.Id && r.Status == "pending").Select(r => r.SenderId));
             visible.UnionWith(myConvs.SelectMany(c => c.Members.Select(m => m.UserId)));
+            visible.ExceptWith(blocked);
             var views = visible.Where(_users.ContainsKey).ToDictionary(id => id, id => ProfileView(_users[id], me));
             JsonNode? View(string id) => views.TryGetValue(id, out var v) ? v.DeepClone() : null;
             var now = DateTime.UtcNow;
@@ -463,6 +466,7 @@ sealed class Store
             return Ok;
         }
         if (!IsMember(conv, me)) return Err(403, "Nu ești membru al acestei conversații.");
+        if (conv.Type == "direct" && conv.Members.Any(x => _blocks.Contains((x.UserId, me.Id)))) return Ok;   // blocked: reaches no one
         var m = AddMessage(me, conv, id, content, type.Length > 0 ? type : "text", metadata);
         // Group conversations open as rooms, which show room messages only.
         if (conv.Type == "group") AddRoomMessage(me, conv.Id, m.Id, content);
@@ -568,6 +572,7 @@ sealed class Store
         {
             var callee = Find(S(p, "calleeId"));
             if (callee == null || sid.Length == 0) return Err(404, "Destinatarul apelului nu a fost găsit.");
+            if (_blocks.Contains((callee.Id, me.Id))) return Ok;   // blocked: it rings no one
             _calls[sid] = (me.Id, callee.Id);
             var ticket = _relay.CalleeTicket(sid, S(p, "ticket"));
             _push(callee.Id, new

@@ -34,6 +34,37 @@ public class ServerTests
     }
 
     [Fact]
+    public async Task WhileAnaBlocksDanHisMessagesInvitesAndProfileDoNotReachHer()
+    {
+        var ana = await _server.NewUserAsync("ana");
+        var dan = await _server.NewUserAsync("dan");
+        await ChatUi.Befriend(ana.api, ana.me, dan.api, dan.me);
+        var invites = new List<string>();
+        using var watcher = new SseCallWatcher(() => ana.api.BaseUrl, () => ana.api.Token ?? "", () => ana.me.Id);
+        watcher.OwnCallInvite += e => invites.Add(e.SessionId);
+        watcher.Start();
+        await Task.Delay(1000);
+        Task Invite(string sid) => dan.api.SendOwnCallSignalAsync("OWN_CALL_INVITE", new { calleeId = ana.me.Id, sessionId = sid, ticket = "t" });
+
+        Assert.True(await ana.api.BlockUserAsync(dan.me.Id, block: true));
+        Assert.True(await dan.api.SendMessageAsync(ChatUi.DirectConv(ana.me, dan.me), "Mă auzi?"));
+        await Invite("blocat");
+        var sync = (await ana.api.SyncAsync())!;
+        Assert.DoesNotContain(sync.Profiles, p => p.Id == dan.me.Id);
+        Assert.DoesNotContain(sync.Messages, m => m.SenderId == dan.me.Id);
+
+        // Unblocked (Settings › Privat): he is a contact again, what he sent meanwhile stays lost,
+        // and his next invite rings.
+        Assert.True(await ana.api.BlockUserAsync(dan.me.Id, block: false));
+        sync = (await ana.api.SyncAsync())!;
+        Assert.Contains(sync.Profiles, p => p.Id == dan.me.Id);
+        Assert.DoesNotContain(sync.Messages, m => m.SenderId == dan.me.Id);
+        await Invite("deblocat");
+        Assert.True(await WaitAsync(() => invites.Count > 0, 5000));
+        Assert.Equal(new[] { "deblocat" }, invites);
+    }
+
+    [Fact]
     public async Task MissingOrWrongTokenIsRefusedWith401()
     {
         using var http = new HttpClient();
