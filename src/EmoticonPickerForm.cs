@@ -192,15 +192,10 @@ sealed class CustomEmoticonForm : Form
     {
         using var ofd = new OpenFileDialog { Filter = "Imagini|*.png;*.jpg;*.jpeg;*.gif", Title = "Alege emoticonul" };
         if (ofd.ShowDialog(this) != DialogResult.OK) return;
-        await AddAsync(ofd.FileName);
-    }
-
-    private async Task AddAsync(string file)
-    {
-        _pendingPath = file;
+        _pendingPath = ofd.FileName;
         _lblStatus.Text = "Se încarcă...";
         _lblStatus.ForeColor = Theme.TextMuted;
-        var (ok, url, err) = await _api.UploadFileAsync(file);
+        var (ok, url, err) = await _api.UploadFileAsync(ofd.FileName);
         _lblStatus.Text = ok ? "✓ gata — apasă Adaugă" : "⚠ " + err;
         _lblStatus.ForeColor = ok ? Theme.StatusOnline : Theme.StatusBusy;
         // After upload, _pendingPath holds the server URL instead of the local file path, or an

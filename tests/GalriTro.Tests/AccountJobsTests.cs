@@ -301,12 +301,19 @@ public class AccountJobsTests : IDisposable
     });
 
     [Fact]
-    public void BlockedContact_IsListedInTheIgnoreList_AndUnblockEmptiesIt() => ChatUi.Run(async () =>
+    public void BlockedContact_ReachesMeNoMore_IsListedInTheIgnoreList_AndUnblockBringsHimBack() => ChatUi.Run(async () =>
     {
         var (apiA, a, _, _) = await _server.NewUserAsync("blocheaza");
         var (apiB, b, _, _) = await _server.NewUserAsync("blocat");
         await ChatUi.Befriend(apiA, a, apiB, b);
         Assert.True(await apiA.BlockUserAsync(b.Id, block: true));   // what "Blochează Contact" sends
+        // While he is blocked, neither he nor what he writes shows in her dashboard.
+        Assert.True(await apiB.SendMessageAsync(ChatUi.DirectConv(a, b), "Mă auzi?"));
+        using var dash = new MainDashboardForm(apiA);
+        await Probe.Run(dash, "PerformSync");
+        var contacts = () => ChatUi.Get<List<UserProfile>>(dash, "_allProfiles");
+        Assert.DoesNotContain(contacts(), p => p.Id == b.Id);
+        Assert.DoesNotContain(ChatUi.Get<List<MessageItem>>(dash, "_allMessages"), m => m.SenderId == b.Id);
 
         using var form = new BlockListForm(apiA);
         form.Show();
@@ -321,6 +328,8 @@ public class AccountJobsTests : IDisposable
         // "Nu ai blocat niciun contact." shows, in front of the empty list.
         var empty = ChatUi.Get<Label>(form, "_lstEmpty");
         Assert.True(empty.Visible && form.Controls.GetChildIndex(empty) < form.Controls.GetChildIndex(list));
+        await Probe.Run(dash, "PerformSync");
+        Assert.Contains(contacts(), p => p.Id == b.Id);
     });
 
     [Fact]

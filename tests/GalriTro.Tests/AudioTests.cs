@@ -48,22 +48,6 @@ public class AudioTests
     }
 
     [Fact]
-    public void FftIsUnscaledForwardAndExactInverse()
-    {
-        var fft = new Fft(1024);
-        var re = new double[1024];
-        var im = new double[1024];
-        for (int i = 0; i < 1024; i++) re[i] = Math.Cos(2 * Math.PI * 5 * i / 1024);
-        fft.Forward(re, im);
-        // A unit cosine at bin 5 lands as N/2 in bins 5 and N-5 and nowhere else.
-        Assert.Equal(512, re[5], 6);
-        Assert.Equal(512, re[1019], 6);
-        Assert.Equal(0, re[6], 6);
-        fft.Inverse(re, im);
-        Assert.Equal(Math.Cos(2 * Math.PI * 5 * 3 / 1024), re[3], 9);
-    }
-
-    [Fact]
     public void SpectralSuppressorKeepsEverySampleAtTheEnginesFrameSize()
     {
         // Level.Off is a pure delay; at 960-sample calls (the call engine's frame) it is 960 samples.

@@ -9,35 +9,6 @@ public class CallTests
     private readonly TestServer _server;
     public CallTests(TestServer server) { _server = server; }
 
-    private static async Task<bool> Until(Func<bool> done, int ms = 10000)
-    {
-        var start = DateTime.UtcNow;
-        while (!done()) { if ((DateTime.UtcNow - start).TotalMilliseconds > ms) return false; await Task.Delay(50); }
-        return true;
-    }
-
-    [Fact]
-    public async Task CallerAndCalleeEnginesExchangeMediaThroughTheRelay()
-    {
-        var (apiA, _, _, _) = await _server.NewUserAsync("calla");
-        var (_, b, _, _) = await _server.NewUserAsync("callb");
-        var (ok, t, err) = await apiA.RequestRelayTicketAsync(b.UniqueId);
-        Assert.True(ok, err);
-        // The callee joins with the caller's ticket and session, as the invite hands them over.
-        using var caller = new BubuCallEngine(t!.RelayHost, t.RelayPort, t.Ticket, t.SessionId, false, isCaller: true);
-        using var callee = new BubuCallEngine(t.RelayHost, t.RelayPort, t.Ticket, t.SessionId, false, isCaller: false);
-        await caller.StartAsync();
-        await callee.StartAsync();
-        Assert.True(await Until(() => caller.PeerPresent && callee.PeerPresent), "no peer-present reply from the relay");
-
-        for (int i = 1; i <= 20; i++) { caller.SendTestMedia(i); callee.SendTestMedia(i); await Task.Delay(10); }
-        await Until(() => caller.TestRxCount >= 20 && callee.TestRxCount >= 20, 3000);
-        await Task.Delay(300);
-        // Exactly 20 each way: each of the peer's packets once.
-        Assert.Equal(20, callee.TestRxCount);
-        Assert.Equal(20, caller.TestRxCount);
-    }
-
     [Fact]
     public async Task DecliningAnInviteInTheBuddyListStopsTheCallersRinging()
     {

@@ -93,108 +93,107 @@ internal static class ChatUi
         ApiClient.ToValidUuid("direct:" + string.Join(":", new[] { a.Id, b.Id }.OrderBy(x => x, StringComparer.Ordinal)));
 }
 
+[Collection("server")]
 public class ChatExtrasTests
 {
-    [Fact]
-    public void TicTacToeReportsOneResultSentencePerGame()
+    private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    private readonly TestServer _server;
+    public ChatExtrasTests(TestServer server) { _server = server; }
+
+    /// <summary>A fresh user's dashboard with the direct chat to another fresh user open.</summary>
+    private async Task<(MainDashboardForm dash, ApiClient peerApi)> DashboardChat(string prefix)
     {
-        var results = new List<string>();
-        using var f = new TicTacToeForm(results.Add);
-        var cells = ChatUi.All(f).OfType<Button>().Where(b => b.Width == 92).ToList();
-        while (results.Count == 0) ChatUi.Click(cells.First(c => c.Text == ""));
+        var (api, _, _, _) = await _server.NewUserAsync(prefix + "a");
+        var (peerApi, peer, _, _) = await _server.NewUserAsync(prefix + "b");
+        var dash = new MainDashboardForm(api);
+        dash.Show();
+        await (Task)ChatUi.Call(dash, "PerformSync")!;
+        dash.OpenChatWith(peer);
+        return (dash, peerApi);
+    }
+
+    /// <summary>An item of the context menu on screen (Mono keeps every tool strip in ToolStripManager).</summary>
+    private static ToolStripItem OpenMenuItem(string text) =>
+        ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", Any)!.GetValue(null)!)
+            .Select(w => w.Target).OfType<ContextMenuStrip>().Where(m => m.Visible)
+            .SelectMany(m => m.Items.Cast<ToolStripItem>()).First(i => i.Text == text);
+
+    /// <summary>A timer on the UI thread that runs <paramref name="answer"/> on each open form of type T.</summary>
+    private static System.Windows.Forms.Timer WhenOpen<T>(Action<T> answer) where T : Form
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 200 };
+        t.Tick += (_, _) => { foreach (var f in Application.OpenForms.OfType<T>().ToList()) answer(f); };
+        t.Start();
+        return t;
+    }
+
+    [Fact]
+    public void GamesFromTheChatHeader_PostEachResultToTheConversationOnce() => ChatUi.Run(async () =>
+    {
+        var (dash, peerApi) = await DashboardChat("joc");
+        using var _ = dash;
+        var bubbles = ChatUi.Get<ChatBubbleCanvas>(dash, "_chatCanvas").MessagesForTest;
+
+        ChatUi.Click(ChatUi.Get<Control>(dash, "_btnGames"));
+        OpenMenuItem("X și 0 vs Bubu").PerformClick();
+        var ttt = Application.OpenForms.OfType<TicTacToeForm>().Single();
+        var cells = ChatUi.All(ttt).OfType<Button>().Where(b => b.Width == 92).ToList();
+        while (!bubbles.Any(m => m.Text.StartsWith("X și 0"))) ChatUi.Click(cells.First(c => c.Text == ""));
         // A finished board takes no more moves and reports nothing more.
         foreach (var c in cells.Where(c => c.Text == "")) ChatUi.Click(c);
-        Assert.Contains("Bubu", Assert.Single(results));
-    }
 
-    [Fact]
-    public void RockPaperScissorsRoundReportsItsResult()
-    {
-        var results = new List<string>();
-        using var f = new RpsForm(results.Add);
-        ChatUi.Click(ChatUi.All(f).First(c => c.Text.Contains("Piatră")));
-        var r = Assert.Single(results);
-        Assert.StartsWith("Piatră vs ", r);
-        Assert.Contains("Bubu", r);
-    }
+        ChatUi.Click(ChatUi.Get<Control>(dash, "_btnGames"));
+        OpenMenuItem("Piatră / Hârtie / Foarfecă").PerformClick();
+        ChatUi.Click(ChatUi.All(Application.OpenForms.OfType<RpsForm>().Single()).First(c => c.Text.Contains("Piatră")));
 
-    [Fact]
-    public void DoodleSendSavesTheDrawingAsPng()
-    {
-        string? saved = null;
-        using var f = new DoodleForm(p => saved = p);
-        var canvas = ChatUi.All(f).Single(c => c.Cursor == Cursors.Cross);
-        ChatUi.Mouse(canvas, "OnMouseDown", 50, 50);
-        ChatUi.Mouse(canvas, "OnMouseMove", 200, 120);
-        ChatUi.Mouse(canvas, "OnMouseUp", 200, 120);
-        ChatUi.Click(ChatUi.Button(f, "Trimite"));
-        Assert.NotNull(saved);
-        try
-        {
-            Assert.Equal(".png", Path.GetExtension(saved));
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(saved!).Take(4).ToArray());
-            // The middle of the stroke is drawn in the default black pen.
-            using var bmp = new Bitmap(saved!);
-            Assert.True(bmp.GetPixel(125, 85).R < 100);
-        }
-        finally { File.Delete(saved!); }
-    }
-
-    [Fact]
-    public void IMVironmentTileAppliesItsThemeAtOnce()
-    {
-        var chosen = new List<string>();
-        using var f = new IMVironmentSelectorForm("space", chosen.Add);
-        var tiles = ChatUi.All(f).OfType<FlowLayoutPanel>().Single().Controls;
-        ChatUi.Click(tiles[IMVironmentSelectorForm.All.FindIndex(t => t.Id == "matrix")]);
-        Assert.Equal(new[] { "matrix" }, chosen);
-    }
-}
-
-[Collection("server")]
-public class ChatExtrasServerTests
-{
-    private readonly TestServer _server;
-    public ChatExtrasServerTests(TestServer server) { _server = server; }
-
-    [Fact]
-    public void VoiceMessageIsRecordedUploadedAndReachesTheBuddy() => ChatUi.Run(async () =>
-    {
-        var (apiA, a, _, _) = await _server.NewUserAsync("voicea");
-        var (apiB, b, _, _) = await _server.NewUserAsync("voiceb");
-        using var rec = new VoiceRecorderForm(apiA, ChatUi.DirectConv(a, b));
-        ChatUi.Click(ChatUi.Button(rec, "Înregistrează"));
-        await Task.Delay(1200);
-        ChatUi.Click(ChatUi.Button(rec, "Oprește"));
-        ChatUi.Click(ChatUi.Button(rec, "Trimite"));
-        Assert.True(await ChatUi.Until(() => rec.SentMessage != null), "nothing was sent");
-        Assert.InRange(rec.SentMessage!.Seconds, 0.9, 3);
-
-        var msg = Assert.Single((await apiB.SyncAsync())!.Messages, m => m.Type == "voice");
-        Assert.Equal(rec.SentMessage.Url, msg.Content);
-        Assert.Equal(rec.SentMessage.Seconds, msg.Metadata!.DurationSec!.Value, 3);
-        // The uploaded note is a 16 kHz mono WAV that a player can open.
-        using var http = new System.Net.Http.HttpClient();
-        var wav = await http.GetByteArrayAsync(msg.Content.StartsWith("/") ? apiA.BaseUrl + msg.Content : msg.Content);
-        Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
-        Assert.Equal(16000, BitConverter.ToInt32(wav, 24));
+        var sent = (await ChatJobsTests.Messages(peerApi, 2)).Select(m => m.Content).ToList();
+        Assert.Equal(2, sent.Count);
+        Assert.StartsWith("X și 0", sent[0]);
+        Assert.StartsWith("Piatră vs ", sent[1]);
+        Assert.All(sent, r => Assert.Contains("Bubu", r));
+        Assert.All(sent, r => Assert.Contains(bubbles, m => m.IsDateHeader && m.Text == r));
     });
 
     [Fact]
-    public void ClassicChatLandsInTheDashboardsDirectConversation() => ChatUi.Run(async () =>
+    public void DoodleFromTheChatHeader_IsUploadedAndSentAsALink() => ChatUi.Run(async () =>
     {
-        var (apiA, _, _, _) = await _server.NewUserAsync("modea");
-        var (apiB, b, _, _) = await _server.NewUserAsync("modeb");
-        using var buddies = new BuddyListForm(apiA);
-        // With no synced conversation yet, the classic chat window names it "conv-direct-<bubu id>".
-        buddies.OpenChatWith(b);
-        using var chat = Application.OpenForms.OfType<ChatForm>().Single(f => f.BuddyUniqueId == b.UniqueId);
-        ChatUi.Get<TextBox>(chat, "_txtInput").Text = "Salut din modul clasic";
-        await (Task)ChatUi.Call(chat, "SendCurrentMessage");
+        var (api, _, _, _) = await _server.NewUserAsync("doodlea");
+        var (peerApi, peer, _, _) = await _server.NewUserAsync("doodleb");
+        using var list = new BuddyListForm(api);
+        list.OpenChatWith(peer);
+        var chat = Application.OpenForms.OfType<ChatForm>().Single(f => f.BuddyUniqueId == peer.UniqueId);
 
-        var msg = Assert.Single((await apiB.SyncAsync())!.Messages);
-        Assert.Equal("Salut din modul clasic", msg.Content);
-        Assert.Equal(ChatUi.DirectConv(apiA.CurrentUser!, b), msg.ConversationId);
+        ChatUi.Click(ChatUi.Get<Control>(chat, "_btnDoodle"));
+        var doodle = Application.OpenForms.OfType<DoodleForm>().Single();
+        var canvas = ChatUi.All(doodle).Single(c => c.Cursor == Cursors.Cross);
+        ChatUi.Mouse(canvas, "OnMouseDown", 50, 50);
+        ChatUi.Mouse(canvas, "OnMouseMove", 200, 120);
+        ChatUi.Mouse(canvas, "OnMouseUp", 200, 120);
+        ChatUi.Click(ChatUi.Button(doodle, "Trimite"));
+
+        var msg = Assert.Single(await ChatJobsTests.Messages(peerApi, 1)).Content;
+        Assert.StartsWith("[Doodle] " + _server.BaseUrl + "/uploads/", msg);
+        Assert.Contains(chat.MessagesForTest, m => m.IsFile && m.FileSize == "doodle PNG");
+        // The uploaded PNG holds the stroke, in the default black pen.
+        using var http = new System.Net.Http.HttpClient();
+        using var bmp = new Bitmap(new MemoryStream(await http.GetByteArrayAsync(msg.Substring("[Doodle] ".Length))));
+        Assert.True(bmp.GetPixel(125, 85).R < 100);
+    });
+
+    [Fact]
+    public void IMVironmentPickedFromTheChatHeader_ChangesTheChatAtOnce() => ChatUi.Run(async () =>
+    {
+        var (dash, _) = await DashboardChat("imv");
+        using var _ = dash;
+        // The selector is modal: the tile is clicked while it is open, then "Gata" closes it.
+        using (WhenOpen<IMVironmentSelectorForm>(f =>
+        {
+            var tiles = ChatUi.All(f).OfType<FlowLayoutPanel>().Single().Controls;
+            ChatUi.Click(tiles[IMVironmentSelectorForm.All.FindIndex(t => t.Id == "matrix")]);
+            ChatUi.Click(ChatUi.Button(f, "Gata"));
+        }))
+            ChatUi.Click(ChatUi.Get<Control>(dash, "_btnTheme"));
+        Assert.Equal("matrix", ChatUi.Get<ChatBubbleCanvas>(dash, "_chatCanvas").CurrentTheme);
     });
 
     [Fact]
@@ -225,9 +224,15 @@ public class ChatExtrasServerTests
         using (var form = new CustomEmoticonForm(api, new List<CustomEmoticonItem>(), me.Id))
         {
             ChatUi.All(form).OfType<TextBox>().Single().Text = ":bubata:";
-            // What the form does once the file dialog returns the picked image.
-            await (Task)ChatUi.Call(form, "AddAsync", png)!;
-            Assert.True(ChatUi.Has(form, ":bubata:"), "the new emoticon's card is missing");
+            // Mono's file dialog is a form of its own: the picked file is typed in and opened.
+            using (WhenOpen<Form>(f =>
+            {
+                if (f.GetType().GetField("owner", Any)?.GetValue(f) is not FileDialog dialog) return;
+                ChatUi.Get<ComboBox>(dialog, "fileNameComboBox").Text = png;
+                ChatUi.Get<Button>(dialog, "openSaveButton").PerformClick();
+            }))
+                ChatUi.Click(ChatUi.Button(form, Icons.Image + " Alege imagine (GIF/PNG)"));
+            Assert.True(await ChatUi.Until(() => ChatUi.Has(form, ":bubata:")), "the new emoticon's card is missing");
         }
         File.Delete(png);
     });

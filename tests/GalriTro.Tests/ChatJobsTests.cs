@@ -33,7 +33,7 @@ public class ChatJobsTests : IDisposable
         Probe.Call(dash, "TxtInput_KeyDown", ChatUi.Get<TextBox>(dash, "_txtInput"), new KeyEventArgs(keys));
 
     /// <summary>The user's messages once the server holds at least <paramref name="count"/>.</summary>
-    private static async Task<List<MessageItem>> Messages(ApiClient api, int count)
+    internal static async Task<List<MessageItem>> Messages(ApiClient api, int count)
     {
         for (var i = 0; ; i++)
         {
@@ -175,6 +175,7 @@ public class ChatJobsTests : IDisposable
 
         await Sync(dashB);
         var note = Assert.Single(Bubbles(dashB), m => m.IsVoice && m.VoiceUrl == rec.SentMessage!.Url);
+        Assert.Equal(rec.SentMessage!.Seconds, note.VoiceSeconds, 3);
         var canvas = ChatUi.Get<ChatBubbleCanvas>(dashB, "_chatCanvas");
         ChatUi.Mouse(canvas, "OnMouseDown", note.CachedBubbleRect.X + 10, note.CachedBubbleRect.Y + 10);
         Assert.NotNull(ChatUi.Get<object?>(canvas, "_voiceOut"));   // playing

@@ -17,21 +17,16 @@ internal static class Probe
 public class LoginTests : IDisposable
 {
     private readonly TestServer _server;
-    private readonly string _urlFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server-url.txt");
 
+    // The sign-in window finds its server the program's way: server-url.txt next to the exe,
+    // which the TestServer fixture writes.
     public LoginTests(TestServer server)
     {
         _server = server;
-        // The sign-in window finds its server the program's way: server-url.txt next to the exe.
-        File.WriteAllText(_urlFile, server.BaseUrl);
         AppSettings.Current.UiMode = "dashboard";
     }
 
-    public void Dispose()
-    {
-        File.Delete(_urlFile);
-        AppSettings.Current.UiMode = "dashboard";
-    }
+    public void Dispose() => AppSettings.Current.UiMode = "dashboard";
 
     /// <summary>Runs on the tests' UI thread and closes the windows the sign-in opened.</summary>
     private static void Ui(Func<Task> body) => ChatUi.Run(async () =>

@@ -15,13 +15,15 @@ public class ServerCollection : ICollectionFixture<TestServer> { }
 /// <summary>
 /// Starts the stand-in server (stubs/Server) on free 127.0.0.1 ports for the tests of the
 /// "server" collection and stops it at the end. The relay hands out no peer endpoints
-/// (--RelayP2P false), so call media always crosses the relay.
+/// (--RelayP2P false), so call media always crosses the relay. While it runs, server-url.txt next
+/// to the test assembly points the program at it, so nothing falls back to the built-in address.
 /// </summary>
 public sealed class TestServer : IDisposable
 {
     public string BaseUrl { get; }
     public int RelayPort { get; }
     private readonly Process _proc;
+    private readonly string _urlFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server-url.txt");
     private readonly StringWriter _log = new();
 
     public TestServer()
@@ -41,6 +43,7 @@ public sealed class TestServer : IDisposable
         int port = FreePort();
         RelayPort = FreePort();
         BaseUrl = "http://127.0.0.1:" + port;
+        File.WriteAllText(_urlFile, BaseUrl);
         _proc = Run("\"" + dll + "\" --urls " + BaseUrl + " --RelayPort " + RelayPort + " --RelayP2P false", Path.GetDirectoryName(dll)!);
         _proc.OutputDataReceived += (_, e) => { lock (_log) _log.WriteLine(e.Data); };
         _proc.ErrorDataReceived += (_, e) => { lock (_log) _log.WriteLine(e.Data); };
@@ -121,5 +124,6 @@ public sealed class TestServer : IDisposable
     {
         try { if (!_proc.HasExited) { _proc.Kill(); _proc.WaitForExit(5000); } } catch (Exception) { }
         _proc.Dispose();
+        File.Delete(_urlFile);
     }
 }
