@@ -45,17 +45,11 @@ public class AccountJobsTests : IDisposable
     }
 
     /// <summary>A timer on the UI thread that presses <paramref name="button"/> on every message box showing it.</summary>
-    private static System.Windows.Forms.Timer Answer(string button)
+    private static System.Windows.Forms.Timer Answer(string button) => ChatUi.WhenOpen<Form>(f =>
     {
-        var t = new System.Windows.Forms.Timer { Interval = 100 };
-        t.Tick += (_, _) =>
-        {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-                if (ChatUi.All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button) is { } b) b.PerformClick();
-        };
-        t.Start();
-        return t;
-    }
+        if (f.GetType().Name == "MessageBoxForm" && ChatUi.All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button) is { } b)
+            b.PerformClick();
+    });
 
     private static ToolStripMenuItem MenuItem(Form f, string text) =>
         f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()

@@ -36,13 +36,7 @@ public class AudioTests
         string report = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mic-diag.txt");
         File.Delete(report);
         // The diagnostic ends in a modal MessageBox: a timer on this thread answers it.
-        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
-        timer.Tick += (_, _) =>
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                if (f.Text.Contains("diagnostic microfon")) f.Close();
-        };
-        timer.Start();
+        using var timer = ChatUi.WhenOpen<Form>(f => { if (f.Text.Contains("diagnostic microfon")) f.Close(); });
         Assert.Equal(0, MicDiagnostic.Run());
         Assert.Contains("VERDICT: microfonul e accesibil", File.ReadAllText(report));
     }

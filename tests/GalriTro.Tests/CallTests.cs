@@ -26,12 +26,7 @@ public class CallTests
         using var form = new BuddyListForm(apiB);
         _ = form.Handle;
         // B answers the invite dialog without "Yes" (the box is closed), which sends the reject.
-        var closer = new System.Windows.Forms.Timer { Interval = 300 };
-        closer.Tick += (_, _) =>
-        {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close();
-        };
-        closer.Start();
+        var closer = ChatUi.WhenOpen<Form>(f => { if (f != form) f.Close(); });
         var invite = new OwnCallInviteEvent { FromUserId = a.Id, CallerName = a.DisplayName, SessionId = t!.SessionId,
             Ticket = t.Ticket, RelayHost = t.RelayHost, RelayPort = t.RelayPort };
         typeof(BuddyListForm).GetMethod("OnOwnCallInvite", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { invite });

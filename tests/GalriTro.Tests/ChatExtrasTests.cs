@@ -79,6 +79,15 @@ internal static class ChatUi
     public static void Mouse(Control c, string what, int x, int y) =>
         typeof(Control).GetMethod(what, Any)!.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
 
+    /// <summary>A timer on this UI thread that runs <paramref name="answer"/> on each open form of type T, also while a modal dialog runs.</summary>
+    public static System.Windows.Forms.Timer WhenOpen<T>(Action<T> answer) where T : Form
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 200 };
+        t.Tick += (_, _) => { foreach (var f in Application.OpenForms.OfType<T>().ToList()) answer(f); };
+        t.Start();
+        return t;
+    }
+
     public static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)!.GetValue(o)!;
     public static object? Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
 
@@ -117,15 +126,6 @@ public class ChatExtrasTests
         ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", Any)!.GetValue(null)!)
             .Select(w => w.Target).OfType<ContextMenuStrip>().Where(m => m.Visible)
             .SelectMany(m => m.Items.Cast<ToolStripItem>()).First(i => i.Text == text);
-
-    /// <summary>A timer on the UI thread that runs <paramref name="answer"/> on each open form of type T.</summary>
-    private static System.Windows.Forms.Timer WhenOpen<T>(Action<T> answer) where T : Form
-    {
-        var t = new System.Windows.Forms.Timer { Interval = 200 };
-        t.Tick += (_, _) => { foreach (var f in Application.OpenForms.OfType<T>().ToList()) answer(f); };
-        t.Start();
-        return t;
-    }
 
     [Fact]
     public void GamesFromTheChatHeader_PostEachResultToTheConversationOnce() => ChatUi.Run(async () =>
@@ -186,7 +186,7 @@ public class ChatExtrasTests
         var (dash, _) = await DashboardChat("imv");
         using var _ = dash;
         // The selector is modal: the tile is clicked while it is open, then "Gata" closes it.
-        using (WhenOpen<IMVironmentSelectorForm>(f =>
+        using (ChatUi.WhenOpen<IMVironmentSelectorForm>(f =>
         {
             var tiles = ChatUi.All(f).OfType<FlowLayoutPanel>().Single().Controls;
             ChatUi.Click(tiles[IMVironmentSelectorForm.All.FindIndex(t => t.Id == "matrix")]);
@@ -225,7 +225,7 @@ public class ChatExtrasTests
         {
             ChatUi.All(form).OfType<TextBox>().Single().Text = ":bubata:";
             // Mono's file dialog is a form of its own: the picked file is typed in and opened.
-            using (WhenOpen<Form>(f =>
+            using (ChatUi.WhenOpen<Form>(f =>
             {
                 if (f.GetType().GetField("owner", Any)?.GetValue(f) is not FileDialog dialog) return;
                 ChatUi.Get<ComboBox>(dialog, "fileNameComboBox").Text = png;
