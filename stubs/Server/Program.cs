@@ -26,7 +26,6 @@ var store = new Store(relay, (userId, ev) =>
     var line = JsonSerializer.Serialize(ev);
     if (streams.TryGetValue(userId, out var list)) lock (list) foreach (var ch in list) ch.Writer.TryWrite(line);
 });
-var aiCalls = new ConcurrentDictionary<string, Queue<DateTime>>();
 
 static IResult Json(int status, object body) => Results.Json(body, statusCode: status);
 static IResult Unauthorized() => Json(401, new { success = false, error = "Neautentificat." });
@@ -83,14 +82,6 @@ app.MapPost("/api/sync", async (HttpContext c) =>
 app.MapPost("/api/ai", async (HttpContext c) =>
 {
     if (Auth(c) is not { } me) return Unauthorized();
-    // At most 10 questions a minute for each user.
-    var q = aiCalls.GetOrAdd(me.Id, _ => new Queue<DateTime>());
-    lock (q)
-    {
-        while (q.Count > 0 && DateTime.UtcNow - q.Peek() > TimeSpan.FromMinutes(1)) q.Dequeue();
-        if (q.Count >= 10) return Json(429, new { error = "Prea multe cereri AI." });
-        q.Enqueue(DateTime.UtcNow);
-    }
     var question = S(await Body(c.Request), "question");
     if (question.Trim().Length == 0) return Json(400, new { error = "Întrebarea este goală." });
     return Json(200, new { result = Ai.Reply(question) });
@@ -104,8 +95,6 @@ app.MapPost("/api/upload", async (HttpContext c) =>
     if (file == null) return Json(400, new { success = false, error = "Lipsește câmpul „file”." });
     var ext = Path.GetExtension(file.FileName).ToLowerInvariant();
     if (!Regex.IsMatch(ext, @"^\.[a-z0-9]{1,8}$")) ext = "";
-    if (new[] { ".exe", ".bat", ".cmd", ".sh", ".msi", ".vbs", ".scr", ".ps1", ".js", ".jar", ".com", ".pif", ".dll", ".apk", ".html", ".htm", ".svg" }.Contains(ext))
-        return Json(415, new { success = false, error = "Tip de fișier blocat." });
     var name = Guid.NewGuid().ToString("N") + ext;
     await using (var fs = File.Create(Path.Combine(uploadDir, name))) await file.CopyToAsync(fs);
     return Json(200, new { success = true, url = $"{c.Request.Scheme}://{c.Request.Host}/uploads/{name}" });

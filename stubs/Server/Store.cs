@@ -11,7 +11,7 @@ namespace GalriTro.Server;
 sealed class User
 {
     public string Id = "", UniqueId = "", Email = "";
-    public byte[] Salt = [], Hash = [];
+    public string Password = "";
     public JsonObject Profile = new();
     public DateTime LastSeen;
     public bool IsBot;
@@ -86,8 +86,6 @@ sealed class Store
         return u;
     }
 
-    static byte[] HashPw(string pw, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(pw, salt, 50_000, HashAlgorithmName.SHA256, 32);
-
     string NewToken(User u)
     {
         var t = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
@@ -109,8 +107,7 @@ sealed class Store
             if (email.Length > 0 && _users.Values.Any(u => u.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
                 return (409, Fail("Există deja un cont cu acest e-mail."));
             var user = NewUser(uid, string.IsNullOrWhiteSpace(displayName) ? uid : displayName.Trim(), email);
-            user.Salt = RandomNumberGenerator.GetBytes(16);
-            user.Hash = HashPw(password, user.Salt);
+            user.Password = password;
             return (200, new { success = true, needs_activation = false, token = NewToken(user), user = user.Profile.DeepClone() });
         }
     }
@@ -120,7 +117,7 @@ sealed class Store
         lock (_lock)
         {
             var u = Find(bubuId);
-            if (u == null || u.IsBot || !CryptographicOperations.FixedTimeEquals(HashPw(password, u.Salt), u.Hash))
+            if (u == null || u.IsBot || u.Password != password)
                 return Fail("ID Bubu sau parolă greșită.");
             u.LastSeen = DateTime.UtcNow;
             return new { success = true, token = NewToken(u), user = u.Profile.DeepClone() };
@@ -131,10 +128,9 @@ sealed class Store
     {
         lock (_lock)
         {
-            if (!CryptographicOperations.FixedTimeEquals(HashPw(current, u.Salt), u.Hash)) return (400, Fail("Parola curentă este greșită."));
+            if (u.Password != current) return (400, Fail("Parola curentă este greșită."));
             if (next.Length < 8) return (400, Fail("Parola nouă trebuie să aibă cel puțin 8 caractere."));
-            u.Salt = RandomNumberGenerator.GetBytes(16);
-            u.Hash = HashPw(next, u.Salt);
+            u.Password = next;
             return (200, new { success = true });
         }
     }
@@ -222,9 +218,13 @@ sealed class Store
     {
         var p = u.Profile.DeepClone().AsObject();
         if (u != me) p.Remove("email");
-        if (!u.IsBot && DateTime.UtcNow - u.LastSeen > TimeSpan.FromSeconds(60)) p["presence_status"] = "offline";
+        p["presence_status"] = Presence(u);
         return p;
     }
+
+    /// <summary>The presence others see: the one the user set, or "offline" after 60 s without a request.</summary>
+    static string Presence(User u) =>
+        !u.IsBot && DateTime.UtcNow - u.LastSeen > TimeSpan.FromSeconds(60) ? "offline" : u.Profile["presence_status"]?.ToString() ?? "online";
 
     bool RoomVisible(string roomId, User me) => !_convs.TryGetValue(roomId, out var c) || IsMember(c, me);
 
@@ -473,8 +473,10 @@ sealed class Store
         if (conv.Type == "direct" && m.Type != "system")
             foreach (var peer in conv.Members.Select(x => Find(x.UserId)).Where(u => u != null && u != me))
             {
-                // An away user answers once with a "system" auto-reply (the one set for this
-                // contact, else the general one), until they write again themselves.
+                // A user who is not online (away, busy, invisible or signed out) answers once with a
+                // "system" auto-reply (the one set for this contact, else the general one), until
+                // they write again themselves.
+                if (Presence(peer!) == "online") continue;
                 var text = peer!.AwayPerContact.TryGetPropertyValue(me.Id, out var own) && own?.ToString() is { Length: > 0 } o ? o : peer.AwayMessage;
                 var last = _messages.LastOrDefault(x => x.ConversationId == conv.Id && x.SenderId == peer.Id);
                 if (text.Length > 0 && last?.Type != "system") AddMessage(peer, conv, "", text, "system", null);

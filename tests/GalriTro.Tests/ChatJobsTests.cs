@@ -277,9 +277,13 @@ public class ChatJobsTests : IDisposable
         Assert.Equal("Sunt plecat, revin la 5.", Probe.Get<TextBox>(again, "_txtGlobal").Text);
         Assert.Equal("Te sun diseară.", ChatUi.Get<Dictionary<string, TextBox>>(again, "_perContact")[friend.Id].Text);
 
-        // A contact who writes gets the text set for them, once, as an auto-reply.
+        // While the user is online, no auto-reply; once away, a contact who writes gets the text set
+        // for them, once.
         Assert.True(await apiFriend.SendMessageAsync(ChatUi.DirectConv(me, friend), "Ești acolo?"));
+        Assert.DoesNotContain((await apiFriend.SyncAsync())!.Messages, m => m.SenderId == me.Id);
+        await api.UpdatePresenceAsync("away", "");
         Assert.True(await apiFriend.SendMessageAsync(ChatUi.DirectConv(me, friend), "Hei"));
+        Assert.True(await apiFriend.SendMessageAsync(ChatUi.DirectConv(me, friend), "Mai ești?"));
         var reply = (await apiFriend.SyncAsync())!.Messages.Single(m => m.SenderId == me.Id);
         Assert.Equal(("system", "Te sun diseară."), (reply.Type, reply.Content));
     });
