@@ -40,12 +40,14 @@ public class BlockListForm : Form
             // Falls back to the raw id with "user-" replaced by "@" when the profile is not in the
             // latest sync.
             var name = _profiles.FirstOrDefault(p => p.Id == id)?.DisplayName ?? id.Replace("user-", "@");
-            g.FillRectangle(new SolidBrush(Theme.BgDark), pe.Bounds);
+            using var bg = new SolidBrush(Theme.BgDark);
+            g.FillRectangle(bg, pe.Bounds);
             Theme.DrawAvatar(g, new Rectangle(pe.Bounds.X + 10, pe.Bounds.Y + 6, 30, 30), name, "offline", false);
             using var f1 = new Font("Segoe UI", 9.5f, FontStyle.Bold);
             g.DrawString($"{name}", f1, Brushes.White, pe.Bounds.X + 48, pe.Bounds.Y + 8);
             using var f2 = new Font("Segoe UI", 8);
-            g.DrawString("blocat — click Dreptunghi? foloseste butonul Deblocheaza", f2, new SolidBrush(Theme.TextSecondary), pe.Bounds.X + 48, pe.Bounds.Y + 26);
+            using var b2 = new SolidBrush(Theme.TextSecondary);
+            g.DrawString("blocat — click Dreptunghi? foloseste butonul Deblocheaza", f2, b2, pe.Bounds.X + 48, pe.Bounds.Y + 26);
         };
         Controls.Add(_lst);
         _lstEmpty = new Label { Dock = DockStyle.Fill, Text = "Nu ai blocat niciun contact.", ForeColor = Theme.TextMuted,
@@ -60,9 +62,9 @@ public class BlockListForm : Form
         btnRefresh.Location = new Point(172, 9);
         btnRefresh.Click += async (_, _) => await LoadBlocks();
         panel.Controls.Add(btnUnblock); panel.Controls.Add(btnRefresh);
-        // Brought to front so the bottom-docked panel is laid out before the fill-docked list and
+        // Sent to the back so the bottom-docked panel is laid out before the fill-docked list and
         // does not cover its last rows.
-        Controls.Add(panel); panel.BringToFront();
+        Controls.Add(panel); panel.SendToBack();
         // Not awaited; the list fills in when the sync completes.
         LoadBlocks();
     }

@@ -421,7 +421,8 @@ namespace GalriTro
             };
             pnlBottom.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(Theme.BorderSubtle), 0, 0, pnlBottom.Width, 0);
+                using var pen = new Pen(Theme.BorderSubtle);
+                e.Graphics.DrawLine(pen, 0, 0, pnlBottom.Width, 0);
             };
 
             var btnAddMain = IconButton.Create(Icons.Add, "Adaugă", 84, 28);
@@ -494,6 +495,9 @@ namespace GalriTro
             this.Controls.Add(pnlBottom); // Bottom
             this.Controls.Add(pnlSearch); // Top
             this.Controls.Add(_pnlHeader); // Top
+            // The menu bar, added first, would be docked last, over the top rows of the list;
+            // docked first it spans the top of the window.
+            menuStrip.SendToBack();
 
             // Initialize 1.6 second polling sync loop
             _syncTimer = new Timer { Interval = 1600 };
@@ -736,6 +740,9 @@ namespace GalriTro
             
             var menu = new ContextMenuStrip();
             menu.Renderer = new ModernDarkMenuRenderer();
+            // Each right-click builds a new menu, so it is released once it has closed and its item
+            // has run.
+            menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
             var prof = item.Profile;
 
             if (item.IsFriendRequest)

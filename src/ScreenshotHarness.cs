@@ -281,7 +281,8 @@ WINRECT r = default;
                 // Cells fill row by row: index 9 lands in column 1 of row 1, at x = 92 and y = 62
                 // + 26 = 88.
                 int x = (i % cols) * cw, y = (i / cols) * ch + 26;
-                g.FillRectangle(new SolidBrush(Color.FromArgb(18, 25, 42)), x + 1, y + 1, cw - 2, ch - 2);
+                using var cell = new SolidBrush(Color.FromArgb(18, 25, 42));
+                g.FillRectangle(cell, x + 1, y + 1, cw - 2, ch - 2);
                 using var pen = new Pen(Color.FromArgb(40, 55, 85));
                 g.DrawRectangle(pen, x + 1, y + 1, cw - 2, ch - 2);
                 // The glyph is offset 14 pixels left of the cell centre to roughly centre a

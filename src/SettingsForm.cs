@@ -256,8 +256,10 @@ namespace GalriTro
             {
                 bool sel = (i == index);
                 // A fresh Font is created on each call, because the bold and regular styles swap
-                // between tabs.
+                // between tabs; the one it replaces is disposed.
+                var oldFont = _tabButtons[i].Font;
                 _tabButtons[i].Font = new Font("Segoe UI", 8.5f, sel ? FontStyle.Bold : FontStyle.Regular);
+                oldFont.Dispose();
                 _tabButtons[i].ForeColor = sel ? Color.White : Theme.TextSecondary;
                 _tabButtons[i].Invalidate();
             }

@@ -76,6 +76,8 @@ public class AccountJobsTests : IDisposable
         list.Show();
         var dot = ChatUi.Get<Button>(list, "_btnStatusMenu");
         Assert.InRange(dot.Right, dot.Width, ChatUi.Get<Panel>(list, "_pnlHeader").ClientSize.Width);
+        // The menu bar lies above the contact list, not over its first rows.
+        Assert.False(list.MainMenuStrip!.Bounds.IntersectsWith(ChatUi.Get<ListBox>(list, "_lstContacts").Bounds));
         await (Task)ChatUi.Call(list, "ChangeStatus", "offline")!;   // "Invizibil"
         var mine = Me((await api.SyncAsync())!, me);
         Assert.Equal(("offline", "La cafea"), (mine.PresenceStatus, mine.StatusMessage));
@@ -314,6 +316,8 @@ public class AccountJobsTests : IDisposable
         await Probe.Run(form, "LoadBlocks");
         var list = ChatUi.Get<ListBox>(form, "_lst");
         Assert.Equal(new object[] { b.Id }, list.Items.Cast<object>());
+        // The button bar lies below the list, not over its last rows.
+        Assert.True(list.Bottom <= ChatUi.Button(form, "Deblochează").Parent!.Top);
 
         list.SelectedIndex = 0;
         await Probe.Run(form, "UnblockSelected");
