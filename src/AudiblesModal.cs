@@ -97,7 +97,8 @@ namespace GalriTro
             Theme.EnableDoubleBuffering(pnlBottom);
             pnlBottom.Paint += (s, e) =>
             {
-                e.Graphics.DrawLine(new Pen(Theme.BorderSubtle), 0, 0, pnlBottom.Width, 0);
+                using var pen = new Pen(Theme.BorderSubtle);
+                e.Graphics.DrawLine(pen, 0, 0, pnlBottom.Width, 0);
             };
 
             _btnSend = IconButton.CreatePrimary(Icons.Send, "Trimite Audible", 150, 36);

@@ -102,13 +102,16 @@ public class ChatBubbleCanvas : UserControl
                 if (!Uri.IsWellFormedUriString(url, UriKind.Absolute))
                     url = _baseUrlForVoice + (url.StartsWith("/") ? url : "/" + url);
                 using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-                using var ms = new System.IO.MemoryStream(await http.GetByteArrayAsync(url));
+                // The stream is not disposed: GDI+ reads the bitmap from it for as long as the
+                // bitmap lives.
+                var ms = new System.IO.MemoryStream(await http.GetByteArrayAsync(url));
                 var bmp = new Bitmap(ms);
-                // Images wider or taller than 1400 pixels are stored 1400 wide with their aspect
-                // ratio kept. Example: 2800x2100 becomes 1400x1050.
+                // Images wider or taller than 1400 pixels are shrunk so that their longer side is
+                // 1400, with their aspect ratio kept. Example: 2800x2100 becomes 1400x1050.
                 if (bmp.Width > 1400 || bmp.Height > 1400)
                 {
-                    var small = new Bitmap(bmp, 1400, (int)(bmp.Height * (1400.0 / bmp.Width)));
+                    double k = 1400.0 / Math.Max(bmp.Width, bmp.Height);
+                    var small = new Bitmap(bmp, (int)(bmp.Width * k), (int)(bmp.Height * k));
                     bmp.Dispose(); bmp = small;
                 }
                 // The cache key is the message's original ImageUrl, not the resolved url, so later
@@ -347,13 +350,15 @@ public class ChatBubbleCanvas : UserControl
         // Invalideaza doar zona notei vocale curente - nu tot chat-ul.
         try
         {
+            // A note that has played to its end is stopped, so the next click plays it again.
+            if (_voiceStream != null && _voicePos.Elapsed >= _voiceStream.TotalTime) { StopVoice(); return; }
             // Only the current note's area is repainted each 40 ms tick. The bounds are in content
-            // coordinates and the scroll offset is not subtracted, so the rectangle matches the
-            // screen only when the view is scrolled to the top.
+            // coordinates, so the scroll offset is subtracted to get the area on screen.
             for (int i = 0; i < _messages.Count; i++)
             {
                 if (_messages[i].Id != _voiceMsgId) continue;
                 var b = _messages[i].CachedBounds;
+                b.Y -= _scrollBar.Visible ? _scrollBar.Value : 0;
                 Invalidate(new Rectangle(b.X - 4, b.Y - 2, b.Width + 8, b.Height + 4));
                 break;
             }

@@ -32,6 +32,7 @@ public class ChatForm : Form
 
     private int _shakeStep = 0;
     private Point _originalLocation;
+    private System.Drawing.Icon? _ownIcon;
 
     [DllImport("user32.dll")]
     private static extern bool FlashWindowEx(ref FLASHWINFO pwfi);
@@ -86,7 +87,7 @@ public class ChatForm : Form
         try
         {
             string icoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon.ico");
-            if (File.Exists(icoPath)) Icon = new System.Drawing.Icon(icoPath);
+            if (File.Exists(icoPath)) Icon = _ownIcon = new System.Drawing.Icon(icoPath);
         }
         catch (Exception ex)
         {
@@ -166,7 +167,8 @@ public class ChatForm : Form
         Theme.EnableDoubleBuffering(_pnlBottom);
         _pnlBottom.Paint += (s, e) =>
         {
-            e.Graphics.DrawLine(new Pen(Theme.BorderSubtle), 0, 0, _pnlBottom.Width, 0);
+            using var pen = new Pen(Theme.BorderSubtle);
+            e.Graphics.DrawLine(pen, 0, 0, _pnlBottom.Width, 0);
         };
 
         // Emoticon Smiley Button
@@ -345,6 +347,8 @@ public class ChatForm : Form
             w.Show(this);
         });
 
+        // The menu is disposed once it has closed, after the clicked item's handler has run.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         // The menu opens directly under the games button.
         menu.Show(_btnGames!, new Point(0, _btnGames!.Height));
     }
@@ -823,9 +827,9 @@ public class ChatForm : Form
     // ----------------------------------------------------
     private void TriggerWindowShake()
     {
-        // The start point is captured again on every trigger. A second buzz while a shake is
-        // running would therefore record an offset position as its origin.
-        _originalLocation = Location;
+        // The start point is captured only when no shake is running, so a second buzz during a
+        // shake keeps the original position instead of an offset one.
+        if (!_shakeTimer!.Enabled) _originalLocation = Location;
         _shakeStep = 0;
         _shakeTimer!.Start();
     }
@@ -873,7 +877,7 @@ public class ChatForm : Form
     {
         // Open the themed selector; choosing a tile applies the theme immediately
         // so the user sees it change live.
-        var selector = new IMVironmentSelectorForm(_chatCanvas!.CurrentTheme, id => SetTheme(id));
+        using var selector = new IMVironmentSelectorForm(_chatCanvas!.CurrentTheme, id => SetTheme(id));
         selector.ShowDialog(this);
     }
 
@@ -989,7 +993,9 @@ public class ChatForm : Form
             // Tick is detached before Stop and Dispose so that no queued tick moves a window that
             // is being torn down.
             try { if (_shakeTimer is not null) { _shakeTimer.Tick -= ShakeTimer_Tick; _shakeTimer.Stop(); _shakeTimer.Dispose(); } } catch (Exception ex) { Caught.Note("ChatForm.cs:871", ex); }
-            try { Icon?.Dispose(); } catch (Exception ex) { Caught.Note("ChatForm.cs:872", ex); }
+            // Only the icon this window loaded is disposed; without icon.ico the form shows the
+            // shared default icon, which other windows still use.
+            try { _ownIcon?.Dispose(); } catch (Exception ex) { Caught.Note("ChatForm.cs:872", ex); }
         }
         base.Dispose(disposing);
     }

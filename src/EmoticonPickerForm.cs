@@ -223,7 +223,9 @@ private static async Task LoadEmoticonImageAsync(PictureBox pic, string url)
             if (string.IsNullOrWhiteSpace(url) || !url.StartsWith("http")) return;
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             var data = await http.GetByteArrayAsync(url);
-            using var ms = new System.IO.MemoryStream(data);
+            // The stream is not disposed: GDI+ reads the bitmap (and each frame of a GIF) from it
+            // for as long as the bitmap lives.
+            var ms = new System.IO.MemoryStream(data);
             var bmp = new Bitmap(ms);
             // The form can close during the download, so the bitmap is dropped if the target is
             // already gone.
@@ -246,7 +248,8 @@ private static async Task LoadEmoticonImageAsync(PictureBox pic, string url)
     private void Render()
     {
         _grid.SuspendLayout();
-        // Clear removes the old cards without disposing them.
+        // The old cards are disposed, with their buttons and pictures, before the grid is cleared.
+        foreach (var old in _grid.Controls.Cast<Control>().ToList()) old.Dispose();
         _grid.Controls.Clear();
         var mine = _custom.Where(e => e.UserId == _myId).ToList();
         if (mine.Count == 0)

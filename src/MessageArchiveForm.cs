@@ -472,6 +472,8 @@ public class MessageArchiveForm : Form
 
     private void RebuildContactCards()
     {
+        // The old cards are disposed so their window handles do not pile up over refreshes.
+        foreach (var old in _pnlContactList.Controls.Cast<Control>().ToList()) old.Dispose();
         _pnlContactList.Controls.Clear();
 
         for (int i = 0; i < _displayedContacts.Count; i++)
@@ -755,7 +757,11 @@ public class MessageArchiveForm : Form
     protected override void Dispose(bool disposing)
     {
         if (disposing)
+        {
             SettingsForm.SettingsChanged -= OnGlobalSettingsChanged;
+            // A search typed just before closing must not filter into disposed controls.
+            _searchDebounce.Dispose();
+        }
         base.Dispose(disposing);
     }
 

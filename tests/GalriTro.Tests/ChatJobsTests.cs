@@ -134,7 +134,7 @@ public class ChatJobsTests : IDisposable
         var (apiA, a, _, _) = await _server.NewUserAsync("imga");
         var (apiB, b, _, _) = await _server.NewUserAsync("imgb");
         var png = Path.Combine(Path.GetTempPath(), $"poza-{Guid.NewGuid():N}.png");
-        using (var bmp = new Bitmap(8, 8)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        using (var bmp = new Bitmap(300, 1500)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);   // a phone screenshot
         var (list, chat) = await ClassicChat(apiB, a);
         using var _ = list;
 
@@ -149,6 +149,11 @@ public class ChatJobsTests : IDisposable
         await Messages(apiB, 2);
         await Sync(list);
         Assert.Contains(chat.MessagesForTest, m => m.IsImage && m.ImageUrl == url);
+        // The picture shown is loaded once and kept shrunk to 1400 pixels on its longer side.
+        var cache = (System.Collections.Concurrent.ConcurrentDictionary<string, Image>)typeof(ChatBubbleCanvas)
+            .GetField("_imageCache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        Assert.True(await ChatUi.Until(() => cache.ContainsKey(url)), "the image was not loaded");
+        Assert.Equal(new Size(280, 1400), cache[url].Size);
 
         using var dash = new MainDashboardForm(apiB);
         await Sync(dash);
@@ -161,6 +166,8 @@ public class ChatJobsTests : IDisposable
     {
         var (apiA, a, _, _) = await _server.NewUserAsync("vocea");
         var (apiB, b, _, _) = await _server.NewUserAsync("voceb");
+        // Enough history that the chat is scrolled down to the note.
+        for (int i = 1; i <= 20; i++) Assert.True(await apiA.SendMessageAsync(ChatUi.DirectConv(a, b), "Mesajul " + i));
         using var dashB = new MainDashboardForm(apiB);
         dashB.Show();
         await Sync(dashB);   // the first sync only records what is already there
@@ -177,8 +184,21 @@ public class ChatJobsTests : IDisposable
         var note = Assert.Single(Bubbles(dashB), m => m.IsVoice && m.VoiceUrl == rec.SentMessage!.Url);
         Assert.Equal(rec.SentMessage!.Seconds, note.VoiceSeconds, 3);
         var canvas = ChatUi.Get<ChatBubbleCanvas>(dashB, "_chatCanvas");
-        ChatUi.Mouse(canvas, "OnMouseDown", note.CachedBubbleRect.X + 10, note.CachedBubbleRect.Y + 10);
+        int top = ChatUi.Get<VScrollBar>(canvas, "_scrollBar").Value;
+        Assert.True(top > note.CachedHeight, "the chat is not scrolled");
+        var clips = new List<Rectangle>();
+        canvas.Paint += (_, e) => clips.Add(e.ClipRectangle);
+        void Click() => ChatUi.Mouse(canvas, "OnMouseDown", note.CachedBubbleRect.X + 10, note.CachedBubbleRect.Y - top + 10);
+        Click();
         Assert.NotNull(ChatUi.Get<object?>(canvas, "_voiceOut"));   // playing
+        // While it plays, the note's place on screen is repainted on its own as it progresses.
+        var onScreen = new Rectangle(note.CachedBounds.X, note.CachedBounds.Y - top, note.CachedBounds.Width, note.CachedBounds.Height);
+        Assert.True(await ChatUi.Until(() => clips.Any(r => r.IntersectsWith(onScreen) && r.Height < canvas.ClientSize.Height), 2000),
+            "the playing note is not repainted");
+        // Played to its end, the note stops by itself and the next click plays it again.
+        Assert.True(await ChatUi.Until(() => ChatUi.Get<object?>(canvas, "_voiceOut") == null), "the note never stops");
+        Click();
+        Assert.NotNull(ChatUi.Get<object?>(canvas, "_voiceOut"));
 
         using var dashA = new MainDashboardForm(apiA);
         await Sync(dashA);
