@@ -30,10 +30,10 @@ public sealed class AcousticEchoCanceller
     private double _f0, _f1, _f2;                      // far-end decimator history
     private readonly double[] _w = new double[Taps];
 
-    // Reference = the 16 kHz speech mix heard right now. A step for the mic
+    // Reference = the 48 kHz speech mix heard right now. A step for the mic
     // capture — which is asynchronous and may swing within 20 ms — but EXACT
     // for the satellite tunes, which are scheduled seconds deep.
-    private readonly short[] _refQ = new short[8192];  // ~500 ms queue
+    private readonly short[] _refQ = new short[8192];  // ~170 ms queue
     /// <summary>
     /// The queue is empty when head equals tail. Pushing more than the queue length ahead of
     /// Process wraps the tail past the head and drops the backlog with no error.
@@ -69,10 +69,10 @@ public sealed class AcousticEchoCanceller
     public double ResidualRef => _residualRef;
     public double WeightEnergy => Wsum();
 
-    /// <summary>Queue speech reference at 16 kHz while it plays.</summary>
+    /// <summary>Queue speech reference at 48 kHz, the mic's rate, while it plays.</summary>
     public void PushReference(short[] samples, int count) => PushReference(samples, 0, count);
 
-    /// <summary>Queue one reference sample (16 kHz) for a single-sample Process call.</summary>
+    /// <summary>Queue one reference sample (48 kHz) for a single-sample Process call.</summary>
     public void PushReference(short sample)
     {
         _refQ[_refTail] = sample;
@@ -128,8 +128,7 @@ public sealed class AcousticEchoCanceller
             // the queue is empty.
             double f;
             f = 0;
-            // One reference sample is consumed per 48 kHz mic sample. So a reference pushed at 16
-            // kHz runs three times faster than it is filled.
+            // One reference sample is consumed per 48 kHz mic sample, the rate it is pushed at.
             if (_refHead != _refTail) { f = _refQ[_refHead]; if (++_refHead == _refQ.Length) _refHead = 0; }
 
             // 3-tap box-filter decimate both signals to 16 kHz.

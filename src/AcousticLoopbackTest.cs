@@ -319,7 +319,7 @@ internal static class AcousticLoopbackTest
                 }
                 frames++;
             }
-            if (n == 0) return (-120, -120, 0, 0);
+            if (n == 0) return (-120, -120, -120, 0);
             double rmsIn = Math.Sqrt(eIn / n), rmsOut = Math.Sqrt(eOut / n);
             return (20 * Math.Log10(Math.Max(1e-9, rmsIn)), 20 * Math.Log10(Math.Max(1e-9, rmsOut)),
                     20 * Math.Log10(Math.Max(1e-9, rmsOut) / Math.Max(1e-9, rmsIn)), frames);
@@ -327,7 +327,7 @@ internal static class AcousticLoopbackTest
         catch (Exception ex)
         {
             Console.WriteLine("  opus: " + ex.Message);
-            return (-120, -120, 0, 0);
+            return (-120, -120, -120, 0);
         }
     }
 

@@ -424,7 +424,7 @@ internal static class AudioHardwareTest
     private static void NormalizeToSpeech(short[] x)
     {
         double peak = 0;
-        for (int i = 0; i < x.Length; i++) { double a = Math.Abs(x[i]); if (a > peak) peak = a; }
+        for (int i = 0; i < x.Length; i++) { double a = Math.Abs((double)x[i]); if (a > peak) peak = a; }
         // An all-zero capture is left untouched rather than dividing by a zero peak.
         if (peak <= 0) return;
 

@@ -199,7 +199,7 @@ internal static class AudioSelfTest
             // primele 40 de cadre repeta inceputul vorbirii, apoi sursa avanseaza
             int start = f < 40 ? 0 : (f - 40) * FRAME;
             // The start index is in samples, and the modulo keeps it inside the speech buffer.
-            Buffer.BlockCopy(speech, start % (framesS * FRAME), fSrc, 0, FRAME * 2);
+            Buffer.BlockCopy(speech, start % (framesS * FRAME) * 2, fSrc, 0, FRAME * 2);
             bool open = monoPops.Process(fSrc, popOut, FRAME, 1.0, out _);
             // Steps are measured only across frames 38–48, where the source moves from the
             // repeated frame to advancing speech; lastS carries over between frames, so frame

@@ -230,8 +230,9 @@ internal static class MicDiagnostic
         {
             // Written next to the executable; if that fails the message box shows the placeholder
             // text instead of a path.
-            path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mic-diag.txt");
-            File.WriteAllText(path, Report.ToString());
+            var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mic-diag.txt");
+            File.WriteAllText(file, Report.ToString());
+            path = file;
         }
         catch
         {

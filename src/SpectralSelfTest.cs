@@ -270,9 +270,9 @@ internal static class SpectralSelfTest
             double err = 0, sig = 0;
             for (int n = 4096; n < HZ * 4 - 512; n++)
             {
-                // The pause is widened by lagRef on the left, so output samples whose delayed
-                // reference straddles the start of the silence are dropped as well.
-                if (n >= HZ - lagRef && n <= 3 * HZ)
+                // The pause is shifted by lagRef, so the output samples skipped are those whose
+                // delayed reference lies in the silence.
+                if (n - lagRef >= HZ && n - lagRef < 3 * HZ)
                     continue;
                 double d = tBase[n - lagRef]; double e = outP[n] - d;
                 sig += d * d; err += e * e;

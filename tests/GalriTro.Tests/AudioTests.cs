@@ -1,5 +1,6 @@
 using GalriTro;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace GalriTro.Tests;
 
@@ -13,8 +14,11 @@ public class AudioTests
     // Speaks through the stand-in TTS into the virtual cable and records it back.
     [Fact] public void AcousticLoopbackTestPasses() => Assert.Equal(0, AcousticLoopbackTest.Run());
 
-    [Fact]
-    public void AudioHardwareTestPassesWhileSomeoneSpeaks()
+    [Theory]
+    [InlineData(1f, 0)]
+    // Shouted into the microphone the capture clips, down to -32768: the test fails it, without crashing.
+    [InlineData(8f, 1)]
+    public void AudioHardwareTestWhileSomeoneSpeaks(float loudness, int verdict)
     {
         // The test asks a person to speak for 3 s; here the cable's speaker plays words with pauses.
         string wav = Path.Combine(Path.GetTempPath(), "audio-hw-test-voice.wav");
@@ -25,9 +29,9 @@ public class AudioTests
         }
         using var reader = new WaveFileReader(wav);
         using var speaker = new WaveOutEvent();
-        speaker.Init(reader);
+        speaker.Init(new VolumeSampleProvider(reader.ToSampleProvider()) { Volume = loudness }.ToWaveProvider());
         speaker.Play();
-        Assert.Equal(0, AudioHardwareTest.Run());
+        Assert.Equal(verdict, AudioHardwareTest.Run());
     }
 
     [Fact]
