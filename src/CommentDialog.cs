@@ -72,7 +72,8 @@ internal sealed class CommentDialog : Form
     private void Render(string myId)
     {
         _list.SuspendLayout();
-        _list.Controls.Clear();
+        // Disposing each old row removes it and releases its handles.
+        while (_list.Controls.Count > 0) _list.Controls[0].Dispose();
         if (_post.Comments.Count == 0)
             _list.Controls.Add(new Label
             {
@@ -85,7 +86,7 @@ internal sealed class CommentDialog : Form
         {
             var row = new FlowLayoutPanel
             {
-                Width = 470, Height = 34, Margin = new Padding(0, 0, 0, 6),
+                MinimumSize = new Size(470, 34), AutoSize = true, Margin = new Padding(0, 0, 0, 6),
                 BackColor = Theme.BgCardInput, WrapContents = false
             };
             // With a 400px maximum width, the label plus the 34px delete button fit inside the
@@ -107,7 +108,13 @@ internal sealed class CommentDialog : Form
                 };
                 del.Click += async (_, _) =>
                 {
-                    await _api.DeleteWallCommentAsync(_post.Id, c.Id);
+                    // A comment sent from this dialog holds a local id the server does not know,
+                    // so the server refuses it; the comment then stays, as it does on the server.
+                    if (!await _api.DeleteWallCommentAsync(_post.Id, c.Id))
+                    {
+                        MessageBox.Show(this, "Nu am putut șterge comentariul.", "Comentarii", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        return;
+                    }
                     _post.Comments.Remove(c);
                     Render(myId);
                 };

@@ -1,4 +1,5 @@
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
 
 namespace GalriTro;
@@ -234,9 +235,12 @@ public class EditProfileForm : Form
                     if (_api.CurrentUser != null)
                     {
                         _api.CurrentUser.AvatarUrl = url;
-                        // The result of this update is not checked; the success box below appears
-                        // whenever the upload itself returned a URL.
-                        await _api.UpdateProfileAsync(_api.CurrentUser.DisplayName, _api.CurrentUser.StatusMessage, url);
+                        // The success box below appears only once the server has saved the new URL.
+                        if (!await _api.UpdateProfileAsync(_api.CurrentUser.DisplayName, _api.CurrentUser.StatusMessage, url))
+                        {
+                            MessageBox.Show("Nu s-a putut salva poza pe server.", "Hey! Bubu", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            return;
+                        }
                     }
                     pnlAv.Invalidate();
                     _onProfileUpdated?.Invoke();
@@ -445,10 +449,11 @@ public class EditProfileForm : Form
     }
 
     /// <summary>
-    /// Null when the date box is empty, cannot be parsed, or does not exist yet. DateTime.TryParse
-    /// uses the current culture, so a typed dd.mm.yyyy only parses where that culture accepts it.
+    /// Null when the date box is empty, cannot be parsed, or does not exist yet. The hint's
+    /// dd.mm.yyyy is read in any culture; other forms (yyyy-MM-dd) through the current culture.
     /// </summary>
-    private DateTime? BirthValue => _txtBirth != null && DateTime.TryParse(_txtBirth.Text.Trim(), out var d) ? d : null;
+    private DateTime? BirthValue => _txtBirth != null && (DateTime.TryParseExact(_txtBirth.Text.Trim(), "d.M.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+        || DateTime.TryParse(_txtBirth.Text.Trim(), out d)) ? d : null;
 
     private void LoadCurrent()
     {
@@ -579,8 +584,8 @@ public class EditProfileForm : Form
         _btnSave.Enabled = false;
         _btnSave.Label = "Se salvează...";
 
-        // Only name, status and avatar URL are passed to this call. The other fields exist only on
-        // the locally updated user object.
+        // Name, status and avatar URL are passed here; the call sends the other fields from the
+        // user object updated above.
         var ok = await _api.UpdateProfileAsync(name, u.StatusMessage, u.AvatarUrl);
 
         _btnSave.Enabled = true;

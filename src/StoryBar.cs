@@ -88,7 +88,7 @@ public sealed class StoryBar : FlowLayoutPanel
             // This appears only when there are no stories at all. It is drawn as seen (grey) and
             // marked as yours, and clicking it opens the composer instead of the viewer.
             var mine = new StoryBubble("Povestea ta", AvatarOf(HealBubuIds.Me), true, true,
-                () => new StoryComposerForm(_api, _onChanged).ShowDialog(FindForm()))
+                () => { using var composer = new StoryComposerForm(_api, _onChanged); composer.ShowDialog(FindForm()); })
             { Margin = new Padding(6, 4, 6, 4) };
             Controls.Add(mine);
         }
@@ -156,8 +156,8 @@ internal sealed class StoryBubble : Panel
             if (!full.StartsWith("http")) return;
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             byte[] data = await http.GetByteArrayAsync(full);
-            using var ms = new MemoryStream(data);
-            var img = new Bitmap(ms);
+            // GDI+ reads from the stream for the bitmap's whole life, so the stream stays open.
+            var img = new Bitmap(new MemoryStream(data));
             // Two bubbles loading the same URL at the same time can each download it, and the
             // later write replaces the earlier cache entry.
             _avatarCache[url!] = img;
@@ -258,9 +258,9 @@ internal sealed class StoryBubble : Panel
 
     protected override void Dispose(bool disposing)
     {
-        // Disposing here can dispose a bitmap that is still stored in the shared cache and used by
-        // other bubbles.
-        if (disposing) { _avatar?.Dispose(); _avatar = null; }
+        // The bitmap belongs to the shared cache, which later bubbles draw from, so it is not
+        // disposed here.
+        if (disposing) _avatar = null;
         base.Dispose(disposing);
     }
 }

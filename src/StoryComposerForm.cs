@@ -184,16 +184,17 @@ public sealed class StoryComposerForm : Form
         try
         {
             using var fs = File.OpenRead(ofd.FileName);
-            using var ms = new MemoryStream();
+            var ms = new MemoryStream();
             // Copy the file into memory and build the Bitmap from that copy. This way the image
-            // file is not kept locked while the dialog is open.
+            // file is not kept locked while the dialog is open. The copy stays open, as GDI+ reads
+            // from it for the bitmap's whole life.
             await fs.CopyToAsync(ms);
             ms.Position = 0;
-            // Dispose the previous preview only after the new file has been read. If the Bitmap
-            // constructor then throws, _previewImage still points to the disposed image, and the
-            // paint try/catch absorbs the failure.
+            // Dispose the previous preview only once the new Bitmap is built. If the constructor
+            // throws, the previous image and path stay as they were.
+            var img = new Bitmap(ms);
             _previewImage?.Dispose();
-            _previewImage = new Bitmap(ms);
+            _previewImage = img;
         }
         catch (Exception) { return; }
         _imagePath = url;

@@ -285,8 +285,8 @@ public sealed class StoryViewerForm : Form
             if (!url.StartsWith("http")) return null;
             using var wc = new System.Net.WebClient();
             var bytes = wc.DownloadData(url);
-            using var ms = new System.IO.MemoryStream(bytes);
-            return new Bitmap(ms);
+            // GDI+ reads from the stream for the bitmap's whole life, so the stream stays open.
+            return new Bitmap(new System.IO.MemoryStream(bytes));
         }
         catch { return null; }
     }

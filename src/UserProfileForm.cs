@@ -1,4 +1,5 @@
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
 using System.Net;
 
@@ -319,7 +320,8 @@ public class UserProfileForm : Form
     private static string When(string iso)
     {
         // An unparseable timestamp leaves the age part of the meta line empty instead of throwing.
-        if (!DateTime.TryParse(iso, out var d)) return "";
+        // A zoned timestamp is kept in UTC, to compare with UtcNow.
+        if (!DateTime.TryParse(iso, null, DateTimeStyles.AdjustToUniversal, out var d)) return "";
         var diff = DateTime.UtcNow - d;
         // Math.Max keeps this at 1 or more. Posts under a minute old show "acum 1 min", and so
         // does a CreatedAt slightly in the future, whose negative difference also lands here.
@@ -384,10 +386,8 @@ public class UserProfileForm : Form
                 // The download runs synchronously on the UI thread while each post card is built.
                 // Any failure is only noted, and the box stays without an image.
                 var data = wc.DownloadData(url);
-                using (var ms = new MemoryStream(data))
-                {
-                    box.Image = new Bitmap(ms);
-                }
+                // GDI+ reads from the stream for the bitmap's whole life, so the stream stays open.
+                box.Image = new Bitmap(new MemoryStream(data));
             }
         }
         catch (Exception ex)

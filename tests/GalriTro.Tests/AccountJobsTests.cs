@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -343,6 +344,20 @@ public class AccountJobsTests : IDisposable
         var (apiB, b, _, _) = await _server.NewUserAsync("vizitator");
         await ChatUi.Befriend(apiA, a, apiB, b);
 
+        // A birth date typed as the box's hint asks (zz.ll.aaaa) is kept, also where the culture reads dates otherwise.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try
+        {
+            using var edit = new EditProfileForm(apiA);
+            edit.Show();
+            ChatUi.Get<ModernCheckBox>(edit, "_chkNoBirth").Checked = false;
+            Probe.Type(edit, "_txtBirth", "15.03.1995");
+            await Probe.Run(edit, "SaveProfile");
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Equal("1995-03-15", Me((await apiB.SyncAsync())!, a).BirthDate);
+
         using (var edit = new EditProfileForm(apiA))
         {
             edit.Show();
@@ -380,8 +395,15 @@ public class AccountJobsTests : IDisposable
         Assert.Equal(("Cluj", "Programatoare", "1995-04-12", "Jazz", url), (seen.City, seen.Occupation, seen.BirthDate, seen.Interests?.Music, seen.AvatarUrl));
         using (var http = new HttpClient()) Assert.Equal(File.ReadAllBytes(png), await http.GetByteArrayAsync(url));
 
+        // The post's age counts from the server's UTC time, also in a time zone behind UTC.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
         using var view = new UserProfileForm(apiB, seen, wallPosts: sync.WallPosts);
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
         Assert.True(ChatUi.Has(view, "Cluj, România") && ChatUi.Has(view, "Programatoare") && ChatUi.Has(view, "Jazz"));
+        Assert.Contains(ChatUi.All(view), c => c.Text.EndsWith("  •  acum 1 min  •  aprecieri: 0  •  comentarii: 0"));
         // The wall post's thumbnail lies in front of the post's text, and a click on it enlarges the image.
         var thumb = ChatUi.All(view).OfType<PictureBox>().Single(p => ChatUi.Has(p.Parent!, "Poza mea nouă"));
         Assert.Same(thumb, thumb.Parent!.GetChildAtPoint(new Point(thumb.Left + thumb.Width / 2, thumb.Top + thumb.Height / 2)));
@@ -470,6 +492,20 @@ public class AccountJobsTests : IDisposable
         viewer.Show();
         for (int i = 0; i < 125 && !viewer.IsDisposed; i++) ChatUi.Call(viewer, "Advance");
         Assert.True(viewer.IsDisposed);
+
+        // The bar's bubble shows the author's picture, also in a bar made after an earlier one was closed (signing out and in again).
+        Assert.True(await apiA.UpdateProfileAsync(a.DisplayName, "", url));
+        var profiles = (await apiB.SyncAsync())!.Profiles;
+        for (int round = 0; round < 2; round++)
+        {
+            using var bar = new StoryBar(apiB);
+            bar.SetData(stories, profiles, b.Id);
+            var bubble = bar.Controls[0];
+            Assert.True(await ChatUi.Until(() => ChatUi.Get<Image?>(bubble, "_avatar") != null));
+            using var shot = new Bitmap(bubble.Width, bubble.Height);
+            using var g = Graphics.FromImage(shot);
+            ChatUi.Call(bubble, "OnPaint", new PaintEventArgs(g, bubble.ClientRectangle));
+        }
     });
 
     [Fact]

@@ -95,26 +95,36 @@ public class WallTests
         using var form = new WallForm(api, new List<UserProfile> { me }, (await api.SyncAsync())!.WallPosts, null);
         ChatUi.Load(form);
 
-        // The dialog is modal: a timer writes the comment in it and closes it once it is listed.
+        // The dialog is modal: a timer writes the comments in it and closes it once both are listed.
+        // The second one wraps over several lines, all of which its row shows.
+        const string wrapped = "Un comentariu lung, care trece de un rând: ar trebui să se vadă întreg, de la primul cuvânt până la ultimul, chiar dacă se întinde pe mai multe rânduri în fereastra de comentarii.";
         var timer = new System.Windows.Forms.Timer { Interval = 200 };
-        bool sent = false;
+        int sent = 0;
+        bool whole = false;
+        void Send(Form dlg, string text)
+        {
+            sent++;
+            ChatUi.All(dlg).OfType<TextBox>().Single().Text = text;
+            ChatUi.Click(ChatUi.Button(dlg, "Trimite"));
+        }
         timer.Tick += (_, _) =>
         {
             var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Comentarii");
             if (dlg == null) return;
-            if (!sent)
+            if (sent == 0) Send(dlg, "Primul!");
+            else if (sent == 1 && ChatUi.Has(dlg, me.DisplayName + ": Primul!")) Send(dlg, wrapped);
+            else if (sent == 2 && ChatUi.All(dlg).FirstOrDefault(c => c.Text == me.DisplayName + ": " + wrapped) is { } lbl)
             {
-                sent = true;
-                ChatUi.All(dlg).OfType<TextBox>().Single().Text = "Primul!";
-                ChatUi.Click(ChatUi.Button(dlg, "Trimite"));
+                whole = lbl.Height > 40 && lbl.Bottom <= lbl.Parent!.ClientSize.Height;
+                dlg.Close();
             }
-            else if (ChatUi.Has(dlg, me.DisplayName + ": Primul!")) dlg.Close();
         };
         timer.Start();
         ChatUi.Click(ChatUi.Button(form, "Comentarii (0)"));
         timer.Stop();
 
-        Assert.True(ChatUi.Has(form, "Comentarii (1)"));
-        Assert.Equal("Primul!", (await api.SyncAsync())!.WallPosts.Single().Comments.Single().Content);
+        Assert.True(ChatUi.Has(form, "Comentarii (2)"));
+        Assert.True(whole, "the wrapped comment is cut off by its row");
+        Assert.Equal(new[] { "Primul!", wrapped }, (await api.SyncAsync())!.WallPosts.Single().Comments.Select(c => c.Content));
     });
 }
