@@ -92,6 +92,13 @@ namespace GalriTro
         public bool IsGroup { get => Type == "group"; set => Type = value ? "group" : "direct"; }
 
         /// <summary>
+        /// The signed-in user's id, set when a sync is taken in, so that Title names the other
+        /// party. Local only.
+        /// </summary>
+        [JsonIgnore]
+        public string MyUserId { get; set; } = "";
+
+        /// <summary>
         /// Display-only and excluded from JSON; setting it writes Name, which then takes precedence
         /// on read.
         /// </summary>
@@ -100,11 +107,11 @@ namespace GalriTro
         {
             get
             {
-                // An explicit name wins; otherwise the first member with a loaded profile supplies
-                // the title, which can be the current user since members are not filtered.
+                // An explicit name wins; otherwise the first member other than the current user
+                // with a loaded profile supplies the title; a missing member list gets the fixed label.
                 if (!string.IsNullOrEmpty(Name)) return Name;
                 // Generate title from members
-                var otherMember = Members.FirstOrDefault(m => m.Profile != null)?.Profile;
+                var otherMember = Members?.FirstOrDefault(m => m.Profile != null && m.Profile.Id != MyUserId)?.Profile;
                 // Falls back to the fixed label when no member has a profile or its display name
                 // is null.
                 return otherMember?.DisplayName ?? "Conversație";
@@ -115,8 +122,9 @@ namespace GalriTro
         [JsonIgnore]
         public List<string> Participants
         {
-            // Returns a new list on every read, so adding to it does not change Members.
-            get => Members.Select(m => m.UserId).ToList();
+            // Returns a new list on every read, so adding to it does not change Members; null when
+            // there is no member list.
+            get => Members?.Select(m => m.UserId).ToList();
             set
             {
                 // Only fills Members when it is empty, so it never overwrites members already

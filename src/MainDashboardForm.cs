@@ -1561,7 +1561,8 @@ public class MainDashboardForm : Form
 
             foreach (var m in msgs)
             {
-                bool isSelf = m.SenderId == myId || m.SenderId == myUniqId;
+                // AI answers are stored from my account, typed "ai"; they are the assistant's.
+                bool isSelf = (m.SenderId == myId || m.SenderId == myUniqId) && m.Type != "ai";
                 if (!DateTime.TryParse(m.CreatedAt, out var dt)) dt = DateTime.Now;
 
                 string sender = isSelf ? (_api.CurrentUser?.DisplayName ?? "Eu") : _selectedBuddy.DisplayName;
@@ -1683,8 +1684,9 @@ public class MainDashboardForm : Form
 
         if (answer.Ok && !string.IsNullOrEmpty(answer.Text))
         {
-            // Persist the real reply in the conversation (everyone, every client)
-            if (_activeConv != null) await _api.SendMessageAsync(_activeConv.Id, answer.Text);
+            // Persist the real reply in the conversation (everyone, every client), typed "ai" so a
+            // reload shows it as the assistant's, not as the user's own message.
+            if (_activeConv != null) await _api.SendTypedMessageAsync(_activeConv.Id, answer.Text, "ai");
             _chatCanvas.AddMessage(new ChatMessageItem
             {
                 Sender = _selectedBuddy?.DisplayName ?? "Bubu AI",
@@ -1765,7 +1767,9 @@ public class MainDashboardForm : Form
             IsSelf = true
         });
 
-        if (_activeConv != null)
+        if (_selectedRoom != null)
+            await _api.SendRoomMessageAsync(_selectedRoom.Id, $"<AUDIBLE:{audible.Id}>");
+        else if (_activeConv != null)
         {
             string content = $"<AUDIBLE:{audible.Id}>";
             await _api.SendMessageAsync(_activeConv.Id, content);
@@ -1878,9 +1882,12 @@ public class MainDashboardForm : Form
             Time = DateTime.Now,
             IsSelf = true
         });
-        // The upload bubble appears even in a room, but the link is posted only when a
-        // conversation is active. The send is fire-and-forget, so a failure here is not reported.
-        if (_activeConv != null)
+        // In a room the link goes through the room endpoint, as typed room messages do; otherwise
+        // it is posted only when a conversation is active. The send is fire-and-forget, so a
+        // failure here is not reported.
+        if (_selectedRoom != null)
+            _ = _api.SendRoomMessageAsync(_selectedRoom.Id, fileMsg);
+        else if (_activeConv != null)
             _ = _api.SendMessageAsync(_activeConv.Id, fileMsg);
     }
 
@@ -2025,6 +2032,7 @@ public class MainDashboardForm : Form
 
         _allProfiles = resp.Profiles;
         _conversations = resp.Conversations;
+        foreach (var c in _conversations) c.MyUserId = _api.CurrentUser?.Id ?? "";
         _allMessages = resp.Messages;
         _allRoomMessages = resp.RoomMessages;
         _rooms = resp.Rooms;
@@ -2370,7 +2378,7 @@ public class MainDashboardForm : Form
     {
         // Without my member entry, or without a LastReadAt, the conversation shows 0 unread rather
         // than counting its whole history.
-        var me = conv.Members.FirstOrDefault(m => m.UserId.Equals(myId, StringComparison.OrdinalIgnoreCase) || m.UserId.Equals(myDbId, StringComparison.OrdinalIgnoreCase));
+        var me = conv.Members?.FirstOrDefault(m => m.UserId.Equals(myId, StringComparison.OrdinalIgnoreCase) || m.UserId.Equals(myDbId, StringComparison.OrdinalIgnoreCase));
         if (me == null || !me.LastReadAt.HasValue) return 0;
 
         int count = 0;

@@ -131,11 +131,12 @@ public class ConversationMember
     [JsonPropertyName("last_read_at")] public DateTime? LastReadAt { get; set; }
 
     /// <summary>
-    /// A message without a time counts as read; otherwise the read time must be at or after it, and
-    /// a member with no LastReadAt has read nothing.
+    /// A message without a time counts as read, and so does any message for a member with no
+    /// LastReadAt (else every new conversation would show all unread); otherwise the read time
+    /// must be at or after it.
     /// </summary>
     public bool HasRead(DateTime? messageAt) =>
-        !messageAt.HasValue || (LastReadAt.HasValue && LastReadAt.Value >= messageAt.Value);
+        !messageAt.HasValue || !LastReadAt.HasValue || LastReadAt.Value >= messageAt.Value;
     [JsonPropertyName("conversation_id")] public string ConversationId { get => _conversationId ?? ""; set => _conversationId = value ?? ""; }
     [JsonPropertyName("user_id")] public string UserId { get => _userId ?? ""; set => _userId = value ?? ""; }
     /// <summary>

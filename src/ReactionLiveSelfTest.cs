@@ -116,15 +116,14 @@ public static class ReactionLiveSelfTest
             // Short pause so the server has applied the receipt before it is read back with sync.
             await Task.Delay(800);
             var after = await api.SyncAsync();
-            // Takes the first member with last_read_at, not necessarily the current user; with
-            // several readers this can compare against another member's time.
+            // My own member row, so the time is compared with my own earlier value.
             var moved = after?.Conversations?.FirstOrDefault(c => c.Id == tintaConv.Id)?.Members?
-                            .FirstOrDefault(m => m.LastReadAt.HasValue)?.LastReadAt;
+                            .FirstOrDefault(m => amMember(m) && m.LastReadAt.HasValue)?.LastReadAt;
             Check("READ_RECEIPT misca last_read_at pe server",
                 moved.HasValue && moved.Value > before, $"inainte {before:O}, dupa {moved:O}");
             // dupa READ_RECEIPT niciun mesaj in aceasta conversatie nu e
             // mai nou decat last_read_at → contorul de necitite e 0.
-            int unread = CountUnread(after, tintaConv.Id);
+            int unread = CountUnread(after, tintaConv.Id, mine.UserId);
             Check("dupa citire, conversatia nu mai are necitite",
                 unread == 0, "ar mai fi ramas ceva necitit");
         }
@@ -163,12 +162,12 @@ public static class ReactionLiveSelfTest
     }
 
     /// Numarul de mesaje fara citire dintr-o conversatie, in raport cu
-    /// last_read_at al primului membru care il are, fara mesajele
-    /// trimise chiar de acel membru.
-    private static int CountUnread(SyncResponse sync, string convId)
+    /// last_read_at al membrului meu (userId), fara mesajele
+    /// trimise chiar de mine.
+    private static int CountUnread(SyncResponse sync, string convId, string userId)
     {
         var conv = sync?.Conversations?.FirstOrDefault(c => c.Id == convId);
-        var mine = conv?.Members?.FirstOrDefault(m => m.LastReadAt != null);
+        var mine = conv?.Members?.FirstOrDefault(m => m.UserId == userId && m.LastReadAt != null);
         if (conv == null || mine == null || sync == null) return 0;
         int n = 0;
         foreach (var m in sync.Messages)

@@ -98,9 +98,9 @@ public static class ReactionSelfTest
             mine.HasRead(past), "mesaj exact la momentul citirii e citit");
         Check("mesaj trimis dupa ultima citire = necitit",
             !mine.HasRead(future), "ar fi trebuit necitit");
-        // The check expects HasRead to be false when last_read_at is null.
+        // Without last_read_at, HasRead treats the message as read.
         Check("fara last_read_at nu se presume necitit",
-            !orphan.HasRead(past), "fara last_read_at tratam ca citit, altfel orice conversatie noua ar apara plina de necitite");
+            orphan.HasRead(past), "fara last_read_at tratam ca citit, altfel orice conversatie noua ar apara plina de necitite");
         Check("mesaj vechi cu last_read_at vechi = citit",
             readMember.HasRead(past), "ar fi trebuit citit");
 

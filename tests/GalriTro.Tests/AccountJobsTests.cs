@@ -285,6 +285,10 @@ public class AccountJobsTests : IDisposable
 
         ChatUi.Call(dash, "SwitchTab", "recent");
         Assert.Equal(2, items().Single(i => i.profile?.Id == b.Id).unread);
+        // The conversation has no name and lists A first; it is found by B's name.
+        ChatUi.Get<TextBox>(dash, "_txtSearch").Text = b.DisplayName;
+        Assert.Contains(items(), i => i.profile?.Id == b.Id);
+        ChatUi.Get<TextBox>(dash, "_txtSearch").Text = "";
         ChatUi.Call(dash, "SwitchTab", "friends");
 
         var list = ChatUi.Get<ListBox>(dash, "_lstSidebar");

@@ -100,6 +100,11 @@ public class ChatJobsTests : IDisposable
 
         Assert.Contains(Bubbles(dash), m => m.IsAi && m.Text == "6*7 = 42");
         Assert.Equal(new[] { "Cât face 6*7?", "6*7 = 42" }, (await Messages(api, 2)).Select(m => m.Content));
+
+        // Reopened after a sync, the stored answer is still the assistant's, not the user's own.
+        await Sync(dash);
+        dash.OpenChatWith(ai);
+        Assert.Contains(Bubbles(dash), m => m.IsAi && !m.IsSelf && m.Text == "6*7 = 42");
     });
 
     [Fact]

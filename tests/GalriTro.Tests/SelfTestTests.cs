@@ -75,6 +75,14 @@ public class SelfTestTests
     {
         var (id, password) = await UserWithMessageAsync();
         Assert.Equal(0, await WithSaved(id, password, () => ReactionLiveSelfTest.RunAsync(_server.BaseUrl)));
+
+        // The peer wrote first, so he is listed before the user, with an earlier read time.
+        var (api, me, id2, password2) = await _server.NewUserAsync("selftest");
+        var (peerApi, peer, _, _) = await _server.NewUserAsync("peer");
+        var conv = ChatUi.DirectConv(me, peer);
+        Assert.True(await peerApi.SendMessageAsync(conv, "Salut!"));
+        Assert.True(await api.SendMessageAsync(conv, "Salut și ție!"));
+        Assert.Equal(0, await WithSaved(id2, password2, () => ReactionLiveSelfTest.RunAsync(_server.BaseUrl)));
     }
 
     [Fact]
