@@ -501,9 +501,9 @@ public class ChatForm : Form
 
         if (reply.Ok && !string.IsNullOrEmpty(reply.Text))
         {
-            // The reply is stored on the server as a message from this user's session before it is
-            // shown locally.
-            await _api.SendMessageAsync(_conv.Id, reply.Text);
+            // The reply is stored on the server from this user's session, typed "ai" so a reload
+            // shows it as the assistant's, before it is shown locally.
+            await _api.SendTypedMessageAsync(_conv.Id, reply.Text, "ai");
             AppendMessage(_buddy.DisplayName, reply.Text, DateTime.Now, false);
             SoundHelper.PlayMessage();
             FlashWindow();

@@ -1934,9 +1934,9 @@ public class MainDashboardForm : Form
     // A fleeting "vibrate" shake on the GUI window
     private void TriggerWindowShake()
     {
-        // The location is captured at each trigger. A second buzz during a shake therefore takes
-        // the already offset position as its origin.
-        _originalLocation = Location;
+        // The start point is captured only when no shake is running, so a second buzz during a
+        // shake keeps the original position instead of an offset one.
+        if (!_shakeTimer.Enabled) _originalLocation = Location;
         _shakeStep = 0;
         _shakeTimer.Start();
     }

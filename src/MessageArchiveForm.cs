@@ -695,9 +695,10 @@ public class MessageArchiveForm : Form
                 }
 
                 // A message counts as mine if its sender matches either my Id or my UniqueId.
-                // Empty ids are skipped so that a blank SenderId is never treated as mine.
-                bool isMine = (!string.IsNullOrEmpty(myId) && msg.SenderId == myId) ||
-                              (!string.IsNullOrEmpty(myUniqueId) && msg.SenderId == myUniqueId);
+                // Empty ids are skipped so that a blank SenderId is never treated as mine. AI answers
+                // are stored from my account, typed "ai"; they are the assistant's.
+                bool isMine = ((!string.IsNullOrEmpty(myId) && msg.SenderId == myId) ||
+                              (!string.IsNullOrEmpty(myUniqueId) && msg.SenderId == myUniqueId)) && msg.Type != "ai";
                 string senderName = isMine ? (_api.CurrentUser?.DisplayName ?? "Eu") : contact.DisplayName;
 
                 _rtbMessages.SelectionColor = Color.FromArgb(80, 95, 120);

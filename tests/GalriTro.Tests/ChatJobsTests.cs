@@ -105,6 +105,16 @@ public class ChatJobsTests : IDisposable
         await Sync(dash);
         dash.OpenChatWith(ai);
         Assert.Contains(Bubbles(dash), m => m.IsAi && !m.IsSelf && m.Text == "6*7 = 42");
+
+        // The classic chat window's answer is kept as the assistant's too.
+        var (list, chat) = await ClassicChat(api, ai);
+        using var _ = list;
+        ChatUi.Get<TextBox>(chat, "_txtInput").Text = "Cât face 3+4?";
+        await (Task)ChatUi.Call(chat, "SendCurrentMessage")!;
+        await Messages(api, 4);
+        await Sync(dash);
+        dash.OpenChatWith(ai);
+        Assert.Contains(Bubbles(dash), m => m.IsAi && !m.IsSelf && m.Text == "3+4 = 7");
     });
 
     [Fact]
