@@ -35,11 +35,12 @@ namespace GalriTro
         private TcpClient? _tcpClient;      // relay/P2P over TCP (fallback when UDP blocked/lost)
         private volatile bool _tcpOk;
         private volatile bool _tcpFailed;
+        private readonly SemaphoreSlim _tcpWrite = new(1, 1); // un singur writer pe stream-ul TCP (cadrele nu se intrepatrund)
         private CancellationTokenSource? _cts;
         private readonly byte _role;
         private int _remoteLoss;             // % pierderi raportat de peer
         private int _testRx;                 // media-test packets received
-        private uint _seq;
+        private uint _seq, _audioSeq;      // _audioSeq: audio only, so the peer's jitter buffer sees no gaps
         private volatile bool _peerPresent;
         private long _txPackets, _rxPackets;
         private byte[]? _sessionKey;        // derived after relay handshake
@@ -111,6 +112,7 @@ namespace GalriTro
         private int _jpegQuality = 50;
         private int _videoFpsDiv = 1;
         private int _tickCount;
+        private int _videoTickBusy;          // 1 cat ruleaza un tick: timer-ul nu asteapta tick-ul precedent
         private long _txBytesWindow;
         private DateTime _txWindowStart = DateTime.UtcNow;
         private uint _rxExpected;
@@ -308,7 +310,8 @@ namespace GalriTro
                     var framed = new byte[pkt.Length + 2];
                     framed[0] = (byte)(pkt.Length >> 8); framed[1] = (byte)(pkt.Length & 0xFF);
                     pkt.CopyTo(framed, 2);
-                    await tc.GetStream().WriteAsync(framed, default);
+                    await _tcpWrite.WaitAsync();
+                    try { await tc.GetStream().WriteAsync(framed, default); } finally { _tcpWrite.Release(); }
                 }
                 catch { }
         }
@@ -328,9 +331,9 @@ namespace GalriTro
                 {
                     if ((_sessionKey == null || ForceTcpAfterMs > 0) && (_tcpClient == null || !_tcpClient.Connected) && _relayEp != null)
                     {
+                        var tc = new TcpClient();
                         try
                         {
-                            var tc = new TcpClient();
                             using var to = new CancellationTokenSource(5000);
                             await tc.ConnectAsync(_relayEp.Address, _relayEp.Port, to.Token);
                             _tcpClient = tc; _tcpFailed = false;
@@ -341,7 +344,7 @@ namespace GalriTro
                         {
                             var why = ex is OperationCanceledException ? "timeout" : ex.Message;
                             StatusChanged?.Invoke("TCP indisponibil (" + why + ") — continuam pe UDP.");
-                            try { _tcpClient?.Close(); } catch { }
+                            try { _tcpClient?.Close(); tc.Close(); } catch { }
                             _tcpClient = null;
                             _tcpFailed = true;
                         }
@@ -483,6 +486,7 @@ namespace GalriTro
 
             if (buf[2] == 1 && buf.Length >= 4)
             {
+                if (!viaTcp && !Equals(from, _relayEp)) return; // raspunsul vine doar de la relay
                 byte code = buf[3];
                 if (code == 255) { StatusChanged?.Invoke("Relay-ul a refuzat ticketul."); return; }
                 if (buf.Length < 6) return;
@@ -540,7 +544,7 @@ namespace GalriTro
             ushort chunkIdx = BitConverter.ToUInt16(buf, 25);
             ushort chunkCount = BitConverter.ToUInt16(buf, 27);
             _rxPackets++;
-            TrackRx(seq);
+            if (mediaType == 0) TrackRx(seq); // pierderi masurate pe fluxul audio (seq fara goluri)
 
             if (mediaType == 0) { _playout?.Enqueue(seq, buf, 45, buf.Length - 45); return; } // jitter buffer ordoneaza dupa seq
             if (mediaType == 1 && _withVideo)
@@ -580,7 +584,8 @@ namespace GalriTro
                     var framed = new byte[pkt.Length + 2];
                     framed[0] = (byte)(pkt.Length >> 8); framed[1] = (byte)(pkt.Length & 0xFF);
                     pkt.CopyTo(framed, 2);
-                    await _tcpClient.GetStream().WriteAsync(framed, default);
+                    await _tcpWrite.WaitAsync();
+                    try { await _tcpClient.GetStream().WriteAsync(framed, default); } finally { _tcpWrite.Release(); }
                 }
                 else if (_relayEp != null && _udp != null) await _udp.SendAsync(pkt, pkt.Length, _relayEp);
                 else return;
@@ -681,7 +686,7 @@ namespace GalriTro
             int n = _enc.Encode(_micOut, 0, FrameSamples, _encBuf, 0, _encBuf.Length);
             if (n <= 0) return;
             var payload = new byte[n]; Buffer.BlockCopy(_encBuf, 0, payload, 0, n);
-            uint s = Interlocked.Increment(ref _seq);
+            uint s = Interlocked.Increment(ref _audioSeq);
             _ = SendPacketAsync(FrameMedia(0, payload, 0, 1, s), allowDirect: true);
         }
 
@@ -809,12 +814,13 @@ namespace GalriTro
             try
             {
                 int w = 640, h = 360;
-                var bmp = new Bitmap(w, h);
-                using (var g = Graphics.FromImage(bmp))
+                var screen = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+                using var full = new Bitmap(screen.Width, screen.Height);
+                using (var g = Graphics.FromImage(full))
                 {
-                    g.CopyFromScreen(0, 0, 0, 0, new Size(w, h));
+                    g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
                 }
-                return bmp;
+                return new Bitmap(full, w, h);
             }
             catch { return null; }
         }
@@ -843,6 +849,7 @@ namespace GalriTro
 
         private void SendVideoTick()
         {
+            if (Interlocked.Exchange(ref _videoTickBusy, 1) == 1) return; // captura lenta: sarim tick-ul, nu le adunam
             try
             {
                 if (!VideoTxEnabled) return;
@@ -915,6 +922,7 @@ namespace GalriTro
                 }
             }
             catch { }
+            finally { Volatile.Write(ref _videoTickBusy, 0); }
         }
 
         private void SendDirectOrRelay(byte[] pkt)
@@ -928,7 +936,8 @@ namespace GalriTro
                     var framed = new byte[pkt.Length + 2];
                     framed[0] = (byte)(pkt.Length >> 8); framed[1] = (byte)(pkt.Length & 0xFF);
                     pkt.CopyTo(framed, 2);
-                    _tcpClient.GetStream().Write(framed, 0, framed.Length);
+                    _tcpWrite.Wait();
+                    try { _tcpClient.GetStream().Write(framed, 0, framed.Length); } finally { _tcpWrite.Release(); }
                 }
                 else if (_relayEp != null) _udp.Send(pkt, pkt.Length, _relayEp);
             }
@@ -1128,6 +1137,7 @@ namespace GalriTro
                         if (frames > FrameSamples) Array.Clear(tmp, FrameSamples, frames - FrameSamples);
                         _plcStreak++;
                     }
+                    else _init = false; // nimic sosit de 5 cadre (ex. peer pe mute): ne reancoram pe pachetele urmatoare, altfel _expected fuge inaintea lor
                     _expected++;
                 }
                 Buffer.BlockCopy(tmp, 0, buffer, offset, count);

@@ -100,8 +100,9 @@ public class OwnCallForm : Form
                 Theme.DrawAvatar(g2, ar, _buddy.DisplayName, "online");
                 using var f = new Font("Segoe UI", 10f);
                 using var sf = new StringFormat { Alignment = StringAlignment.Center };
+                using var br = new SolidBrush(Theme.TextSecondary);
                 g2.DrawString(_isVideo ? "Se asteapta imaginea…" : "Apel vocal — sistemul nostru propriu",
-                    f, new SolidBrush(Theme.TextSecondary),
+                    f, br,
                     new RectangleF(0, 150, _picRemote.Width, 30), sf);
             }
         };
@@ -116,8 +117,9 @@ public class OwnCallForm : Form
         var bottom = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 108, BackColor = Theme.BgCard };
         bottom.Paint += (_, pe) =>
         {
-            pe.Graphics.DrawLine(new Pen(Theme.BorderSubtle), 0, 0, bottom.Width, 0);
-            pe.Graphics.DrawLine(new Pen(Theme.BorderSubtle), 0, 56, bottom.Width, 56);
+            using var pen = new Pen(Theme.BorderSubtle);
+            pe.Graphics.DrawLine(pen, 0, 0, bottom.Width, 0);
+            pe.Graphics.DrawLine(pen, 0, 56, bottom.Width, 56);
         };
 
         IconButton NewBtn(string icon, string label, int x, int w, bool danger = false)
@@ -271,7 +273,8 @@ public class OwnCallForm : Form
         _volSpk = new TrackBar { Minimum = 0, Maximum = 100, Value = 100, TickStyle = TickStyle.None,
             Size = new Size(110, 24), Location = new Point(cy + 24, 68), BackColor = Theme.BgCard };
         new ToolTip().SetToolTip(_volSpk, "Volum difuzor");
-        _volSpk.Scroll += (_, _) => { if (_engine != null) _engine.SpeakerVolume = _volSpk.Value / 100f; };
+        // While deafened the new volume is only kept, for when the speaker is turned back on.
+        _volSpk.Scroll += (_, _) => { if (_deaf) _prevVol = _volSpk.Value / 100f; else if (_engine != null) _engine.SpeakerVolume = _volSpk.Value / 100f; };
         bottom.Controls.Add(_volSpk);
 
         // WinForms docks the last-added control outermost. Adding bottom last and header after the
@@ -402,10 +405,11 @@ public class OwnCallForm : Form
             try { SetStatus("Pornirea apelului a esuat: " + ex.Message.Split('\n')[0]); } catch { }
             try { MessageBox.Show(this, "Nu pot porni apelul: " + ex.Message, "Hey! Bubu",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
+            return;
         }
 
-        // The signal is sent after the try/catch. INVITE or ACCEPT therefore goes out even when
-        // engine start threw and only a warning was shown.
+        // The signal is sent only after the engine started, so a call that cannot work sends no
+        // INVITE or ACCEPT and starts no ring timer.
         if (_isCaller)
         {
             // Pornesc broadcast-ul INVITE.

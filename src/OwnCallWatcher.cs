@@ -46,7 +46,8 @@ public sealed class SseCallWatcher : IDisposable
         if (_loop != null && !_loop.IsCompleted) return;
         _cts?.Dispose();
         _cts = new CancellationTokenSource();
-        _loop = Task.Run(() => RunLoop(_cts.Token));
+        var ct = _cts.Token; // taken now: the loop must not read a field that Dispose or a later Start changes
+        _loop = Task.Run(() => RunLoop(ct));
     }
 
     public void Dispose()
