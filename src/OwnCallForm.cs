@@ -405,11 +405,12 @@ public class OwnCallForm : Form
             try { SetStatus("Pornirea apelului a esuat: " + ex.Message.Split('\n')[0]); } catch { }
             try { MessageBox.Show(this, "Nu pot porni apelul: " + ex.Message, "Hey! Bubu",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
-            return;
+            // The caller sends no INVITE and starts no ring timer for a call that cannot work.
+            if (_isCaller) return;
         }
 
-        // The signal is sent only after the engine started, so a call that cannot work sends no
-        // INVITE or ACCEPT and starts no ring timer.
+        // The signal is sent after the try/catch. ACCEPT therefore goes out even when engine start
+        // threw and only a warning was shown; INVITE only once the engine started.
         if (_isCaller)
         {
             // Pornesc broadcast-ul INVITE.
