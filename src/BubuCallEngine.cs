@@ -388,7 +388,7 @@ namespace GalriTro
             {
                 try
                 {
-                    await Task.Delay(VideoChunk, ct);
+                    await Task.Delay(1000, ct);
                     if (!_peerPresent || _sessionKey == null) continue;
                     int lossPct = 0;
                     if (_rxTotal > 20) lossPct = Math.Clamp((int)((_rxTotal - _rxSeen) * 100 / _rxTotal), 0, 100);
