@@ -391,7 +391,7 @@ namespace GalriTro
                     await Task.Delay(1000, ct);
                     if (!_peerPresent || _sessionKey == null) continue;
                     int lossPct = 0;
-                    if (_rxTotal > 20) lossPct = Math.Clamp((int)((_rxTotal - _rxSeen) * 100 / _rxTotal), 0, 100);
+                    if (_rxTotal > 20) lossPct = Math.Clamp((_rxTotal - _rxSeen) * 100 / _rxTotal, 0, 100);
                     var payload = new byte[5];
                     payload[0] = (byte)lossPct;
                     payload[1] = (byte)((_rttMs >> 8) & 0xFF);
@@ -1020,7 +1020,7 @@ namespace GalriTro
         public BubuCallStats GetStats()
         {
             int loss = 0;
-            if (_rxTotal > 20) loss = Math.Clamp((int)((_rxTotal - _rxSeen) * 100 / _rxTotal), 0, 100);
+            if (_rxTotal > 20) loss = Math.Clamp((_rxTotal - _rxSeen) * 100 / _rxTotal, 0, 100);
             return new BubuCallStats
             {
                 Mode = _directMode ? "direct" : "relay",
