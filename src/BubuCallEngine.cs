@@ -71,7 +71,7 @@ namespace GalriTro
         private double _micPeak = 4000;
         private readonly short[] _spkRef = new short[AudioHz * 3 / 10]; // ultimele 300ms difuzat
         private double _aecResidual;         // eroare AEC (debug)
-        private bool _speaking;              // peer-ul vorbeste (jitter activ)
+        private bool _speaking;              // utilizatorul vorbeste (microfonul trece de gate)
         private int _micBuffered;            // audio not yet sent in current window
         private volatile bool _muted;
 
