@@ -461,14 +461,14 @@ public class OwnCallForm : Form
                 $"Pachete trimise / primite: {tx} / {rx}\n" +
                 $"Zgomot de fundal: {_engine.MicNoiseFloor:0} (RMS) • reducere: {NoiseLabel()}\n" +
                 $"Anulare ecou: {_engine.EchoCancellationDb:0.0} dB (NLMS)\n" +
-                $"Video curent: {_engine.VideoSource} • {_txQualityInfo()}\n" +
+                $"Video curent: {_engine.VideoSource} • {TxQualityInfo()}\n" +
                 $"Sesiune: {_ticket.SessionId[..8]}…\n" +
                 $"Relay: {_ticket.RelayHost}:{_ticket.RelayPort}",
                 "Detalii apel", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch { }
     }
-    private string _txQualityInfo()
+    private string TxQualityInfo()
     {
         return "adaptiv (calitate/fps automate)";
     }
