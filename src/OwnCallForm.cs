@@ -227,12 +227,12 @@ public class OwnCallForm : Form
         _btnEnd.BringToFront();   // added after "Detalii", which it overlaps in a video call
 
         // rând 2: dropdown-uri
-        int cy = 8;
-        _cmbMic = MkCombo(cy, 150, "Microfon:"); cy += 158;
+        int cx = 8;
+        _cmbMic = MkCombo(cx, 150, "Microfon:"); cx += 158;
         try { _cmbMic.Items.AddRange(BubuCallEngine.GetMicNames().ToArray()); if (_cmbMic.Items.Count > 0) _cmbMic.SelectedIndex = 0; } catch { }
         _cmbMic.SelectedIndexChanged += (_, _) =>
             _engine?.SetAudioDevices(Math.Max(0, _cmbMic.SelectedIndex), Math.Max(0, _cmbSpk.SelectedIndex));
-        _cmbSpk = MkCombo(cy, 150, "Difuzor:"); cy += 158;
+        _cmbSpk = MkCombo(cx, 150, "Difuzor:"); cx += 158;
         try { _cmbSpk.Items.AddRange(BubuCallEngine.GetSpeakerNames().ToArray()); if (_cmbSpk.Items.Count > 0) _cmbSpk.SelectedIndex = 0; } catch { }
         _cmbSpk.SelectedIndexChanged += (_, _) =>
             _engine?.SetAudioDevices(Math.Max(0, _cmbMic.SelectedIndex), Math.Max(0, _cmbSpk.SelectedIndex));
@@ -244,7 +244,7 @@ public class OwnCallForm : Form
             // volume controls that follow do not overlap it.
             if (cams.Count >= 1)
             {
-                _cmbCamera = MkCombo(cy, 130, "Alege camera");
+                _cmbCamera = MkCombo(cx, 130, "Alege camera");
                 _cmbCamera.Items.AddRange(cams.ToArray()); _cmbCamera.SelectedIndex = 0;
                 _cmbCamera.SelectedIndexChanged += (_, _) =>
                 {
@@ -253,25 +253,25 @@ public class OwnCallForm : Form
                     if (_cmbCamera == null || _cmbCamera.SelectedIndex < 0 || _cmbCamera.SelectedIndex >= _cmbCamera.Items.Count) return;
                     _engine?.SwitchCamera(_cmbCamera.SelectedIndex);
                 };
-                cy += 138;
+                cx += 138;
             }
             else
             {
                 var none = new Label { Text = "Nicio camera — verifica Privacy > Camera", Font = new Font("Segoe UI", 8f),
-                    Location = new Point(cy, 71), Size = new Size(220, 20), ForeColor = Theme.TextMuted, BackColor = Color.Transparent };
+                    Location = new Point(cx, 71), Size = new Size(220, 20), ForeColor = Theme.TextMuted, BackColor = Color.Transparent };
                 bottom.Controls.Add(none);
-                cy += 228;
+                cx += 228;
             }
         }
         // Volum sunet primit (fără mute total)
         var spk = new Label
         {
-            Text = Icons.Headphones, Font = Icons.IconFontOf(10f), Location = new Point(cy, 71), Size = new Size(20, 20),
+            Text = Icons.Headphones, Font = Icons.IconFontOf(10f), Location = new Point(cx, 71), Size = new Size(20, 20),
             ForeColor = Theme.PurpleLight, BackColor = Color.Transparent,
         };
         bottom.Controls.Add(spk);
         _volSpk = new TrackBar { Minimum = 0, Maximum = 100, Value = 100, TickStyle = TickStyle.None,
-            Size = new Size(110, 24), Location = new Point(cy + 24, 68), BackColor = Theme.BgCard };
+            Size = new Size(110, 24), Location = new Point(cx + 24, 68), BackColor = Theme.BgCard };
         new ToolTip().SetToolTip(_volSpk, "Volum difuzor");
         // While deafened the new volume is only kept, for when the speaker is turned back on.
         _volSpk.Scroll += (_, _) => { if (_deaf) _prevVol = _volSpk.Value / 100f; else if (_engine != null) _engine.SpeakerVolume = _volSpk.Value / 100f; };
