@@ -80,7 +80,6 @@ namespace GalriTro
             // A repeated invite for a session already on screen is ignored, so no second window
             // opens.
             lock (_open) { if (_open.ContainsKey(inv.SessionId)) return; }
-            if (string.IsNullOrEmpty(inv.Ticket) || string.IsNullOrEmpty(inv.SessionId)) return;
 
             // The caller is matched by either id, ignoring case; an unknown caller gets a
             // placeholder profile built from the invite.
