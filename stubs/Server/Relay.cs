@@ -1,6 +1,6 @@
 // Stand-in for the server's call relay, for tests and local runs: UDP and TCP on one port of
-// 127.0.0.1, speaking the packets of src/BubuCallEngine.cs as shared spec calls.md 2.2 and 2.4
-// describe (REGISTER -> reply with the session key, MEDIA forwarded unchanged to the other party).
+// 127.0.0.1, speaking the packets of src/BubuCallEngine.cs (REGISTER -> reply with the session
+// key, MEDIA forwarded unchanged to the other party).
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -172,7 +172,7 @@ sealed class Relay
         foreach (var (u, t, pkt) in sends) Send(u, t, pkt);
     }
 
-    /// <summary>42 42 01 code | klen key | elen endpoint (spec calls.md 2.2).</summary>
+    /// <summary>42 42 01 code | klen key | elen endpoint.</summary>
     byte[] Reply(Session s, bool peer, IPEndPoint? peerEp)
     {
         var ep = _p2p && peerEp != null ? Encoding.ASCII.GetBytes(peerEp.ToString()) : [];
