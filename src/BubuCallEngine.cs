@@ -71,7 +71,7 @@ namespace GalriTro
         private double _micPeak = 4000;
         private readonly short[] _spkRef = new short[AudioHz * 3 / 10]; // ultimele 300ms difuzat
         private double _aecResidual;         // eroare AEC (debug)
-        private bool _speaking;              // peer-ul vorbeste (jitter activ)
+        private bool _speaking;              // utilizatorul vorbeste (microfonul trece de gate)
         private int _micBuffered;            // audio not yet sent in current window
         private volatile bool _muted;
 
@@ -388,10 +388,10 @@ namespace GalriTro
             {
                 try
                 {
-                    await Task.Delay(VideoChunk, ct);
+                    await Task.Delay(1000, ct);
                     if (!_peerPresent || _sessionKey == null) continue;
                     int lossPct = 0;
-                    if (_rxTotal > 20) lossPct = Math.Clamp((int)((_rxTotal - _rxSeen) * 100 / _rxTotal), 0, 100);
+                    if (_rxTotal > 20) lossPct = Math.Clamp((_rxTotal - _rxSeen) * 100 / _rxTotal, 0, 100);
                     var payload = new byte[5];
                     payload[0] = (byte)lossPct;
                     payload[1] = (byte)((_rttMs >> 8) & 0xFF);
@@ -1020,7 +1020,7 @@ namespace GalriTro
         public BubuCallStats GetStats()
         {
             int loss = 0;
-            if (_rxTotal > 20) loss = Math.Clamp((int)((_rxTotal - _rxSeen) * 100 / _rxTotal), 0, 100);
+            if (_rxTotal > 20) loss = Math.Clamp((_rxTotal - _rxSeen) * 100 / _rxTotal, 0, 100);
             return new BubuCallStats
             {
                 Mode = _directMode ? "direct" : "relay",
