@@ -58,8 +58,8 @@ internal static class AcousticLoopbackTest
 
         var mm = Measure(mic);
         Console.WriteLine($"  varf {mm.Peak:F1} dBFS | RMS {mm.Rms:F1} dBFS | zgomot {mm.Noise:F1} dBFS | SNR {mm.Snr:F1} dB");
-        double cm = Crestiness(mic);
-        Console.WriteLine($"  crestere peste medie: {cm:F1} dB");
+        double spread = LevelSpread(mic);
+        Console.WriteLine($"  crestere peste medie: {spread:F1} dB");
 
         // The 4 dB SNR threshold uses Measure's noise floor: the RMS of samples below about -45
         // dBFS.
@@ -67,8 +67,8 @@ internal static class AcousticLoopbackTest
         else Ok("captura", $"SNR {mm.Snr:F1} dB — vorbirea a ajuns la microfon");
         // Steady noise has almost no spread between the median and 90th-percentile window levels.
         // Speech should exceed 6 dB.
-        if (cm < 6) Fail("captura", $"dinamica {cm:F1} dB — suna ca zgomot constant, nu ca vorbire");
-        else Ok("dinamica", $"{cm:F1} dB — profil de vorbire, nu de zgomot constant");
+        if (spread < 6) Fail("captura", $"dinamica {spread:F1} dB — suna ca zgomot constant, nu ca vorbire");
+        else Ok("dinamica", $"{spread:F1} dB — profil de vorbire, nu de zgomot constant");
 
         // 3. Chain on real speech — apply the full DSP that the app applies to the mic.
         Console.WriteLine();
@@ -207,7 +207,7 @@ internal static class AcousticLoopbackTest
     }
 
     /// <summary>How much louder the 90th-percentile 100 ms window is than the median one.</summary>
-    static double Crestiness(short[] x)
+    static double LevelSpread(short[] x)
     {
         // 6400 samples = 0.4 s at 16 kHz. Windows are 1600 samples (100 ms) with a hop of 800 (50
         // % overlap).
