@@ -253,7 +253,7 @@ internal static class AcousticLoopbackTest
         double thr = sorted.Count > 0 ? sorted[sorted.Count / 2] * 3.0 : 0;   // 3× median = "speech"
 
         double li = 0, lo2 = 0, qi = 0, qo2 = 0;
-        int li_n = 0, lo_n = 0;
+        int li_n = 0, qi_n = 0;
         for (int b = 0; b < blocks; b++)
         {
             Array.Copy(x, b * 320, cap, 0, 320);
@@ -273,17 +273,17 @@ internal static class AcousticLoopbackTest
                 if (speech) { li += iv * iv; lo2 += ov * ov; }
                 else        { qi += iv * iv; qo2 += ov * ov; }
             }
-            if (speech) li_n++; else lo_n++;
+            if (speech) li_n++; else qi_n++;
         }
 
         // Mean power is divided by the sample count. Max(1, …) and the 1e-12 floor give -120 dB
         // when a class has no blocks.
         loudIn = 10 * Math.Log10(Math.Max(1e-12, li / Math.Max(1, li_n * 320)));
         loudOut = 10 * Math.Log10(Math.Max(1e-12, lo2 / Math.Max(1, li_n * 320)));
-        quietIn = 10 * Math.Log10(Math.Max(1e-12, qi / Math.Max(1, lo_n * 320)));
-        quietOut = 10 * Math.Log10(Math.Max(1e-12, qo2 / Math.Max(1, lo_n * 320)));
+        quietIn = 10 * Math.Log10(Math.Max(1e-12, qi / Math.Max(1, qi_n * 320)));
+        quietOut = 10 * Math.Log10(Math.Max(1e-12, qo2 / Math.Max(1, qi_n * 320)));
         loudN = li_n;
-        quietN = lo_n;
+        quietN = qi_n;
         return outAll;
     }
 
