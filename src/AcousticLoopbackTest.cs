@@ -54,7 +54,7 @@ internal static class AcousticLoopbackTest
         // Less than Rate samples means under one second of capture, which is treated as no capture
         // at all.
         if (mic == null || mic.Length < Rate) { Fail("captura", "nu am captat nimic in timpul redarii"); return 1; }
-        Console.WriteLine($"  captat: {mic.Length} eșantione ({mic.Length/16000.0:F1}s)");
+        Console.WriteLine($"  captat: {mic.Length} eșantione ({mic.Length/(double)Rate:F1}s)");
 
         var mm = Measure(mic);
         Console.WriteLine($"  varf {mm.Peak:F1} dBFS | RMS {mm.Rms:F1} dBFS | zgomot {mm.Noise:F1} dBFS | SNR {mm.Snr:F1} dB");
