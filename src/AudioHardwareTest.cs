@@ -248,7 +248,7 @@ internal static class AudioHardwareTest
         // A block counts as voiced when its RMS is at least three times the median non-silent
         // block RMS. With no non-silent blocks the threshold is 0, and every block counts as
         // voiced.
-        double areStageThreshold = (sorted.Count > 0 ? sorted[sorted.Count / 2] : 0) * 3;
+        double voiceThreshold = (sorted.Count > 0 ? sorted[sorted.Count / 2] : 0) * 3;
 
         double inL = 0, outL = 0, inQ = 0, outQ = 0;
         int nLoud = 0, nQuiet = 0;
@@ -266,7 +266,7 @@ internal static class AudioHardwareTest
             // Classification uses that input block's RMS, so voiced and quiet sets stay the same
             // whatever the chain does.
             int ib = b - 3; if (ib < 0) continue;
-            bool loud = frameRms[ib] >= areStageThreshold;
+            bool loud = frameRms[ib] >= voiceThreshold;
             for (int i = 0; i < 320; i++)
             {
                 double a = capture[ib * 320 + i] / 32768.0;
