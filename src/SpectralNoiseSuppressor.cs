@@ -252,7 +252,7 @@ public sealed class SpectralNoiseSuppressor
         // Exponential smoothing with weight 0.12 per frame, so one loud frame moves the
         // probability only a little.
         _speechProb = _speechProb * 0.88 + rawProb * 0.12;
-        bool deepNoise = _speechProb > 0.5;
+        bool speechLikely = _speechProb > 0.5;
         _frames++;
 
         // Noise PSD tracking per-bin
@@ -263,7 +263,7 @@ public sealed class SpectralNoiseSuppressor
             // Noise falls quickly toward quieter frames but grows slowly and only when speech is
             // unlikely, so speech is not learnt as noise.
             if (v < n) n = n * 0.97 + v * 0.03;
-            else if (!deepNoise) n = n * 0.999 + v * 0.001;  // fara voce → track slow
+            else if (!speechLikely) n = n * 0.999 + v * 0.001;  // fara voce → track slow
             _noise[i] = n;
             curNoise += n;
         }
