@@ -31,7 +31,7 @@ public sealed class SpectralNoiseSuppressor
     // Filtru Hann
     private readonly double[] _win = new double[N];
     // Fereastra de sinteza (Hann)
-    private readonly double[] _winSync = new double[N];
+    private readonly double[] _winSynth = new double[N];
 
     // Bufferele pentru overlap-add
     private readonly double[] _olaTail = new double[Hop];
@@ -120,7 +120,7 @@ public sealed class SpectralNoiseSuppressor
         {
             // Periodic Hann (divides by N, not N-1), so windows shifted by Hop overlap evenly.
             _win[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * i / N);   // Hann for overlap-add
-            _winSync[i] = _win[i];                                   // Hann (NOT sqrt)
+            _winSynth[i] = _win[i];                                  // Hann (NOT sqrt)
         }
 
         // Normalizare OLA: sum Hann^2 la offset hop (2-frame overlap)
@@ -342,8 +342,8 @@ public sealed class SpectralNoiseSuppressor
         {
             // The first half of this frame plus the saved second half of the previous one gives
             // Hop finished samples.
-            _olaOut[i] = (_re[i] * _winSync[i] + _olaTail[i]) / _norm[i];
-            _olaTail[i] = _re[Hop + i] * _winSync[Hop + i];
+            _olaOut[i] = (_re[i] * _winSynth[i] + _olaTail[i]) / _norm[i];
+            _olaTail[i] = _re[Hop + i] * _winSynth[Hop + i];
         }
     }
 
