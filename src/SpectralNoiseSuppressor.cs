@@ -189,10 +189,8 @@ public sealed class SpectralNoiseSuppressor
             {
                 AnalyzeBlock();
 
-                // Hop / Hop * Hop is just Hop; the real limit is how much room remains in the
-                // caller's output.
-                int fits = Math.Min(Hop / Hop * Hop, count - outPos);
-                fits = Math.Min(Hop, fits);
+                // The limit is how much room remains in the caller's output.
+                int fits = Math.Min(Hop, count - outPos);
                 for (int j = 0; j < fits; j++)
                     output[outPos + j] = Saturate(_olaOut[j]);
                 // The rest of the block is queued for the next call (fewer than Hop samples stay
