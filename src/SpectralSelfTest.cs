@@ -224,7 +224,7 @@ internal static class SpectralSelfTest
         double snrIn = Snr(tBase, inBase, 4096, 0);
         Console.WriteLine($"[spectral-selftest] intrare: SNR {snrIn:0.0} dB (voce ~-21 dBFS, zgomot ~-43 dBFS)");
 
-        double normalDu = 0;
+        double normalCut = 0;
         foreach (var lvl in new[] { SpectralNoiseSuppressor.Level.Light,
                                     SpectralNoiseSuppressor.Level.Normal,
                                     SpectralNoiseSuppressor.Level.Aggressive })
@@ -249,11 +249,11 @@ internal static class SpectralSelfTest
                         nl > 5 && kept > 0.80, line);
                     // This value is stored so the Aggressive case can require at least 0.8 dB more
                     // cut. That only works because the loop order puts Normal before Aggressive.
-                    normalDu = nl;
+                    normalCut = nl;
                     break;
                 case SpectralNoiseSuppressor.Level.Aggressive:
                     Check("Agresiv: taie si mai mult decat Normal",
-                        nl > normalDu + 0.8 && kept > 0.75, line);
+                        nl > normalCut + 0.8 && kept > 0.75, line);
                     break;
             }
         }
