@@ -169,7 +169,7 @@ internal static class SpectralSelfTest
         _fails = 0; _checks = 0;
         // Every comparison below shifts the reference by this many samples. If the suppressor's
         // real latency differs, the transparency checks fail even when the filter is correct.
-        int lagRef = 512; // frame: nr-ul de esantioane raportat de suprimator
+        int lagRef = SpectralNoiseSuppressor.LatencySamples; // frame: nr-ul de esantioane raportat de suprimator
         Console.WriteLine("[spectral-selftest] substractie spectrala (Wiener + SNR a priori dirijat de decizie)");
 
         // 1) FFT: inversa(forward(x)) == x
