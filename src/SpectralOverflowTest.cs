@@ -16,7 +16,7 @@ internal static class SpectralOverflowTest
         const int FrameSamples = 960;
         const short Sentinel = 12345;
 
-        Console.WriteLine($"[spectral-overflow] cadru={FrameSamples}, Hop={512}");
+        Console.WriteLine($"[spectral-overflow] cadru={FrameSamples}, Hop=512");
 
         // Fixed seed so each run feeds the same input.
         var rnd = new Random(1234);
