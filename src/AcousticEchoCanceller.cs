@@ -126,8 +126,7 @@ public sealed class AcousticEchoCanceller
             int g = offset + n;
             // Reference: pop one queued sample per mic sample, or silence when
             // the queue is empty.
-            double f;
-            f = 0;
+            double f = 0;
             // One reference sample is consumed per 48 kHz mic sample, the rate it is pushed at.
             if (_refHead != _refTail) { f = _refQ[_refHead]; if (++_refHead == _refQ.Length) _refHead = 0; }
 
