@@ -142,7 +142,7 @@ internal static class AudioSelfTest
         var mic2 = new MicNoiseSuppressor(MicNoiseSuppressor.Level.Normal, HZ);
         var frame = new short[FRAME];
         int gateOpenFrames = 0, firstOpen = -1;
-        for (int f = 0; f < 75; f++)
+        for (int f = 0; f < framesS; f++)
         {
             var inF = new short[FRAME];
             Buffer.BlockCopy(speech, f * FRAME * 2, inF, 0, FRAME * 2);
