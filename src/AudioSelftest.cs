@@ -165,24 +165,24 @@ internal static class AudioSelfTest
         var oneFrame = new short[FRAME];
         int loudFrames = 0;
         var rng2 = new Random(99);
-        for (int sec = 0; sec < 100; sec++)
+        for (int f = 0; f < 100; f++)
         {
             // The first 50 iterations feed speech frame 0 repeatedly; the next 50 step through
             // frames 0–49, and only those count as voiced.
-            int start = sec % 100 < 50 ? 0 : (sec - 50);
+            int start = f % 100 < 50 ? 0 : (f - 50);
             var fSrc = new short[FRAME];
             Buffer.BlockCopy(speech, start * FRAME * 2, fSrc, 0, FRAME * 2);
             for (int i = 0; i < FRAME; i++)
             {
                 // The index wraps at 48000 samples, exactly the length of the 50-frame noise
                 // buffer, so reads stay in range.
-                int idx = (sec * FRAME + i) % HZ;        // indice in zgomotul generat
+                int idx = (f * FRAME + i) % HZ;          // indice in zgomotul generat
                 double nv = noise[idx] + (rng2.NextDouble() * 2 - 1) * 80; // noise de fond
                 double vv = Math.Max(-30000, Math.Min(30000, fSrc[i] + nv));
                 fSrc[i] = (short)vv;
             }
             bool render = monoFrames.Process(fSrc, oneFrame, FRAME, 1.0, out _);
-            bool loud = sec % 100 >= 50;
+            bool loud = f % 100 >= 50;
             if (render && loud) loudFrames++;
         }
         double loudPct = loudFrames / 50.0 * 100;
