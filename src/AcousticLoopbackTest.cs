@@ -54,12 +54,12 @@ internal static class AcousticLoopbackTest
         // Less than Rate samples means under one second of capture, which is treated as no capture
         // at all.
         if (mic == null || mic.Length < Rate) { Fail("captura", "nu am captat nimic in timpul redarii"); return 1; }
-        Console.WriteLine($"  captat: {mic.Length} eșantione ({mic.Length/16000.0:F1}s)");
+        Console.WriteLine($"  captat: {mic.Length} eșantione ({mic.Length/(double)Rate:F1}s)");
 
         var mm = Measure(mic);
         Console.WriteLine($"  varf {mm.Peak:F1} dBFS | RMS {mm.Rms:F1} dBFS | zgomot {mm.Noise:F1} dBFS | SNR {mm.Snr:F1} dB");
-        double cm = Crestiness(mic);
-        Console.WriteLine($"  crestere peste medie: {cm:F1} dB");
+        double spread = LevelSpread(mic);
+        Console.WriteLine($"  crestere peste medie: {spread:F1} dB");
 
         // The 4 dB SNR threshold uses Measure's noise floor: the RMS of samples below about -45
         // dBFS.
@@ -67,8 +67,8 @@ internal static class AcousticLoopbackTest
         else Ok("captura", $"SNR {mm.Snr:F1} dB — vorbirea a ajuns la microfon");
         // Steady noise has almost no spread between the median and 90th-percentile window levels.
         // Speech should exceed 6 dB.
-        if (cm < 6) Fail("captura", $"dinamica {cm:F1} dB — suna ca zgomot constant, nu ca vorbire");
-        else Ok("dinamica", $"{cm:F1} dB — profil de vorbire, nu de zgomot constant");
+        if (spread < 6) Fail("captura", $"dinamica {spread:F1} dB — suna ca zgomot constant, nu ca vorbire");
+        else Ok("dinamica", $"{spread:F1} dB — profil de vorbire, nu de zgomot constant");
 
         // 3. Chain on real speech — apply the full DSP that the app applies to the mic.
         Console.WriteLine();
@@ -207,7 +207,7 @@ internal static class AcousticLoopbackTest
     }
 
     /// <summary>How much louder the 90th-percentile 100 ms window is than the median one.</summary>
-    static double Crestiness(short[] x)
+    static double LevelSpread(short[] x)
     {
         // 6400 samples = 0.4 s at 16 kHz. Windows are 1600 samples (100 ms) with a hop of 800 (50
         // % overlap).
@@ -253,7 +253,7 @@ internal static class AcousticLoopbackTest
         double thr = sorted.Count > 0 ? sorted[sorted.Count / 2] * 3.0 : 0;   // 3× median = "speech"
 
         double li = 0, lo2 = 0, qi = 0, qo2 = 0;
-        int li_n = 0, lo_n = 0;
+        int li_n = 0, qi_n = 0;
         for (int b = 0; b < blocks; b++)
         {
             Array.Copy(x, b * 320, cap, 0, 320);
@@ -273,17 +273,17 @@ internal static class AcousticLoopbackTest
                 if (speech) { li += iv * iv; lo2 += ov * ov; }
                 else        { qi += iv * iv; qo2 += ov * ov; }
             }
-            if (speech) li_n++; else lo_n++;
+            if (speech) li_n++; else qi_n++;
         }
 
         // Mean power is divided by the sample count. Max(1, …) and the 1e-12 floor give -120 dB
         // when a class has no blocks.
         loudIn = 10 * Math.Log10(Math.Max(1e-12, li / Math.Max(1, li_n * 320)));
         loudOut = 10 * Math.Log10(Math.Max(1e-12, lo2 / Math.Max(1, li_n * 320)));
-        quietIn = 10 * Math.Log10(Math.Max(1e-12, qi / Math.Max(1, lo_n * 320)));
-        quietOut = 10 * Math.Log10(Math.Max(1e-12, qo2 / Math.Max(1, lo_n * 320)));
+        quietIn = 10 * Math.Log10(Math.Max(1e-12, qi / Math.Max(1, qi_n * 320)));
+        quietOut = 10 * Math.Log10(Math.Max(1e-12, qo2 / Math.Max(1, qi_n * 320)));
         loudN = li_n;
-        quietN = lo_n;
+        quietN = qi_n;
         return outAll;
     }
 

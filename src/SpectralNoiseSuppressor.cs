@@ -31,7 +31,7 @@ public sealed class SpectralNoiseSuppressor
     // Filtru Hann
     private readonly double[] _win = new double[N];
     // Fereastra de sinteza (Hann)
-    private readonly double[] _winSync = new double[N];
+    private readonly double[] _winSynth = new double[N];
 
     // Bufferele pentru overlap-add
     private readonly double[] _olaTail = new double[Hop];
@@ -120,7 +120,7 @@ public sealed class SpectralNoiseSuppressor
         {
             // Periodic Hann (divides by N, not N-1), so windows shifted by Hop overlap evenly.
             _win[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * i / N);   // Hann for overlap-add
-            _winSync[i] = _win[i];                                   // Hann (NOT sqrt)
+            _winSynth[i] = _win[i];                                  // Hann (NOT sqrt)
         }
 
         // Normalizare OLA: sum Hann^2 la offset hop (2-frame overlap)
@@ -189,10 +189,8 @@ public sealed class SpectralNoiseSuppressor
             {
                 AnalyzeBlock();
 
-                // Hop / Hop * Hop is just Hop; the real limit is how much room remains in the
-                // caller's output.
-                int fits = Math.Min(Hop / Hop * Hop, count - outPos);
-                fits = Math.Min(Hop, fits);
+                // The limit is how much room remains in the caller's output.
+                int fits = Math.Min(Hop, count - outPos);
                 for (int j = 0; j < fits; j++)
                     output[outPos + j] = Saturate(_olaOut[j]);
                 // The rest of the block is queued for the next call (fewer than Hop samples stay
@@ -252,7 +250,7 @@ public sealed class SpectralNoiseSuppressor
         // Exponential smoothing with weight 0.12 per frame, so one loud frame moves the
         // probability only a little.
         _speechProb = _speechProb * 0.88 + rawProb * 0.12;
-        bool deepNoise = _speechProb > 0.5;
+        bool speechLikely = _speechProb > 0.5;
         _frames++;
 
         // Noise PSD tracking per-bin
@@ -263,7 +261,7 @@ public sealed class SpectralNoiseSuppressor
             // Noise falls quickly toward quieter frames but grows slowly and only when speech is
             // unlikely, so speech is not learnt as noise.
             if (v < n) n = n * 0.97 + v * 0.03;
-            else if (!deepNoise) n = n * 0.999 + v * 0.001;  // fara voce → track slow
+            else if (!speechLikely) n = n * 0.999 + v * 0.001;  // fara voce → track slow
             _noise[i] = n;
             curNoise += n;
         }
@@ -342,8 +340,8 @@ public sealed class SpectralNoiseSuppressor
         {
             // The first half of this frame plus the saved second half of the previous one gives
             // Hop finished samples.
-            _olaOut[i] = (_re[i] * _winSync[i] + _olaTail[i]) / _norm[i];
-            _olaTail[i] = _re[Hop + i] * _winSync[Hop + i];
+            _olaOut[i] = (_re[i] * _winSynth[i] + _olaTail[i]) / _norm[i];
+            _olaTail[i] = _re[Hop + i] * _winSynth[Hop + i];
         }
     }
 

@@ -169,7 +169,7 @@ internal static class SpectralSelfTest
         _fails = 0; _checks = 0;
         // Every comparison below shifts the reference by this many samples. If the suppressor's
         // real latency differs, the transparency checks fail even when the filter is correct.
-        int lagRef = 512; // frame: nr-ul de esantioane raportat de suprimator
+        int lagRef = SpectralNoiseSuppressor.LatencySamples; // frame: nr-ul de esantioane raportat de suprimator
         Console.WriteLine("[spectral-selftest] substractie spectrala (Wiener + SNR a priori dirijat de decizie)");
 
         // 1) FFT: inversa(forward(x)) == x
@@ -224,7 +224,7 @@ internal static class SpectralSelfTest
         double snrIn = Snr(tBase, inBase, 4096, 0);
         Console.WriteLine($"[spectral-selftest] intrare: SNR {snrIn:0.0} dB (voce ~-21 dBFS, zgomot ~-43 dBFS)");
 
-        double normalDu = 0;
+        double normalCut = 0;
         foreach (var lvl in new[] { SpectralNoiseSuppressor.Level.Light,
                                     SpectralNoiseSuppressor.Level.Normal,
                                     SpectralNoiseSuppressor.Level.Aggressive })
@@ -249,11 +249,11 @@ internal static class SpectralSelfTest
                         nl > 5 && kept > 0.80, line);
                     // This value is stored so the Aggressive case can require at least 0.8 dB more
                     // cut. That only works because the loop order puts Normal before Aggressive.
-                    normalDu = nl;
+                    normalCut = nl;
                     break;
                 case SpectralNoiseSuppressor.Level.Aggressive:
                     Check("Agresiv: taie si mai mult decat Normal",
-                        nl > normalDu + 0.8 && kept > 0.75, line);
+                        nl > normalCut + 0.8 && kept > 0.75, line);
                     break;
             }
         }
