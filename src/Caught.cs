@@ -13,7 +13,7 @@ public static class Caught
     public static void Note(string where, Exception ex)
     {
         lock (_lock) _all.Add((where, ex.Message));
-        Program.ads("[CAUGHT " + where + "]", ex);
+        Program.LogNativeError("[CAUGHT " + where + "]", ex);
     }
 
     /// <summary>Snapshot of the notes so far, oldest first.</summary>

@@ -26,10 +26,10 @@ namespace GalriTro
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             // Covers exceptions on non-UI threads; the process still terminates afterwards, so
             // this only gets the crash into native_error.log.
-            AppDomain.CurrentDomain.UnhandledException += (s, e) => ads("[CRASH]", e.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => LogNativeError("[CRASH]", e.ExceptionObject);
             // With CatchException set above, UI-thread exceptions come here instead of closing the
             // app, so they are logged and the message loop keeps running.
-            Application.ThreadException += (s, e) => ads("[THREAD]", e.Exception);
+            Application.ThreadException += (s, e) => LogNativeError("[THREAD]", e.Exception);
 
             // Switches are checked in this fixed order and only the first match runs, so passing
             // two switches runs just the earlier one.
@@ -147,10 +147,10 @@ namespace GalriTro
             {
                 // The log is relative to the executable's folder, not the working directory, so it
                 // lands in the same place however the app was launched.
-                File.AppendAllText(adr("app_lifecycle.log"), $"[{DateTime.Now:HH:mm:ss.fff}] App starting...\n");
+                File.AppendAllText(PathBesideExe("app_lifecycle.log"), $"[{DateTime.Now:HH:mm:ss.fff}] App starting...\n");
                 
                 Application.ApplicationExit += (s, e) => {
-                    try { File.AppendAllText(adr("app_lifecycle.log"), $"[{DateTime.Now:HH:mm:ss.fff}] ApplicationExit triggered.\n"); } catch {}
+                    try { File.AppendAllText(PathBesideExe("app_lifecycle.log"), $"[{DateTime.Now:HH:mm:ss.fff}] ApplicationExit triggered.\n"); } catch {}
                 };
 
                 ApplicationConfiguration.Initialize();
@@ -158,12 +158,12 @@ namespace GalriTro
                 // normal return.
                 Application.Run(new LoginForm());
                 
-                File.AppendAllText(adr("app_lifecycle.log"), $"[{DateTime.Now:HH:mm:ss.fff}] Application.Run returned!\n");
+                File.AppendAllText(PathBesideExe("app_lifecycle.log"), $"[{DateTime.Now:HH:mm:ss.fff}] Application.Run returned!\n");
             }
             catch (Exception ex)
             {
                 // Logging failures are swallowed so the message box below is still shown.
-                try { File.AppendAllText(adr("native_error.log"), $"[MAIN] {ex}\n"); } catch {}
+                try { File.AppendAllText(PathBesideExe("native_error.log"), $"[MAIN] {ex}\n"); } catch {}
                 MessageBox.Show(ex.ToString(), "Hey! Bubu Native Error");
             }
         }
@@ -172,12 +172,12 @@ namespace GalriTro
         /// Builds a path inside the executable's folder, for example "app_lifecycle.log" next to
         /// the .exe.
         /// </summary>
-        internal static string adr(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+        internal static string PathBesideExe(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
         /// <summary>
         /// Appends one timestamped, tagged line; any write error is swallowed so crash logging can
         /// never throw again.
         /// </summary>
-        internal static void ads(string tag, object ex) { try { File.AppendAllText(adr("native_error.log"), $"[{DateTime.Now:O}]{tag} {ex}\n"); } catch {} }
+        internal static void LogNativeError(string tag, object ex) { try { File.AppendAllText(PathBesideExe("native_error.log"), $"[{DateTime.Now:O}]{tag} {ex}\n"); } catch {} }
     }
 
 }
