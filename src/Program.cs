@@ -21,7 +21,7 @@ namespace GalriTro
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // Prod hardening: excepția neprinsă pe firul UI nu mai doarme liniștită
+            // Excepția neprinsă pe firul UI nu mai doarme liniștită
             // — ajunge în jurnal (Windows Error Reporting o mai prinde oricum).
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             // Covers exceptions on non-UI threads; the process still terminates afterwards, so
