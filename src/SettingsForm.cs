@@ -67,7 +67,7 @@ namespace GalriTro
             Theme.EnableDarkTitleBar(Handle);
             var s = AppSettings.Current;
 
-            // 1. Header identic Yahoo
+            // Header identic Yahoo
             _pnlHeader = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Theme.BgCard, Padding = new Padding(16, 0, 16, 0) };
             _pnlHeader.Paint += (sender, args) =>
             {
@@ -81,7 +81,7 @@ namespace GalriTro
                 }
             };
 
-            // 2. Tab Bar personalizat cu stil modern
+            // Tab Bar personalizat cu stil modern
             _pnlTabBar = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = Theme.BgDark, Padding = new Padding(8, 4, 8, 4) };
             _pnlTabBar.Paint += (sender, args) =>
             {
@@ -130,7 +130,7 @@ namespace GalriTro
                 _pnlTabBar.Controls.Add(btn);
             }
 
-            // 3. Container Tab-uri
+            // Container Tab-uri
             _pnlContentContainer = new Panel { Dock = DockStyle.Fill, BackColor = Theme.BgDark, Padding = new Padding(16) };
 
             _tabPanels.Add(MakeAccountPanel());
@@ -152,7 +152,7 @@ namespace GalriTro
 
             SelectTab(0);
 
-            // 4. Bottom buttons Save / Close
+            // Bottom buttons Save / Close
             _pnlBottom = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.BgCard };
             _pnlBottom.Paint += (sB, eB) =>
             {
@@ -347,7 +347,7 @@ namespace GalriTro
             var wrapStatus = Design.WrapInput(_txtStatusMessage, 12); wrapStatus.Size = new Size(420, 32); wrapStatus.Margin = new Padding(0, 4, 0, 4);
             layout.Controls.Add(wrapStatus);
 
-            // Bio / Despre min (nou)
+            // Bio / Despre mine
             layout.Controls.Add(new Label { Text = "Despre mine (Bio scurt):", ForeColor = Theme.TextWhite, AutoSize = true, Margin = new Padding(0, 10, 0, 0), Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) });
             _txtBio = new TextBox { Text = u?.Bio ?? "" };
             var wrapBio = Design.WrapInput(_txtBio, 12); wrapBio.Size = new Size(420, 32); wrapBio.Margin = new Padding(0, 4, 0, 4);
