@@ -377,11 +377,11 @@ namespace GalriTro
         public List<string>? Viewers { get; set; } = new();
 
         /// <summary>
-        /// Whether the signed-in user (HealBubuIds.Me, set by StoryBar before it reads this) has
+        /// Whether the signed-in user (BubuIds.Me, set by StoryBar before it reads this) has
         /// viewed the story.
         /// </summary>
         [JsonIgnore]
-        public bool SeenByMe => Viewers?.Contains(HealBubuIds.Me) == true;
+        public bool SeenByMe => Viewers?.Contains(BubuIds.Me) == true;
 
         /// <summary>
         /// Time until expiry as short display text ("5h", "12m"); a story without an expiry lasts

@@ -114,7 +114,7 @@ public class ProfileFavourites
     [JsonPropertyName("pet")] public string Pet { get; set; } = "";
 }
 
-internal static class HealBubuIds
+internal static class BubuIds
 {
     public static string Me { get; set; } = "";
 }

@@ -43,8 +43,8 @@ public sealed class StoryBar : FlowLayoutPanel
         _profiles.Clear();
         if (profiles != null) _profiles.AddRange(profiles);
         // This assigns a shared static value, so every StoryBar, and any other reader of
-        // HealBubuIds.Me, sees the last id set here.
-        HealBubuIds.Me = myId ?? "";
+        // BubuIds.Me, sees the last id set here.
+        BubuIds.Me = myId ?? "";
         Rebuild();
     }
 
@@ -65,14 +65,14 @@ public sealed class StoryBar : FlowLayoutPanel
         }
         // Sorting descending on a bool puts the current user's circle first, since true sorts
         // after false. Everyone else is ordered by display name, ignoring case.
-        foreach (string uid in byUser.Keys.OrderByDescending(id => id == HealBubuIds.Me).ThenBy(id => DisplayName(id), StringComparer.CurrentCultureIgnoreCase).ToList())
+        foreach (string uid in byUser.Keys.OrderByDescending(id => id == BubuIds.Me).ThenBy(id => DisplayName(id), StringComparer.CurrentCultureIgnoreCase).ToList())
         {
             var list = byUser[uid];
             // The ring is grey only when every story of this user has been seen. A single unseen
             // story shows the gradient.
             bool allSeen = list.All(s => s.SeenByMe);
             var bubble = new StoryBubble(ShortName(DisplayName(uid)), AvatarOf(uid),
-                allSeen, uid == HealBubuIds.Me, () =>
+                allSeen, uid == BubuIds.Me, () =>
                 {
                     // The closure captures this user's own list, so each bubble opens only that
                     // user's stories.
@@ -87,7 +87,7 @@ public sealed class StoryBar : FlowLayoutPanel
         {
             // This appears only when there are no stories at all. It is drawn as seen (grey) and
             // marked as yours, and clicking it opens the composer instead of the viewer.
-            var mine = new StoryBubble("Povestea ta", AvatarOf(HealBubuIds.Me), true, true,
+            var mine = new StoryBubble("Povestea ta", AvatarOf(BubuIds.Me), true, true,
                 () => { using var composer = new StoryComposerForm(_api, _onChanged); composer.ShowDialog(FindForm()); })
             { Margin = new Padding(6, 4, 6, 4) };
             Controls.Add(mine);
