@@ -991,11 +991,11 @@ public class ApiClient
             var blocked = new[] { ".exe",".bat",".cmd",".sh",".msi",".vbs",".scr",".ps1",".js",".jar",".com",".pif",".dll",".apk",".html",".htm",".svg" };
             if (blocked.Contains(ext)) return (false, "", "Tip de fisier blocat pentru securitate.");
             var bytes = await File.ReadAllBytesAsync(filePath);
-            var body3 = MultipartBody.BuildFile("file", fi.Name, "application/octet-stream", bytes, out var contentType3);
-            using var form = new ByteArrayContent(body3);
-            // The multipart boundary lives in contentType3, so the header must be set from it
+            var body = MultipartBody.BuildFile("file", fi.Name, "application/octet-stream", bytes, out var contentType);
+            using var form = new ByteArrayContent(body);
+            // The multipart boundary lives in contentType, so the header must be set from it
             // exactly.
-            form.Headers.TryAddWithoutValidation("Content-Type", contentType3);
+            form.Headers.TryAddWithoutValidation("Content-Type", contentType);
             using var req = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/api/upload") { Content = form };
             if (!string.IsNullOrEmpty(_token)) req.Headers.Add("x-session-token", _token);
             var resp = await _http.SendAsync(req);
