@@ -297,10 +297,10 @@ public class ApiClient
         var s3 = "4" + ((p2 >> 16) & 0x0fff).ToString("x3");
         // Masking to 6 bits and adding 0x80 keeps the first byte in 0x80..0xBF, which sets the
         // variant bits to 10. For example, p3 & 0x3f = 0x15 gives 0x95.
-        var s4 = (((p3 & 0x3f) + 0x80)).ToString("x2") + ((p3 >> 8) & 0xff).ToString("x2");
+        var s4 = ((p3 & 0x3f) + 0x80).ToString("x2") + ((p3 >> 8) & 0xff).ToString("x2");
         // p4 gives 8 hex digits and the upper half of p3 gives 4 more, making the 12-digit last
         // group.
-        var s5 = (p4.ToString("x8") + ((p3 >> 16) & 0xffff).ToString("x4"));
+        var s5 = p4.ToString("x8") + ((p3 >> 16) & 0xffff).ToString("x4");
         return $"{s1}-{s2}-{s3}-{s4}-{s5}".ToLowerInvariant();
     }
 
