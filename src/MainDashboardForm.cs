@@ -1453,7 +1453,7 @@ public class MainDashboardForm : Form
 
         ReloadChatMessages();
 
-        // Opening the chat = reading it: clear the unread badge right away (NOU-33)
+        // Opening the chat = reading it: clear the unread badge right away
         if (_activeConv != null)
         {
             var readConvId = _activeConv.Id;
@@ -1600,7 +1600,7 @@ public class MainDashboardForm : Form
 
     private async void TxtInput_KeyDown(object? sender, KeyEventArgs e)
     {
-        // Enter/Ctrl+Enter contract respected (NOU-97). Unreadable config NEVER kills the keyboard.
+        // Enter/Ctrl+Enter contract respected. Unreadable config NEVER kills the keyboard.
         bool enterToSend = true;
         try { enterToSend = AppSettings.Current.EnterToSend; } catch (Exception ex) { Caught.Note("MainDashboardForm.cs:1767", ex); }
         // When Enter sends, Shift+Enter is left alone. Otherwise only Ctrl+Enter sends. If the
@@ -1892,7 +1892,7 @@ public class MainDashboardForm : Form
     }
 
     /// <summary>Runs <paramref name="a"/> on the UI thread; silently drops it once the form is gone.
-    /// (NOU-8 crash report: 'BeginInvoke: handle is invalid' from an async completion after window teardown.)</summary>
+    /// (Guards against 'BeginInvoke: handle is invalid' from an async completion after window teardown.)</summary>
     private void SafeUi(Action a)
     {
         try
@@ -1907,7 +1907,7 @@ public class MainDashboardForm : Form
     }
 
     /// <summary>Open the current chat in its own standalone window (Yahoo!-style popout).
-    /// Hardened: a window handle created on a background thread poisons every later BeginInvoke
+    /// A window handle created on a background thread poisons every later BeginInvoke
     /// with "handle is invalid" on the UI thread — ChatForm is created and shown SYNCHRONOUSLY here,
     /// and disposed on close so it never lingers as a dead invisible window.</summary>
     private void PopoutCurrentChat()
@@ -2156,7 +2156,7 @@ public class MainDashboardForm : Form
                         else
                         {
                             SoundHelper.PlayMessage();
-                            // Image attachments render as actual images (NOU-37) — type or embedded URL
+                            // Image attachments render as actual images — type or embedded URL
                             var imgUrl = ExtractImageUrl(msg);
                             if (!string.IsNullOrEmpty(imgUrl))
                                 _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, IsImage = true, ImageUrl = imgUrl, Sender = senderStr, Time = DateTime.Now, IsSelf = false });
