@@ -1133,18 +1133,15 @@ public class MainDashboardForm : Form
             Theme.DrawAvatar(g, avatarRect, _selectedBuddy.DisplayName, _selectedBuddy.PresenceStatus, isAi, _selectedBuddy.AvatarUrl, () => _pnlChatHeader?.Invalidate());
 
             using var nameFont = new Font("Segoe UI", 14f, FontStyle.Bold);
-            using var nameBrush = new SolidBrush(Theme.TextWhite);
             // No em-dash truncation across the header — measured ellipsis instead.
             var nameRect = new RectangleF(64, 10, Math.Max(60, _pnlChatHeader.Width / 2 - 140), 20);
             Design.Title(g, _selectedBuddy.DisplayName, nameFont, nameRect);
 
             var subText = isAi ? "Asistent Inteligent" : (string.IsNullOrEmpty(_selectedBuddy.StatusMessage) ? StatusLabel(_selectedBuddy.PresenceStatus) : _selectedBuddy.StatusMessage);
             using var subFont = new Font("Segoe UI", 9f);
-            using var subBrush = new SolidBrush(isAi || _selectedBuddy.PresenceStatus == "online" ? Theme.StatusOnline : Theme.TextSecondary);
             var subRect = new RectangleF(64, 31, Math.Max(60, _pnlChatHeader.Width / 2 - 140), 18);
             Design.MutedLabel(g, subText, subFont, subRect);
 
-            using var presenceBrush = new SolidBrush(isAi || _selectedBuddy.PresenceStatus == "online" ? Theme.StatusOnline : Theme.TextSecondary);
             Design.MutedLabel(g, StatusLabel(_selectedBuddy.PresenceStatus),
                                          subFont, new RectangleF(64, 46, Math.Max(60, _pnlChatHeader.Width / 2 - 140), 14));
         }
@@ -1232,7 +1229,6 @@ public class MainDashboardForm : Form
             Icons.DrawIcon(g, Icons.Room, roomIconRect, Color.White, 14f);
 
             using var nameFont = new Font("Segoe UI", 10.5f, FontStyle.Bold);
-            using var nameBrush = new SolidBrush(Theme.TextWhite);
             Design.Title(g, r.Name, nameFont, new RectangleF(bounds.X + 56, bounds.Y + 10, Math.Max(40, bounds.Width - 64), 18));
             using var metaFont = new Font("Segoe UI", 8f);
             using var topicBr = new SolidBrush(Theme.PurpleLight);
@@ -1246,7 +1242,6 @@ public class MainDashboardForm : Form
             Theme.DrawAvatar(g, avatarRect, p.DisplayName, p.PresenceStatus, item.IsAi, p.AvatarUrl, () => _lstSidebar?.Invalidate());
 
             using var nameFont = new Font("Segoe UI", 10.5f, FontStyle.Bold);
-            using var nameBrush = new SolidBrush(Theme.TextWhite);
 
             var nameX = bounds.X + 58;
             // The name width shrinks by 26 px when a badge is drawn and by 28 px for the AI tag.
@@ -1287,7 +1282,6 @@ public class MainDashboardForm : Form
             if (item.IsFriendRequest)
             {
                 using var pendFont = new Font("Segoe UI", 8f, FontStyle.Italic);
-                using var pendBrush = new SolidBrush(Theme.PurpleLight);
                 Design.MutedLabel(g, "Ți-a trimis o cerere de prietenie", pendFont, new RectangleF(nameX, bounds.Y + 28, nameW, 16));
                 // Friend request rows show only the request line and skip the status text.
                 return;
@@ -1295,7 +1289,6 @@ public class MainDashboardForm : Form
 
             var statusText = item.IsAi ? "online acum" : (string.IsNullOrEmpty(p.StatusMessage) ? $"@{p.UniqueId}" : p.StatusMessage);
             using var statFont = new Font("Segoe UI", 8f);
-            using var statBrush = new SolidBrush(item.IsAi ? Theme.StatusOnline : Theme.TextSecondary);
             Design.MutedLabel(g, statusText, statFont, new RectangleF(nameX, bounds.Y + 28, nameW, 16));
         }
     }
