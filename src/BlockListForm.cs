@@ -44,7 +44,7 @@ public class BlockListForm : Form
             g.FillRectangle(bg, pe.Bounds);
             Theme.DrawAvatar(g, new Rectangle(pe.Bounds.X + 10, pe.Bounds.Y + 6, 30, 30), name, "offline", false);
             using var f1 = new Font("Segoe UI", 9.5f, FontStyle.Bold);
-            g.DrawString($"{name}", f1, Brushes.White, pe.Bounds.X + 48, pe.Bounds.Y + 8);
+            g.DrawString(name, f1, Brushes.White, pe.Bounds.X + 48, pe.Bounds.Y + 8);
             using var f2 = new Font("Segoe UI", 8);
             using var b2 = new SolidBrush(Theme.TextSecondary);
             g.DrawString("blocat — click Dreptunghi? foloseste butonul Deblocheaza", f2, b2, pe.Bounds.X + 48, pe.Bounds.Y + 26);

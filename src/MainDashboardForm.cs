@@ -1,8 +1,5 @@
 using System.Drawing.Drawing2D;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
-using System.Speech.Synthesis;
-using System.Text.Json;
 
 namespace GalriTro;
 
@@ -1763,10 +1760,7 @@ public class MainDashboardForm : Form
         if (_selectedRoom != null)
             await _api.SendRoomMessageAsync(_selectedRoom.Id, $"<AUDIBLE:{audible.Id}>");
         else if (_activeConv != null)
-        {
-            string content = $"<AUDIBLE:{audible.Id}>";
-            await _api.SendMessageAsync(_activeConv.Id, content);
-        }
+            await _api.SendMessageAsync(_activeConv.Id, $"<AUDIBLE:{audible.Id}>");
 
         if (_selectedBuddy != null && _selectedBuddy.UniqueId.Equals("callatec_ai", StringComparison.OrdinalIgnoreCase))
         {
@@ -2154,7 +2148,7 @@ public class MainDashboardForm : Form
                             if (!string.IsNullOrEmpty(imgUrl))
                                 _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, IsImage = true, ImageUrl = imgUrl, Sender = senderStr, Time = DateTime.Now, IsSelf = false });
                             else
-                                _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, Reactions = msg.Reactions ?? new System.Collections.Generic.List<MessageReaction>(), Sender = senderStr, Text = msg.Content, Time = DateTime.Now, IsSelf = false });
+                                _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, Reactions = msg.Reactions ?? new List<MessageReaction>(), Sender = senderStr, Text = msg.Content, Time = DateTime.Now, IsSelf = false });
                         }
                         FlashWindow();
                     }
