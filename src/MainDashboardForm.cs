@@ -526,8 +526,8 @@ public class MainDashboardForm : Form
         var btnGroup = new IconButton { Icon = Icons.GroupAdd, Label = "Grup", Location = new Point(74, 7), Size = new Size(54, 28) };
         btnGroup.Click += (_, __) => new CreateGroupForm(_api, _allProfiles, async () => await PerformSync()).ShowDialog(this);
 
-        var btnDoodle = new IconButton { Icon = Icons.Doodle, Label = "Wall", Location = new Point(132, 7), Size = new Size(54, 28) };
-        btnDoodle.Click += (_, __) => new WallForm(_api, _allProfiles, _wallPosts, () => _ = PerformSync()).ShowDialog(this);
+        var btnWall = new IconButton { Icon = Icons.Doodle, Label = "Wall", Location = new Point(132, 7), Size = new Size(54, 28) };
+        btnWall.Click += (_, __) => new WallForm(_api, _allProfiles, _wallPosts, () => _ = PerformSync()).ShowDialog(this);
 
         var btnInvite = new IconButton { Icon = Icons.Mail, Label = "Invită", Location = new Point(190, 7), Size = new Size(56, 28) };
         btnInvite.Click += (_, __) => new InviteFriendsForm(_api).ShowDialog(this);
@@ -549,7 +549,7 @@ public class MainDashboardForm : Form
 
         pnlSidebarBottom.Controls.Add(btnAdd);
         pnlSidebarBottom.Controls.Add(btnGroup);
-        pnlSidebarBottom.Controls.Add(btnDoodle);
+        pnlSidebarBottom.Controls.Add(btnWall);
         pnlSidebarBottom.Controls.Add(btnInvite);
         pnlSidebarBottom.Controls.Add(btnSettings);
 
