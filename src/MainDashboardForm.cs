@@ -1,8 +1,5 @@
 using System.Drawing.Drawing2D;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
-using System.Speech.Synthesis;
-using System.Text.Json;
 
 namespace GalriTro;
 
@@ -529,8 +526,8 @@ public class MainDashboardForm : Form
         var btnGroup = new IconButton { Icon = Icons.GroupAdd, Label = "Grup", Location = new Point(74, 7), Size = new Size(54, 28) };
         btnGroup.Click += (_, __) => new CreateGroupForm(_api, _allProfiles, async () => await PerformSync()).ShowDialog(this);
 
-        var btnDoodle = new IconButton { Icon = Icons.Doodle, Label = "Wall", Location = new Point(132, 7), Size = new Size(54, 28) };
-        btnDoodle.Click += (_, __) => new WallForm(_api, _allProfiles, _wallPosts, () => _ = PerformSync()).ShowDialog(this);
+        var btnWall = new IconButton { Icon = Icons.Doodle, Label = "Wall", Location = new Point(132, 7), Size = new Size(54, 28) };
+        btnWall.Click += (_, __) => new WallForm(_api, _allProfiles, _wallPosts, () => _ = PerformSync()).ShowDialog(this);
 
         var btnInvite = new IconButton { Icon = Icons.Mail, Label = "Invită", Location = new Point(190, 7), Size = new Size(56, 28) };
         btnInvite.Click += (_, __) => new InviteFriendsForm(_api).ShowDialog(this);
@@ -552,7 +549,7 @@ public class MainDashboardForm : Form
 
         pnlSidebarBottom.Controls.Add(btnAdd);
         pnlSidebarBottom.Controls.Add(btnGroup);
-        pnlSidebarBottom.Controls.Add(btnDoodle);
+        pnlSidebarBottom.Controls.Add(btnWall);
         pnlSidebarBottom.Controls.Add(btnInvite);
         pnlSidebarBottom.Controls.Add(btnSettings);
 
@@ -1133,18 +1130,15 @@ public class MainDashboardForm : Form
             Theme.DrawAvatar(g, avatarRect, _selectedBuddy.DisplayName, _selectedBuddy.PresenceStatus, isAi, _selectedBuddy.AvatarUrl, () => _pnlChatHeader?.Invalidate());
 
             using var nameFont = new Font("Segoe UI", 14f, FontStyle.Bold);
-            using var nameBrush = new SolidBrush(Theme.TextWhite);
             // No em-dash truncation across the header — measured ellipsis instead.
             var nameRect = new RectangleF(64, 10, Math.Max(60, _pnlChatHeader.Width / 2 - 140), 20);
             Design.Title(g, _selectedBuddy.DisplayName, nameFont, nameRect);
 
             var subText = isAi ? "Asistent Inteligent" : (string.IsNullOrEmpty(_selectedBuddy.StatusMessage) ? StatusLabel(_selectedBuddy.PresenceStatus) : _selectedBuddy.StatusMessage);
             using var subFont = new Font("Segoe UI", 9f);
-            using var subBrush = new SolidBrush(isAi || _selectedBuddy.PresenceStatus == "online" ? Theme.StatusOnline : Theme.TextSecondary);
             var subRect = new RectangleF(64, 31, Math.Max(60, _pnlChatHeader.Width / 2 - 140), 18);
             Design.MutedLabel(g, subText, subFont, subRect);
 
-            using var presenceBrush = new SolidBrush(isAi || _selectedBuddy.PresenceStatus == "online" ? Theme.StatusOnline : Theme.TextSecondary);
             Design.MutedLabel(g, StatusLabel(_selectedBuddy.PresenceStatus),
                                          subFont, new RectangleF(64, 46, Math.Max(60, _pnlChatHeader.Width / 2 - 140), 14));
         }
@@ -1232,7 +1226,6 @@ public class MainDashboardForm : Form
             Icons.DrawIcon(g, Icons.Room, roomIconRect, Color.White, 14f);
 
             using var nameFont = new Font("Segoe UI", 10.5f, FontStyle.Bold);
-            using var nameBrush = new SolidBrush(Theme.TextWhite);
             Design.Title(g, r.Name, nameFont, new RectangleF(bounds.X + 56, bounds.Y + 10, Math.Max(40, bounds.Width - 64), 18));
             using var metaFont = new Font("Segoe UI", 8f);
             using var topicBr = new SolidBrush(Theme.PurpleLight);
@@ -1246,7 +1239,6 @@ public class MainDashboardForm : Form
             Theme.DrawAvatar(g, avatarRect, p.DisplayName, p.PresenceStatus, item.IsAi, p.AvatarUrl, () => _lstSidebar?.Invalidate());
 
             using var nameFont = new Font("Segoe UI", 10.5f, FontStyle.Bold);
-            using var nameBrush = new SolidBrush(Theme.TextWhite);
 
             var nameX = bounds.X + 58;
             // The name width shrinks by 26 px when a badge is drawn and by 28 px for the AI tag.
@@ -1287,7 +1279,6 @@ public class MainDashboardForm : Form
             if (item.IsFriendRequest)
             {
                 using var pendFont = new Font("Segoe UI", 8f, FontStyle.Italic);
-                using var pendBrush = new SolidBrush(Theme.PurpleLight);
                 Design.MutedLabel(g, "Ți-a trimis o cerere de prietenie", pendFont, new RectangleF(nameX, bounds.Y + 28, nameW, 16));
                 // Friend request rows show only the request line and skip the status text.
                 return;
@@ -1295,7 +1286,6 @@ public class MainDashboardForm : Form
 
             var statusText = item.IsAi ? "online acum" : (string.IsNullOrEmpty(p.StatusMessage) ? $"@{p.UniqueId}" : p.StatusMessage);
             using var statFont = new Font("Segoe UI", 8f);
-            using var statBrush = new SolidBrush(item.IsAi ? Theme.StatusOnline : Theme.TextSecondary);
             Design.MutedLabel(g, statusText, statFont, new RectangleF(nameX, bounds.Y + 28, nameW, 16));
         }
     }
@@ -1453,7 +1443,7 @@ public class MainDashboardForm : Form
 
         ReloadChatMessages();
 
-        // Opening the chat = reading it: clear the unread badge right away (NOU-33)
+        // Opening the chat = reading it: clear the unread badge right away
         if (_activeConv != null)
         {
             var readConvId = _activeConv.Id;
@@ -1600,7 +1590,7 @@ public class MainDashboardForm : Form
 
     private async void TxtInput_KeyDown(object? sender, KeyEventArgs e)
     {
-        // Enter/Ctrl+Enter contract respected (NOU-97). Unreadable config NEVER kills the keyboard.
+        // Enter/Ctrl+Enter contract respected. Unreadable config NEVER kills the keyboard.
         bool enterToSend = true;
         try { enterToSend = AppSettings.Current.EnterToSend; } catch (Exception ex) { Caught.Note("MainDashboardForm.cs:1767", ex); }
         // When Enter sends, Shift+Enter is left alone. Otherwise only Ctrl+Enter sends. If the
@@ -1770,10 +1760,7 @@ public class MainDashboardForm : Form
         if (_selectedRoom != null)
             await _api.SendRoomMessageAsync(_selectedRoom.Id, $"<AUDIBLE:{audible.Id}>");
         else if (_activeConv != null)
-        {
-            string content = $"<AUDIBLE:{audible.Id}>";
-            await _api.SendMessageAsync(_activeConv.Id, content);
-        }
+            await _api.SendMessageAsync(_activeConv.Id, $"<AUDIBLE:{audible.Id}>");
 
         if (_selectedBuddy != null && _selectedBuddy.UniqueId.Equals("callatec_ai", StringComparison.OrdinalIgnoreCase))
         {
@@ -1892,7 +1879,7 @@ public class MainDashboardForm : Form
     }
 
     /// <summary>Runs <paramref name="a"/> on the UI thread; silently drops it once the form is gone.
-    /// (NOU-8 crash report: 'BeginInvoke: handle is invalid' from an async completion after window teardown.)</summary>
+    /// (Guards against 'BeginInvoke: handle is invalid' from an async completion after window teardown.)</summary>
     private void SafeUi(Action a)
     {
         try
@@ -1907,7 +1894,7 @@ public class MainDashboardForm : Form
     }
 
     /// <summary>Open the current chat in its own standalone window (Yahoo!-style popout).
-    /// Hardened: a window handle created on a background thread poisons every later BeginInvoke
+    /// A window handle created on a background thread poisons every later BeginInvoke
     /// with "handle is invalid" on the UI thread — ChatForm is created and shown SYNCHRONOUSLY here,
     /// and disposed on close so it never lingers as a dead invisible window.</summary>
     private void PopoutCurrentChat()
@@ -2156,12 +2143,12 @@ public class MainDashboardForm : Form
                         else
                         {
                             SoundHelper.PlayMessage();
-                            // Image attachments render as actual images (NOU-37) — type or embedded URL
+                            // Image attachments render as actual images — type or embedded URL
                             var imgUrl = ExtractImageUrl(msg);
                             if (!string.IsNullOrEmpty(imgUrl))
                                 _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, IsImage = true, ImageUrl = imgUrl, Sender = senderStr, Time = DateTime.Now, IsSelf = false });
                             else
-                                _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, Reactions = msg.Reactions ?? new System.Collections.Generic.List<MessageReaction>(), Sender = senderStr, Text = msg.Content, Time = DateTime.Now, IsSelf = false });
+                                _chatCanvas.AddMessage(new ChatMessageItem { Id = msg.Id, Reactions = msg.Reactions ?? new List<MessageReaction>(), Sender = senderStr, Text = msg.Content, Time = DateTime.Now, IsSelf = false });
                         }
                         FlashWindow();
                     }
