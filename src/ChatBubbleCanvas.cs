@@ -537,7 +537,7 @@ public class ChatBubbleCanvas : UserControl
         // Background animations
         if (CurrentTheme == "matrix")
         {
-            using var gridPen = new Pen(Color.FromArgb(ReactionRowHeight, 16, 185, 129));
+            using var gridPen = new Pen(Color.FromArgb(22, 16, 185, 129));
             for (int ly = 0; ly < h; ly += 28)
                 g.DrawLine(gridPen, 0, ly, w, ly);
             using var scanPen = new Pen(Color.FromArgb(40, 16, 185, 129));
@@ -834,7 +834,7 @@ public class ChatBubbleCanvas : UserControl
 
                 // Multiline styling - lasa loc jos pentru ora + status citit.
                 // Without timestamps the bubble is 10 px shorter (layout), so the text keeps its height.
-                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 8, bubbleAbs.Width - 28, bubbleAbs.Height - (ShowTimestamps ? ReactionRowHeight : 12));
+                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 8, bubbleAbs.Width - 28, bubbleAbs.Height - (ShowTimestamps ? 22 : 12));
                 using (var textBrush = new SolidBrush(Color.White))
                 using (var sfm = new StringFormat { Trimming = StringTrimming.Word, FormatFlags = StringFormatFlags.LineLimit })
                     g.DrawString(m.Text, font, textBrush, r, sfm);
