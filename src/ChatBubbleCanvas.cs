@@ -425,8 +425,8 @@ public class ChatBubbleCanvas : UserControl
                 m.CachedHeight = 72; // chip file mai mare
                 m.CachedBounds = new Rectangle(0, y, w, m.CachedHeight);
                 const int chipW = 280;
-                int bx = Math.Min(chipW, w - 80), bX = m.IsSelf ? w - bx - 20 : 50;
-                m.CachedBubbleRect = new Rectangle(bX, y + 2, bx, 66);
+                int bw = Math.Min(chipW, w - 80), bx = m.IsSelf ? w - bw - 20 : 50;
+                m.CachedBubbleRect = new Rectangle(bx, y + 2, bw, 66);
                 y += m.CachedHeight + 10;
             }
             else if (m.IsImage)
@@ -446,8 +446,8 @@ public class ChatBubbleCanvas : UserControl
                 }
                 m.CachedHeight = ih + 34;
                 m.CachedBounds = new Rectangle(0, y, w, m.CachedHeight);
-                int xImg = iw; int bX = m.IsSelf ? w - xImg - 20 : 50;
-                m.CachedBubbleRect = new Rectangle(bX, y + 20, xImg, ih + 8);
+                int bx = m.IsSelf ? w - iw - 20 : 50;
+                m.CachedBubbleRect = new Rectangle(bx, y + 20, iw, ih + 8);
                 y += m.CachedHeight + 10;
             }
             else if (m.IsVoice)
@@ -455,8 +455,8 @@ public class ChatBubbleCanvas : UserControl
                 m.CachedHeight = 58;
                 m.CachedBounds = new Rectangle(0, y, w, m.CachedHeight);
                 const int vw = 286;
-                int bx = Math.Min(vw, w - 80), bX = m.IsSelf ? w - bx - 20 : 50;
-                m.CachedBubbleRect = new Rectangle(bX, y + 2, bx, 52);
+                int bw = Math.Min(vw, w - 80), bx = m.IsSelf ? w - bw - 20 : 50;
+                m.CachedBubbleRect = new Rectangle(bx, y + 2, bw, 52);
                 y += m.CachedHeight + 10;
             }
             else if (m.IsAudible)
