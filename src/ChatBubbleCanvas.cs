@@ -611,9 +611,9 @@ public class ChatBubbleCanvas : UserControl
                     bubbleAbs.Y + (bubbleAbs.Height - szz.Height - vpad * 2) / 2,
                     szz.Width + pad * 2, szz.Height + vpad * 2);
                 Design.FillRounded(g, pill, 999, Color.FromArgb(22, 255, 255, 255));
-                using var brustText = new SolidBrush(Theme.TextSecondary);
+                using var textBrush = new SolidBrush(Theme.TextSecondary);
                 using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString(txt, fontHeader, brustText, pill, sf);
+                g.DrawString(txt, fontHeader, textBrush, pill, sf);
                 continue;
             }
 
@@ -680,19 +680,19 @@ public class ChatBubbleCanvas : UserControl
                 var img = GetImage(m);
                 // The picture is drawn 18 pixels above the laid-out rectangle so it sits just
                 // under the sender line, which is drawn 16 pixels above the picture.
-                var btn = new Rectangle(bubbleAbs.X, bubbleAbs.Y - 18, bubbleAbs.Width, bubbleAbs.Height);
+                var imgRect = new Rectangle(bubbleAbs.X, bubbleAbs.Y - 18, bubbleAbs.Width, bubbleAbs.Height);
                 using (var imgBg = new SolidBrush(Theme.BgCardInput))
-                    Theme.FillRoundedRect(g, imgBg, btn, 12);
+                    Theme.FillRoundedRect(g, imgBg, imgRect, 12);
                 if (img != null)
                 {
-                    // Scalare cu aspect ratio in btn (cover, taie zonele depasite)
-                    var br = new Rectangle(btn.X, btn.Y, btn.Width, btn.Height - 4);
+                    // Scalare cu aspect ratio in imgRect (cover, taie zonele depasite)
+                    var br = new Rectangle(imgRect.X, imgRect.Y, imgRect.Width, imgRect.Height - 4);
                     var st = g.Save();
                     g.SetClip(br);
                     try
                     {
                         float pr = (float)img.Width / img.Height;
-                        float box = (float)btn.Width / btn.Height;
+                        float box = (float)imgRect.Width / imgRect.Height;
                         float srcW = img.Width, srcH = img.Height;
                         // cover - taie ceea ce depaseste ratio
                         if (box > pr) srcW = img.Width * (pr / box);
@@ -701,7 +701,7 @@ public class ChatBubbleCanvas : UserControl
                         float srcY = (img.Height - srcH) / 2f;
 
                         g.DrawImage(img,
-                            new RectangleF(btn.X, btn.Y, btn.Width, btn.Height),
+                            new RectangleF(imgRect.X, imgRect.Y, imgRect.Width, imgRect.Height),
                             new RectangleF(srcX, srcY, srcW, srcH),
                             GraphicsUnit.Pixel);
                     }
@@ -710,19 +710,19 @@ public class ChatBubbleCanvas : UserControl
                 else
                 {
                     using (var emptyImgBg = new SolidBrush(Color.FromArgb(40, 60, 90)))
-                        g.FillRectangle(emptyImgBg, btn);
+                        g.FillRectangle(emptyImgBg, imgRect);
                     using (var txtFont = new Font("Segoe UI", 8.5f))
                     using (var txtBrush = new SolidBrush(Theme.TextMuted))
                     using (var sfc = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                        g.DrawString(_imageErrors.ContainsKey(m.ImageUrl!) ? "Imagine indisponibila" : "Se incarca imaginea...", txtFont, txtBrush, btn, sfc);
+                        g.DrawString(_imageErrors.ContainsKey(m.ImageUrl!) ? "Imagine indisponibila" : "Se incarca imaginea...", txtFont, txtBrush, imgRect, sfc);
                 }
                 using (var imgLine = new Pen(Theme.BorderSubtle, 1f))
-                    Theme.DrawRoundedRect(g, imgLine, btn, 12);
+                    Theme.DrawRoundedRect(g, imgLine, imgRect, 12);
                 using (var senderFont = new Font("Segoe UI", 8f, FontStyle.Bold))
                 using (var senderBrush = new SolidBrush(m.IsSelf ? Theme.TextMuted : Theme.PurpleLight))
-                    g.DrawString(m.Sender, senderFont, senderBrush, btn.X + 4, btn.Y - 16);
+                    g.DrawString(m.Sender, senderFont, senderBrush, imgRect.X + 4, imgRect.Y - 16);
                 using (var timeBrush = new SolidBrush(Theme.TextMuted))
-                    g.DrawString(m.Time.ToString("HH:mm"), fontTime, timeBrush, btn.Right - 40, btn.Y - 16);
+                    g.DrawString(m.Time.ToString("HH:mm"), fontTime, timeBrush, imgRect.Right - 40, imgRect.Y - 16);
                 continue;
             }
 
