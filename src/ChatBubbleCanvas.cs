@@ -639,7 +639,6 @@ public class ChatBubbleCanvas : UserControl
                 using var bPen = new Pen(m.IsSelf ? Theme.PurpleGlow : Theme.BorderSubtle, 1.2f);
                 Theme.DrawRoundedRect(g, bPen, bubbleAbs, 14);
 
-                using (var iconFont = new Font("Segoe UI", 16f))
                 using (var icBrush = new SolidBrush(Theme.PurpleLight))
                 using (var fIcon = Icons.IconFontOf(16f))
                     g.DrawString(Icons.Document, fIcon, icBrush, bubbleAbs.X + 14, bubbleAbs.Y + 16);
@@ -800,7 +799,6 @@ public class ChatBubbleCanvas : UserControl
                     Theme.DrawRoundedRect(g, aCardPen, bubbleAbs, 14);
 
                 // Iconita
-                using (var iconFont = new Font("Segoe UI", 22f))
                 using (var iconBrush = new SolidBrush(Theme.PurpleLight))
                 using (var fAud = Icons.IconFontOf(20f))
                     g.DrawString(string.IsNullOrEmpty(m.AudibleIcon) || m.AudibleIcon.Length > 1 ? Icons.Headphones : m.AudibleIcon, fAud, iconBrush, bubbleAbs.X + 14, bubbleAbs.Y + 16);
