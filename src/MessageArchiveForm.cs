@@ -33,7 +33,7 @@ public class MessageArchiveForm : Form
     private Panel _pnlMsgHeader = null!;
     private Panel _pnlTitle = null!;
     private Panel _pnlSidebar = null!;
-    private Panel _pnlSS = null!;
+    private Panel _pnlSearchBar = null!;
     private Panel _pnlBot = null!;
     private Panel _pnlRight = null!;
     private string _badgeText = "";
@@ -202,17 +202,17 @@ public class MessageArchiveForm : Form
         _pnlSidebar.Controls.Add(pnlSideHead);
 
         // ── Header Panel (Search & Actions) ──────────────────────────────────
-        _pnlSS = new Panel
+        _pnlSearchBar = new Panel
         {
             Dock = DockStyle.Top,
             Height = 52,
             BackColor = Theme.BgCard
         };
-        Theme.EnableDoubleBuffering(_pnlSS);
-        _pnlSS.Paint += (_, e) =>
+        Theme.EnableDoubleBuffering(_pnlSearchBar);
+        _pnlSearchBar.Paint += (_, e) =>
         {
             using var bp = new Pen(Theme.BorderSubtle);
-            e.Graphics.DrawLine(bp, 0, _pnlSS.Height - 1, _pnlSS.Width, _pnlSS.Height - 1);
+            e.Graphics.DrawLine(bp, 0, _pnlSearchBar.Height - 1, _pnlSearchBar.Width, _pnlSearchBar.Height - 1);
         };
 
         // Custom Search Box container
@@ -267,10 +267,10 @@ public class MessageArchiveForm : Form
         _pnlSearchBox.Controls.Add(_txtSearch);
         _pnlSearchBox.Controls.Add(lblClr);
         lblClr.BringToFront();
-        _pnlSS.Controls.Add(_pnlSearchBox);
+        _pnlSearchBar.Controls.Add(_pnlSearchBox);
 
-        void CenterSearchBox() => _pnlSearchBox.Location = new Point((_pnlSS.Width - _pnlSearchBox.Width) / 2, (_pnlSS.Height - _pnlSearchBox.Height) / 2);
-        _pnlSS.Resize += (_, _) => CenterSearchBox();
+        void CenterSearchBox() => _pnlSearchBox.Location = new Point((_pnlSearchBar.Width - _pnlSearchBox.Width) / 2, (_pnlSearchBar.Height - _pnlSearchBox.Height) / 2);
+        _pnlSearchBar.Resize += (_, _) => CenterSearchBox();
         CenterSearchBox();
 
         // Typing restarts the 250 ms timer, so filtering runs once, after the user pauses.
@@ -342,7 +342,7 @@ public class MessageArchiveForm : Form
         _pnlRight.Controls.Add(_rtbMessages);
         _pnlRight.Controls.Add(_pnlBot);
         _pnlRight.Controls.Add(_pnlMsgHeader);
-        _pnlRight.Controls.Add(_pnlSS);
+        _pnlRight.Controls.Add(_pnlSearchBar);
 
         Controls.Add(_pnlRight);
         Controls.Add(_pnlSidebar);
@@ -748,7 +748,7 @@ public class MessageArchiveForm : Form
         if (_rtbMessages != null) { _rtbMessages.BackColor = Theme.BgDark; _rtbMessages.ForeColor = Theme.TextWhite; }
         if (_pnlTitle != null) _pnlTitle.BackColor = Theme.BgCard;
         if (_pnlSidebar != null) _pnlSidebar.BackColor = Theme.BgCard;
-        if (_pnlSS != null) _pnlSS.BackColor = Theme.BgCard;
+        if (_pnlSearchBar != null) _pnlSearchBar.BackColor = Theme.BgCard;
         if (_pnlBot != null) _pnlBot.BackColor = Theme.BgCard;
         if (_pnlRight != null) _pnlRight.BackColor = Theme.BgDark;
         if (_pnlMsgHeader != null) _pnlMsgHeader.BackColor = Theme.BgCard;
