@@ -214,7 +214,7 @@ sealed class CustomEmoticonForm : Form
         }
     }
 
-private static async Task LoadEmoticonImageAsync(PictureBox pic, string url)
+    private static async Task LoadEmoticonImageAsync(PictureBox pic, string url)
     {
         try
         {
