@@ -425,8 +425,8 @@ public class ChatBubbleCanvas : UserControl
                 m.CachedHeight = 72; // chip file mai mare
                 m.CachedBounds = new Rectangle(0, y, w, m.CachedHeight);
                 const int chipW = 280;
-                int bx = Math.Min(chipW, w - 80), bX = m.IsSelf ? w - bx - 20 : 50;
-                m.CachedBubbleRect = new Rectangle(bX, y + 2, bx, 66);
+                int bw = Math.Min(chipW, w - 80), bx = m.IsSelf ? w - bw - 20 : 50;
+                m.CachedBubbleRect = new Rectangle(bx, y + 2, bw, 66);
                 y += m.CachedHeight + 10;
             }
             else if (m.IsImage)
@@ -446,8 +446,8 @@ public class ChatBubbleCanvas : UserControl
                 }
                 m.CachedHeight = ih + 34;
                 m.CachedBounds = new Rectangle(0, y, w, m.CachedHeight);
-                int xImg = iw; int bX = m.IsSelf ? w - xImg - 20 : 50;
-                m.CachedBubbleRect = new Rectangle(bX, y + 20, xImg, ih + 8);
+                int bx = m.IsSelf ? w - iw - 20 : 50;
+                m.CachedBubbleRect = new Rectangle(bx, y + 20, iw, ih + 8);
                 y += m.CachedHeight + 10;
             }
             else if (m.IsVoice)
@@ -455,8 +455,8 @@ public class ChatBubbleCanvas : UserControl
                 m.CachedHeight = 58;
                 m.CachedBounds = new Rectangle(0, y, w, m.CachedHeight);
                 const int vw = 286;
-                int bx = Math.Min(vw, w - 80), bX = m.IsSelf ? w - bx - 20 : 50;
-                m.CachedBubbleRect = new Rectangle(bX, y + 2, bx, 52);
+                int bw = Math.Min(vw, w - 80), bx = m.IsSelf ? w - bw - 20 : 50;
+                m.CachedBubbleRect = new Rectangle(bx, y + 2, bw, 52);
                 y += m.CachedHeight + 10;
             }
             else if (m.IsAudible)
@@ -537,7 +537,7 @@ public class ChatBubbleCanvas : UserControl
         // Background animations
         if (CurrentTheme == "matrix")
         {
-            using var gridPen = new Pen(Color.FromArgb(ReactionRowHeight, 16, 185, 129));
+            using var gridPen = new Pen(Color.FromArgb(22, 16, 185, 129));
             for (int ly = 0; ly < h; ly += 28)
                 g.DrawLine(gridPen, 0, ly, w, ly);
             using var scanPen = new Pen(Color.FromArgb(40, 16, 185, 129));
@@ -611,9 +611,9 @@ public class ChatBubbleCanvas : UserControl
                     bubbleAbs.Y + (bubbleAbs.Height - szz.Height - vpad * 2) / 2,
                     szz.Width + pad * 2, szz.Height + vpad * 2);
                 Design.FillRounded(g, pill, 999, Color.FromArgb(22, 255, 255, 255));
-                using var brustText = new SolidBrush(Theme.TextSecondary);
+                using var textBrush = new SolidBrush(Theme.TextSecondary);
                 using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString(txt, fontHeader, brustText, pill, sf);
+                g.DrawString(txt, fontHeader, textBrush, pill, sf);
                 continue;
             }
 
@@ -639,7 +639,6 @@ public class ChatBubbleCanvas : UserControl
                 using var bPen = new Pen(m.IsSelf ? Theme.PurpleGlow : Theme.BorderSubtle, 1.2f);
                 Theme.DrawRoundedRect(g, bPen, bubbleAbs, 14);
 
-                using (var iconFont = new Font("Segoe UI", 16f))
                 using (var icBrush = new SolidBrush(Theme.PurpleLight))
                 using (var fIcon = Icons.IconFontOf(16f))
                     g.DrawString(Icons.Document, fIcon, icBrush, bubbleAbs.X + 14, bubbleAbs.Y + 16);
@@ -680,19 +679,19 @@ public class ChatBubbleCanvas : UserControl
                 var img = GetImage(m);
                 // The picture is drawn 18 pixels above the laid-out rectangle so it sits just
                 // under the sender line, which is drawn 16 pixels above the picture.
-                var btn = new Rectangle(bubbleAbs.X, bubbleAbs.Y - 18, bubbleAbs.Width, bubbleAbs.Height);
+                var imgRect = new Rectangle(bubbleAbs.X, bubbleAbs.Y - 18, bubbleAbs.Width, bubbleAbs.Height);
                 using (var imgBg = new SolidBrush(Theme.BgCardInput))
-                    Theme.FillRoundedRect(g, imgBg, btn, 12);
+                    Theme.FillRoundedRect(g, imgBg, imgRect, 12);
                 if (img != null)
                 {
-                    // Scalare cu aspect ratio in btn (cover, taie zonele depasite)
-                    var br = new Rectangle(btn.X, btn.Y, btn.Width, btn.Height - 4);
+                    // Scalare cu aspect ratio in imgRect (cover, taie zonele depasite)
+                    var br = new Rectangle(imgRect.X, imgRect.Y, imgRect.Width, imgRect.Height - 4);
                     var st = g.Save();
                     g.SetClip(br);
                     try
                     {
                         float pr = (float)img.Width / img.Height;
-                        float box = (float)btn.Width / btn.Height;
+                        float box = (float)imgRect.Width / imgRect.Height;
                         float srcW = img.Width, srcH = img.Height;
                         // cover - taie ceea ce depaseste ratio
                         if (box > pr) srcW = img.Width * (pr / box);
@@ -701,7 +700,7 @@ public class ChatBubbleCanvas : UserControl
                         float srcY = (img.Height - srcH) / 2f;
 
                         g.DrawImage(img,
-                            new RectangleF(btn.X, btn.Y, btn.Width, btn.Height),
+                            new RectangleF(imgRect.X, imgRect.Y, imgRect.Width, imgRect.Height),
                             new RectangleF(srcX, srcY, srcW, srcH),
                             GraphicsUnit.Pixel);
                     }
@@ -710,19 +709,19 @@ public class ChatBubbleCanvas : UserControl
                 else
                 {
                     using (var emptyImgBg = new SolidBrush(Color.FromArgb(40, 60, 90)))
-                        g.FillRectangle(emptyImgBg, btn);
+                        g.FillRectangle(emptyImgBg, imgRect);
                     using (var txtFont = new Font("Segoe UI", 8.5f))
                     using (var txtBrush = new SolidBrush(Theme.TextMuted))
                     using (var sfc = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                        g.DrawString(_imageErrors.ContainsKey(m.ImageUrl!) ? "Imagine indisponibila" : "Se incarca imaginea...", txtFont, txtBrush, btn, sfc);
+                        g.DrawString(_imageErrors.ContainsKey(m.ImageUrl!) ? "Imagine indisponibila" : "Se incarca imaginea...", txtFont, txtBrush, imgRect, sfc);
                 }
                 using (var imgLine = new Pen(Theme.BorderSubtle, 1f))
-                    Theme.DrawRoundedRect(g, imgLine, btn, 12);
+                    Theme.DrawRoundedRect(g, imgLine, imgRect, 12);
                 using (var senderFont = new Font("Segoe UI", 8f, FontStyle.Bold))
                 using (var senderBrush = new SolidBrush(m.IsSelf ? Theme.TextMuted : Theme.PurpleLight))
-                    g.DrawString(m.Sender, senderFont, senderBrush, btn.X + 4, btn.Y - 16);
+                    g.DrawString(m.Sender, senderFont, senderBrush, imgRect.X + 4, imgRect.Y - 16);
                 using (var timeBrush = new SolidBrush(Theme.TextMuted))
-                    g.DrawString(m.Time.ToString("HH:mm"), fontTime, timeBrush, btn.Right - 40, btn.Y - 16);
+                    g.DrawString(m.Time.ToString("HH:mm"), fontTime, timeBrush, imgRect.Right - 40, imgRect.Y - 16);
                 continue;
             }
 
@@ -800,7 +799,6 @@ public class ChatBubbleCanvas : UserControl
                     Theme.DrawRoundedRect(g, aCardPen, bubbleAbs, 14);
 
                 // Iconita
-                using (var iconFont = new Font("Segoe UI", 22f))
                 using (var iconBrush = new SolidBrush(Theme.PurpleLight))
                 using (var fAud = Icons.IconFontOf(20f))
                     g.DrawString(string.IsNullOrEmpty(m.AudibleIcon) || m.AudibleIcon.Length > 1 ? Icons.Headphones : m.AudibleIcon, fAud, iconBrush, bubbleAbs.X + 14, bubbleAbs.Y + 16);
@@ -834,7 +832,7 @@ public class ChatBubbleCanvas : UserControl
 
                 // Multiline styling - lasa loc jos pentru ora + status citit.
                 // Without timestamps the bubble is 10 px shorter (layout), so the text keeps its height.
-                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 8, bubbleAbs.Width - 28, bubbleAbs.Height - (ShowTimestamps ? ReactionRowHeight : 12));
+                var r = new Rectangle(bubbleAbs.X + 14, bubbleAbs.Y + 8, bubbleAbs.Width - 28, bubbleAbs.Height - (ShowTimestamps ? 22 : 12));
                 using (var textBrush = new SolidBrush(Color.White))
                 using (var sfm = new StringFormat { Trimming = StringTrimming.Word, FormatFlags = StringFormatFlags.LineLimit })
                     g.DrawString(m.Text, font, textBrush, r, sfm);
