@@ -67,7 +67,7 @@ namespace GalriTro
             n += Shot("11-story-composer", () => new StoryComposerForm(api, null));
             n += Shot("12-import", () => new ImportContactsForm(api, null));
             n += Shot("13-emoticons", () => new EmoticonPickerForm(_ => { }));
-            n += ShotPW("14-archive", () => new MessageArchiveForm(api, maria, all,
+            n += ShotPrintWindow("14-archive", () => new MessageArchiveForm(api, maria, all,
                 new List<ConversationItem> { Conv(maria) }, TestArchiveMessages(you, maria)));
             n += Shot("15-call", () => new CallForm(maria, false));
             n += Shot("16-group", () => new CreateGroupForm(api, all, null));
@@ -145,7 +145,7 @@ namespace GalriTro
         {
             // Scriem și într-un fișier, pentru cazul în care consola nu e vizibilă.
             Console.WriteLine(s);
-try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
+            try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
         }
 
         private static string LogPath => Path.Combine(Path.GetTempPath(), "callatec-shots.log");
@@ -195,7 +195,7 @@ try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
         /// Capturează forma vizibilă pe ecran prin PrintWindow, pentru formele
         /// pe care DrawToBitmap nu le desenează complet.
         /// </summary>
-        private static int ShotPW(string name, Func<Form> make)
+        private static int ShotPrintWindow(string name, Func<Form> make)
         {
             try
             {
@@ -215,7 +215,7 @@ try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
                 Thread.Sleep(300);   // lasă controalele să termine randarea
                 Application.DoEvents();
 
-WINRECT r = default;
+                WINRECT r = default;
                 GetWindowRect(f.Handle, ref r);
                 // GetWindowRect gives screen coordinates, so width and height come from the edge
                 // differences; for example Left 100 and Right 740 give a width of 640.
