@@ -18,9 +18,9 @@ namespace GalriTro
     internal static class ScreenshotHarness
     {
         [DllImport("user32.dll")] private static extern bool PrintWindow(IntPtr hwnd, IntPtr hdc, uint flags);
-        [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hWnd, ref WINRECT r);
+        [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hWnd, ref RECT r);
         [StructLayout(LayoutKind.Sequential)]
-        private struct WINRECT { public int Left, Top, Right, Bottom; }
+        private struct RECT { public int Left, Top, Right, Bottom; }
         private static int _failed;
 
         public static int Run(string? outDir = null)
@@ -215,7 +215,7 @@ namespace GalriTro
                 Thread.Sleep(300);   // lasă controalele să termine randarea
                 Application.DoEvents();
 
-                WINRECT r = default;
+                RECT r = default;
                 GetWindowRect(f.Handle, ref r);
                 // GetWindowRect gives screen coordinates, so width and height come from the edge
                 // differences; for example Left 100 and Right 740 give a width of 640.
