@@ -85,12 +85,12 @@ namespace GalriTro
             string[] cats = { "Cont", "General", "Aspect", "Mesaje", "Sunete", "Apel", "Privat", "Taste", "Server" };
             // The loop starts at 1 because the first category is already captured as 10-settings;
             // file numbers are index plus one, so "General" becomes 10-setari-2-general.
-            for (int i2 = 1; i2 < cats.Length; i2++)
+            for (int i = 1; i < cats.Length; i++)
             {
                 // The label and index are copied into locals so each lambda, which runs later
                 // inside Shot, keeps its own values.
-                string label = cats[i2]; int idx = i2;
-                n += Shot($"10-setari-{i2 + 1}-{label.ToLowerInvariant()}", () =>
+                string label = cats[i]; int idx = i;
+                n += Shot($"10-setari-{i + 1}-{label.ToLowerInvariant()}", () =>
                 {
                     var sf = new SettingsForm(api, null);
                     // Apăsăm butonul categoriei după afișare, când panourile sunt construite.
@@ -268,8 +268,8 @@ namespace GalriTro
             g.Clear(Color.FromArgb(11, 15, 25));
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
-            using var auraFont = Icons.IconFontOf(15f);
-            using var auraBrush = new SolidBrush(Color.FromArgb(167, 139, 250));
+            using var glyphFont = Icons.IconFontOf(15f);
+            using var glyphBrush = new SolidBrush(Color.FromArgb(167, 139, 250));
             using var nameFont = new Font("Consolas", 7.5f);
             using var nameBrush = new SolidBrush(Color.FromArgb(150, 170, 200));
             using var titleFont = new Font("Consolas", 11, FontStyle.Bold);
@@ -287,7 +287,7 @@ namespace GalriTro
                 g.DrawRectangle(pen, x + 1, y + 1, cw - 2, ch - 2);
                 // The glyph is offset 14 pixels left of the cell centre to roughly centre a
                 // 15-point icon in the 92-pixel cell.
-                g.DrawString(icons[i].Value, auraFont, auraBrush, x + cw / 2 - 14, y + 6);
+                g.DrawString(icons[i].Value, glyphFont, glyphBrush, x + cw / 2 - 14, y + 6);
                 g.DrawString(icons[i].Name, nameFont, nameBrush, x + 4, y + 36);
             }
             img.Save(Path.Combine(_dir, "00-icons.png"), ImageFormat.Png);
