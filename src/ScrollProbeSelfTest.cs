@@ -64,7 +64,7 @@ public static class ScrollProbeSelfTest
         // during layout cannot end the test.
         inner.Resize += (_, _) =>
         {
-            try { foreach (System.Windows.Forms.Control cut in inner.Controls) cut.Width = inner.ClientSize.Width; }
+            try { foreach (System.Windows.Forms.Control row in inner.Controls) row.Width = inner.ClientSize.Width; }
             catch { }
         };
         for (int i = 0; i < 40; i++)
