@@ -59,7 +59,7 @@ public static class ReactionLiveSelfTest
         // Every later step needs an authenticated session, so a failed login ends the run here.
         if (!ok) { Console.WriteLine($"[reaction-live] {pass} pass / {fail} fail"); return 1; }
 
-        // --- punctul 6: last_read_at apare in sync -----------------
+        // --- last_read_at apare in sync -----------------
         var sync = await api.SyncAsync();
         if (sync?.Conversations != null && sync.Conversations.Count > 0)
         {
@@ -106,7 +106,7 @@ public static class ReactionLiveSelfTest
             // Cannot throw: the conversation was chosen precisely because such a member exists.
             var mine = tintaConv.Members.First(m => amMember(m) && m.LastReadAt.HasValue);
             var before = mine.LastReadAt!.Value;
-            // --- punctul 6: READ_RECEIPT --------------------------
+            // --- READ_RECEIPT --------------------------
             bool readOk = await api.MarkConversationReadAsync(tintaConv.Id, mine.UserId);
             Check("serverul confirma READ_RECEIPT", readOk, "serverul a refuzat");
             // Shows the reasons collected during the receipt call, then clears them so they do not
@@ -133,7 +133,7 @@ public static class ReactionLiveSelfTest
         Check("mesajul tinta are un id de la server", !string.IsNullOrEmpty(target.Id), "id gol");
         int reactBefore = target.Reactions?.Count ?? 0;
 
-        // --- punctul 4: ADD_REACTION --------------------------------
+        // --- ADD_REACTION --------------------------------
         bool addOk = await api.ToggleReactionAsync(target.Id, "👍");
         Check("serverul accepta ADD_REACTION", addOk, "a refuzat cererea");
         var afterAdd = await api.SyncAsync();
@@ -148,7 +148,7 @@ public static class ReactionLiveSelfTest
         Check("reactia poarta id-ul meu", tAdd?.Reactions?.Any(r => r.UserId == api.CurrentUser?.Id) == true,
             "user_id nu se potriveste");
 
-        // --- punctul 5: REMOVE_REACTION -----------------------------
+        // --- REMOVE_REACTION -----------------------------
         bool delOk = await api.ToggleReactionAsync(target.Id, "👍");
         Check("serverul accepta eliminarea", delOk, "a refuzat cererea");
         var afterDel = await api.SyncAsync();
