@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace GalriTro;
 
 /// <summary>
-/// Auto-test pentru emoji: --test-emoji
+/// Auto-test pentru emoji: --emoji-selftest
 ///
 /// Desenează exact aceleași emoji-uri pe cele DOUĂ căi folosite de aplicație
 /// (TextRenderer/GDI pentru reacții, Graphics.DrawString/GDI+ pentru mesaje),
