@@ -18,9 +18,9 @@ namespace GalriTro
     internal static class ScreenshotHarness
     {
         [DllImport("user32.dll")] private static extern bool PrintWindow(IntPtr hwnd, IntPtr hdc, uint flags);
-        [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hWnd, ref WINRECT r);
+        [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hWnd, ref RECT r);
         [StructLayout(LayoutKind.Sequential)]
-        private struct WINRECT { public int Left, Top, Right, Bottom; }
+        private struct RECT { public int Left, Top, Right, Bottom; }
         private static int _failed;
 
         public static int Run(string? outDir = null)
@@ -67,7 +67,7 @@ namespace GalriTro
             n += Shot("11-story-composer", () => new StoryComposerForm(api, null));
             n += Shot("12-import", () => new ImportContactsForm(api, null));
             n += Shot("13-emoticons", () => new EmoticonPickerForm(_ => { }));
-            n += ShotPW("14-archive", () => new MessageArchiveForm(api, maria, all,
+            n += ShotPrintWindow("14-archive", () => new MessageArchiveForm(api, maria, all,
                 new List<ConversationItem> { Conv(maria) }, TestArchiveMessages(you, maria)));
             n += Shot("15-call", () => new CallForm(maria, false));
             n += Shot("16-group", () => new CreateGroupForm(api, all, null));
@@ -85,12 +85,12 @@ namespace GalriTro
             string[] cats = { "Cont", "General", "Aspect", "Mesaje", "Sunete", "Apel", "Privat", "Taste", "Server" };
             // The loop starts at 1 because the first category is already captured as 10-settings;
             // file numbers are index plus one, so "General" becomes 10-setari-2-general.
-            for (int i2 = 1; i2 < cats.Length; i2++)
+            for (int i = 1; i < cats.Length; i++)
             {
                 // The label and index are copied into locals so each lambda, which runs later
                 // inside Shot, keeps its own values.
-                string label = cats[i2]; int idx = i2;
-                n += Shot($"10-setari-{i2 + 1}-{label.ToLowerInvariant()}", () =>
+                string label = cats[i]; int idx = i;
+                n += Shot($"10-setari-{i + 1}-{label.ToLowerInvariant()}", () =>
                 {
                     var sf = new SettingsForm(api, null);
                     // Apăsăm butonul categoriei după afișare, când panourile sunt construite.
@@ -145,7 +145,7 @@ namespace GalriTro
         {
             // Scriem și într-un fișier, pentru cazul în care consola nu e vizibilă.
             Console.WriteLine(s);
-try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
+            try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
         }
 
         private static string LogPath => Path.Combine(Path.GetTempPath(), "callatec-shots.log");
@@ -195,7 +195,7 @@ try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
         /// Capturează forma vizibilă pe ecran prin PrintWindow, pentru formele
         /// pe care DrawToBitmap nu le desenează complet.
         /// </summary>
-        private static int ShotPW(string name, Func<Form> make)
+        private static int ShotPrintWindow(string name, Func<Form> make)
         {
             try
             {
@@ -215,7 +215,7 @@ try { File.AppendAllText(LogPath, s + Environment.NewLine); } catch { }
                 Thread.Sleep(300);   // lasă controalele să termine randarea
                 Application.DoEvents();
 
-WINRECT r = default;
+                RECT r = default;
                 GetWindowRect(f.Handle, ref r);
                 // GetWindowRect gives screen coordinates, so width and height come from the edge
                 // differences; for example Left 100 and Right 740 give a width of 640.
@@ -268,8 +268,8 @@ WINRECT r = default;
             g.Clear(Color.FromArgb(11, 15, 25));
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
-            using var auraFont = Icons.IconFontOf(15f);
-            using var auraBrush = new SolidBrush(Color.FromArgb(167, 139, 250));
+            using var glyphFont = Icons.IconFontOf(15f);
+            using var glyphBrush = new SolidBrush(Color.FromArgb(167, 139, 250));
             using var nameFont = new Font("Consolas", 7.5f);
             using var nameBrush = new SolidBrush(Color.FromArgb(150, 170, 200));
             using var titleFont = new Font("Consolas", 11, FontStyle.Bold);
@@ -287,7 +287,7 @@ WINRECT r = default;
                 g.DrawRectangle(pen, x + 1, y + 1, cw - 2, ch - 2);
                 // The glyph is offset 14 pixels left of the cell centre to roughly centre a
                 // 15-point icon in the 92-pixel cell.
-                g.DrawString(icons[i].Value, auraFont, auraBrush, x + cw / 2 - 14, y + 6);
+                g.DrawString(icons[i].Value, glyphFont, glyphBrush, x + cw / 2 - 14, y + 6);
                 g.DrawString(icons[i].Name, nameFont, nameBrush, x + 4, y + 36);
             }
             img.Save(Path.Combine(_dir, "00-icons.png"), ImageFormat.Png);
