@@ -104,10 +104,10 @@ public class EditProfileForm : Form
                 using (var bar = new SolidBrush(Theme.PurpleGlow))
                     g.FillRectangle(bar, new Rectangle(rect.X + 8, rect.Bottom - 3, rect.Width - 16, 3));
             var text = _tabs.TabPages[e.Index].Text;
-            using var af = new Font("Segoe UI", 9.5f, selected ? FontStyle.Bold : FontStyle.Regular);
-            using var ab = new SolidBrush(selected ? Theme.TextWhite : Theme.TextSecondary);
-            using var af2 = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-            g.DrawString(text, af, ab, rect, af2);
+            using var font = new Font("Segoe UI", 9.5f, selected ? FontStyle.Bold : FontStyle.Regular);
+            using var brush = new SolidBrush(selected ? Theme.TextWhite : Theme.TextSecondary);
+            using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            g.DrawString(text, font, brush, rect, format);
         };
 
         // The order the tabs are added sets the tab order the user sees.
@@ -378,8 +378,7 @@ public class EditProfileForm : Form
         _txtBirth.BackColor = on ? Theme.BgCardInput : Theme.BgCard;
         _txtBirth.ForeColor = on ? Theme.TextWhite : Theme.TextMuted;
         // Repaints the wrapper so its background follows the new enabled/disabled colours.
-        var host = _txtBirth.Parent;
-        host?.Invalidate();
+        _txtBirth.Parent?.Invalidate();
     }
 
     // -------- Tab 3: Interese --------
