@@ -39,10 +39,10 @@ public class UserProfileForm : Form
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
         try
         {
-            string ip = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon.ico");
-            if (File.Exists(ip))
+            string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon.ico");
+            if (File.Exists(iconPath))
             {
-                Icon = new Icon(ip);
+                Icon = new Icon(iconPath);
             }
         }
         catch (Exception ex)
@@ -115,7 +115,7 @@ public class UserProfileForm : Form
             {
                 // Owner is read before Close. The call helper then gets a form that stays open,
                 // and falls back to this form only when there is no owner.
-                var owner = this.Owner ?? (Form)this;
+                var owner = this.Owner ?? this;
                 Close();
                 await OwnCallHelper.StartOwnCallAsync(owner, _api, _profile, false);
             };
@@ -125,7 +125,7 @@ public class UserProfileForm : Form
             videoBtn.Margin = new Padding(0, 0, 8, 0);
             videoBtn.Click += async (_, _) =>
             {
-                var owner = this.Owner ?? (Form)this;
+                var owner = this.Owner ?? this;
                 Close();
                 await OwnCallHelper.StartOwnCallAsync(owner, _api, _profile, true);
             };
