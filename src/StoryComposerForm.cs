@@ -20,7 +20,7 @@ public sealed class StoryComposerForm : Form
     private readonly Panel _preview = new();
 
     private string _type = "text";            // text | image | video
-    private string _imagePath = "";
+    private string _mediaUrl = "";
     private string _bg = "#1E293B";
     private string _fg = "#FFFFFF";
     private string _style = "normal";
@@ -197,7 +197,7 @@ public sealed class StoryComposerForm : Form
             _previewImage = img;
         }
         catch (Exception) { return; }
-        _imagePath = url;
+        _mediaUrl = url;
         _type = "image";
         if (_btnPick is not null) _btnPick.Label = "Schimbă imagine";
         _preview.Invalidate();
@@ -218,7 +218,7 @@ public sealed class StoryComposerForm : Form
         }
         // The upload starts as soon as the file is picked, before publishing. If the user closes
         // the dialog, the uploaded file is not used.
-        var (ok, label, error) = await _api.UploadFileAsync(ofd.FileName);
+        var (ok, url, error) = await _api.UploadFileAsync(ofd.FileName);
         if (!ok)
         {
             if (_lblUpload is not null)
@@ -228,9 +228,9 @@ public sealed class StoryComposerForm : Form
             }
             return;
         }
-        // For videos, the label returned by the server is stored as the story content, instead of
+        // For videos, the URL returned by the server is stored as the story content, instead of
         // the local path.
-        _imagePath = label;
+        _mediaUrl = url;
         _type = "video";
         if (_btnVideo is not null) _btnVideo.Label = "Schimbă videoclip";
         if (_lblUpload is not null)
@@ -246,7 +246,7 @@ public sealed class StoryComposerForm : Form
     {
         // For image and video stories the content is the uploaded URL, not the text.
         // The text box is still drawn in the preview but is not sent as content.
-        var content = _type == "image" || _type == "video" ? _imagePath : _txt.Text.Trim();
+        var content = _type == "image" || _type == "video" ? _mediaUrl : _txt.Text.Trim();
         if (string.IsNullOrWhiteSpace(content))
         {
             MessageBox.Show(this, "Scrie ceva sau alege o imagine.", "Poveste goală", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -318,11 +318,11 @@ public sealed class StoryComposerForm : Form
         // whatever image or text is there.
         if (!string.IsNullOrEmpty(_music))
         {
-            using var ic = Icons.IconFontOf(9f);
-            using var lbl = new Font("Segoe UI", 8.5f);
-            using var bb = new SolidBrush(Color.FromArgb(220, 255, 255, 255));
-            g.DrawString(Icons.Headphones, ic, bb, 10, r.Height - 21);
-            g.DrawString(_music, lbl, bb, 26, r.Height - 22);
+            using var iconFont = Icons.IconFontOf(9f);
+            using var textFont = new Font("Segoe UI", 8.5f);
+            using var brush = new SolidBrush(Color.FromArgb(220, 255, 255, 255));
+            g.DrawString(Icons.Headphones, iconFont, brush, 10, r.Height - 21);
+            g.DrawString(_music, textFont, brush, 26, r.Height - 22);
         }
     }
 
