@@ -124,7 +124,7 @@ internal sealed class StoryBubble : Panel
     /// <summary>
     /// The cache is static and keyed by the raw URL, so bubbles share bitmaps across rebuilds.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Image> _avatarCache = new();
+    private static readonly ConcurrentDictionary<string, Image> _avatarCache = new();
     private Image? _avatar;
 
     public StoryBubble(string displayName, string avatarUrl, bool seen, bool isMine, Action onClick)
